@@ -1,0 +1,38 @@
+using System;
+
+namespace Minenex.Tools.Algorithms
+{
+    public static class CRC16
+    {
+        public static class CCITT
+        {
+            /// <summary>
+            /// CRC-16 with polynomial 0x1021 (4129), initial value 0xFFFF, no reflection and no
+            /// final XOR.
+            /// </summary>
+            public static ushort Checksum(params byte[] pBuffer)
+            {
+                ushort iCrc = 0xFFFF;
+                for (int i = 0; i < pBuffer.Length; i++)
+                {
+                    iCrc ^= (ushort)(pBuffer[i] << 8);
+                    for (int j = 0; j < 8; j++)
+                    {
+                        // 32768 is the top bit 0x8000, which decides whether the polynomial is
+                        // XORed in.
+                        if ((iCrc & 32768) > 0) iCrc = (ushort)((iCrc << 1) ^ 4129);
+                        else iCrc <<= 1;
+                    }
+                }
+                return iCrc;
+            }
+
+            public static byte[] ChecksumBytes(params byte[] pBuffer)
+            {
+                // BitConverter follows the machine's byte order, which is little-endian on common
+                // platforms, so the low byte comes first.
+                return BitConverter.GetBytes(Checksum(pBuffer));
+            }
+        }
+    }
+}

@@ -1,0 +1,23 @@
+using System;
+using System.Net;
+
+namespace Minenex.Tools.Extensions
+{
+    public static class IPAddressExtensions
+    {
+        public static Int32 ToInt32(this IPAddress pIpAddress)
+        {
+            Int32 iResult = BitConverter.ToInt32(pIpAddress.GetAddressBytes(), 0);
+            return iResult;
+        }
+        /// <summary>
+        /// BitConverter.ToInt64 needs eight bytes, so a 4-byte IPv4 address throws
+        /// ArgumentException.
+        /// </summary>
+        public static Int64 ToInt64(this IPAddress pIpAddress)
+        {
+            Int64 iResult = BitConverter.ToInt64(pIpAddress.GetAddressBytes(), 0);
+            return iResult;
+        }
+    }
+}
