@@ -73,8 +73,8 @@ namespace Minenex.Tools
 
         static DebugLog()
         {
-            // Default broadcast-capable udp debug recipient
-            Trace.Listeners.Add(new UdpTraceListener("224.42.42.1", 8090));
+            // Default broadcast-capable udp debug recipient; MINENEX_DEBUGLOG_HOST names another
+            Trace.Listeners.Add(new UdpTraceListener(Environment.GetEnvironmentVariable("MINENEX_DEBUGLOG_HOST") ?? "224.42.42.1", 8090));
 
             // Initialize the file write queue
             m_pPendingFileWrite = new PCQueue<string>(ThreadPriority.Normal);

@@ -1,5 +1,4 @@
 using System;
-using Minenex.Tools.Interop;
 using Minenex.Tools.Extensions;
 
 namespace Minenex.Tools

@@ -1,4 +1,3 @@
-using Minenex.Tools.Debug;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -174,6 +173,24 @@ namespace Minenex.Tools.DataStructures
         protected virtual bool HandleStateEvent(EVENTS pEvent, string sMessage)
         {
             return true;
+        }
+
+        /// <summary>
+        /// HandleStateEvent sees the event first; when it returns true the state handles it, and
+        /// the state it returns is moved to and reported through OnStateEventChanged.
+        /// </summary>
+        private void HandleEvent(EventFSMState<STATES, EVENTS> pState, EVENTS pEvent, string sMessage)
+        {
+            if (!HandleStateEvent(pEvent, sMessage))
+                return;
+
+            STATES pTransitFrom = pState.Identifier;
+            STATES pTransitTo = pState.ExecuteEvent(pEvent);
+            if (pTransitTo.Equals(pTransitFrom))
+                return;
+
+            if (ChangeState(pTransitTo, sMessage, string.Format("Event \"{0}\"", pEvent)))
+                OnStateEventChanged(this, pTransitFrom, State, pEvent, sMessage);
         }
 
     }

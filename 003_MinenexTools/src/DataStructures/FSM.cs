@@ -1,4 +1,3 @@
-using Minenex.Tools.Debug;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -222,6 +221,21 @@ namespace Minenex.Tools.DataStructures
         protected virtual void StepStateMachine()
         {
 
+        }
+
+        /// <summary>
+        /// Runs the current state's body and moves to the state it returns. With
+        /// RunNextStateBodyOnTransisiton set, the body of the state moved to runs once as well.
+        /// </summary>
+        private void DoSomeBodyWork(bool bAfterTransition)
+        {
+            FSMState<STATES> pState = CurrentState();
+            STATES pNext = pState.ExecuteBody();
+            if (pNext.Equals(pState.Identifier))
+                return;
+
+            if (ChangeState(pNext, "Body transition") && m_bRunNextStateBodyOnTransisiton && !bAfterTransition)
+                DoSomeBodyWork(true);
         }
 
         /// <summary>

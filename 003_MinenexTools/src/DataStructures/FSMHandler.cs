@@ -1,4 +1,3 @@
-using Minenex.Tools.Debug;
 using System;
 using System.Collections.Generic;
 using System.Linq;

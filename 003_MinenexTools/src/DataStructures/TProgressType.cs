@@ -8,5 +8,6 @@ namespace Minenex.Tools.DataStructures
         Default,
         FrameToParent,
         SummarizeChildren,
+        Local,
     }
 }
