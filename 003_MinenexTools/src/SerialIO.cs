@@ -739,8 +739,8 @@ namespace Minenex.Tools
                     // Records the byte after a possible escape so that an incomplete escape can be
                     // reported.
                     iError = iPos + 1;
-                    // An escape-start byte as the final byte cannot be completed and will raise an
-                    // exception.
+                    // An escape-start byte as the final byte cannot be completed and raises the
+                    // exception below.
                     if (iPos + 1 >= pData.Length) continue;
                     if (pPair.Value[1] != pData[iPos + 1]) continue;
 
@@ -754,7 +754,7 @@ namespace Minenex.Tools
 
                 // An escape-start byte not followed by a valid second byte for any entry makes the
                 // whole reply invalid.
-                if (iError > 0) throw new SerialByteStuffingException(string.Format("Unescaped byte detected character 0x{0} position {1} (data: {2})", pData[iError].ToHexString(true), iError, pData.ToHexString(" ", true, false)));
+                if (iError > 0) throw new SerialByteStuffingException(string.Format("Unescaped byte detected character 0x{0} position {1} (data: {2})", pData[Math.Min(iError, pData.Length - 1)].ToHexString(true), iError, pData.ToHexString(" ", true, false)));
                 if (!bPass) pDecoded.WriteByte(pData[iPos]);
             }
         }

@@ -85,7 +85,7 @@ namespace Minenex.Tools.DataStructures
 
             // Try to stop worker thread
             try {
-                // StopInternalThread aborts the worker and throws TimeoutException if it has not
+                // StopInternalThread interrupts the worker and throws TimeoutException if it has not
                 // ended within a second; the catch then joins until it has ended.
                 StopInternalThread(1000); // Wait one second
             } catch (Exception) {
@@ -137,8 +137,8 @@ namespace Minenex.Tools.DataStructures
 
             // Verify join
             if (!m_pWorkerThread.Join(iTimeoutMs)) {
-                // Abort timed out worker
-                m_pWorkerThread.Abort();
+                // Interrupt timed out worker (Thread.Abort is not supported on .NET Core)
+                m_pWorkerThread.Interrupt();
 
                 // Report timeout
                 throw new TimeoutException("Failed to terminate worker thread");

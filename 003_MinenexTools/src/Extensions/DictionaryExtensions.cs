@@ -143,8 +143,7 @@ namespace Minenex.Tools.Extensions
             return tiValue.Equals(pValue) == false;
         }
         /// <summary>
-        /// Returns pComparer's own result unchanged, so the comparer must express the "not equals"
-        /// test itself.
+        /// pComparer tests for equality, as in ContainsAndEquals; its result is negated.
         /// </summary>
         public static Boolean ContainsAndNotEquals<TKey, TValue>(this Dictionary<TKey, TValue> pDictionary, TKey pKey, Func<TValue, Boolean> pComparer)
         {
@@ -153,7 +152,7 @@ namespace Minenex.Tools.Extensions
             TValue tiValue;
             if (!pDictionary.TryGetValue(pKey, out tiValue))
                 return false;
-            return pComparer(tiValue);
+            return pComparer(tiValue) == false;
         }
         public static Boolean ContainsAndNotEquals<TKey, TNestedKey, TValue>(this Dictionary<TKey, Dictionary<TNestedKey, TValue>> pDictionary, TKey pKey, TNestedKey pNestedKey, TValue pValue)
         {

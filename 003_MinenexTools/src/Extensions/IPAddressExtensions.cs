@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.Net;
 
 namespace Minenex.Tools.Extensions
@@ -11,12 +12,11 @@ namespace Minenex.Tools.Extensions
             return iResult;
         }
         /// <summary>
-        /// BitConverter.ToInt64 needs eight bytes, so a 4-byte IPv4 address throws
-        /// ArgumentException.
+        /// BitConverter.ToInt64 needs eight bytes, so a 4-byte IPv4 address is padded with zeros.
         /// </summary>
         public static Int64 ToInt64(this IPAddress pIpAddress)
         {
-            Int64 iResult = BitConverter.ToInt64(pIpAddress.GetAddressBytes(), 0);
+            Int64 iResult = BitConverter.ToInt64(pIpAddress.GetAddressBytes().Concat(new byte[4]).ToArray(), 0);
             return iResult;
         }
     }

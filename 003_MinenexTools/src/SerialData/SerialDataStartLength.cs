@@ -90,10 +90,11 @@ namespace Minenex.Tools.SerialData
 							throw new InvalidOperationException(string.Format("Cannot convert {0} bytes to length value", LengthBytes));
 					}
 
-					if (m_iDataLength < 0)
+					if (m_iDataLength <= 0)
 					{
-						/* A negative length cannot describe a frame, drop what has been collected */
-						pDiscarded = m_pStream.ToArray();
+						/* A negative length cannot describe a frame, drop what has been collected; a zero length ends the frame here */
+						if (m_iDataLength < 0) pDiscarded = m_pStream.ToArray();
+						else pFrame = m_pStream.ToArray();
 						m_pStream.SetLength(0L);
 						m_iOffsetSTX = 0;
 						m_pLengthBytes.Clear();

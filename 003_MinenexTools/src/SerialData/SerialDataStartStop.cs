@@ -51,9 +51,9 @@ namespace Minenex.Tools.SerialData
 			}
 			else if ((m_iOffsetETX > 0) || (iByte == ETX[m_iOffsetETX]))
 			{
-				// Once the first ETX byte matched, the following bytes are taken as ETX without
-				// comparing them.
-				if ((m_iOffsetSTX >= STX.Length) || (iByte == ETX[m_iOffsetETX]))
+				// Once the first ETX byte matched, each following byte must match the next ETX
+				// byte, or the partial frame is dropped.
+				if (iByte == ETX[m_iOffsetETX])
 				{
 					m_iOffsetETX++;
 					m_pStream.WriteByte(iByte);
