@@ -73,11 +73,11 @@ namespace Minenex.Tools.DataStructures
             // Set object
             m_pObject = pObject;
 
+            // Mark as done (before the signal, so a Wait after the released one sees it)
+            m_bDone = true;
+
             // Signal done
             m_pWaitHandle.Done();
-
-            // Mark as done
-            m_bDone = true;
         }
 
         #endregion
