@@ -288,6 +288,7 @@ namespace Minenex.Tools
                             using (CryptoStream stream = new CryptoStream(mem, crypt, CryptoStreamMode.Write))
                             {
                                 stream.Write(pData, 0, pData.Length);
+                                stream.FlushFinalBlock();
                                 return mem.ToArray();
                             }
                         }
@@ -319,6 +320,7 @@ namespace Minenex.Tools
                             using (CryptoStream stream = new CryptoStream(mem, crypt, CryptoStreamMode.Write))
                             {
                                 stream.Write(pData, 0, pData.Length);
+                                stream.FlushFinalBlock();
                                 return mem.ToArray();
                             }
                         }
@@ -342,7 +344,7 @@ namespace Minenex.Tools
                     {
                         aes.Mode = CipherMode.ECB;
                         aes.Key = pKey;
-                        aes.Padding = PaddingMode.Zeros;
+                        aes.Padding = PaddingMode.PKCS7;
                         aes.IV = new byte[16];
 
                         var crypt = aes.CreateDecryptor();
@@ -380,7 +382,7 @@ namespace Minenex.Tools
                     {
                         aes.Mode = CipherMode.CBC;
                         aes.Key = pKey;
-                        aes.Padding = PaddingMode.Zeros;
+                        aes.Padding = PaddingMode.PKCS7;
                         aes.IV = pIV;
 
                         var crypt = aes.CreateDecryptor(aes.Key, aes.IV);

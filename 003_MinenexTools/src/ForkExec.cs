@@ -381,12 +381,6 @@ namespace Minenex.Tools
 			pProcess.BeginOutputReadLine();
 			pProcess.BeginErrorReadLine();
 
-			// Setup result
-			pResult.TotalDuration = Timing.ElapsedMilliseconds(lTimingIdentity);
-			// TotalDuration and ExitTime are taken here, before WaitForExit, so they measure only
-			// the launch, not the child's run time.
-			pResult.ExitTime = DateTime.UtcNow;
-
 			try
 			{
 				pProcess.WaitForExit();
@@ -398,6 +392,10 @@ namespace Minenex.Tools
 				// -1026 marks a process that ran but whose exit code could not be read.
 				pResult.ExitCode = -1026;
 			}
+
+			// Setup result
+			pResult.TotalDuration = Timing.ElapsedMilliseconds(lTimingIdentity);
+			pResult.ExitTime = DateTime.UtcNow;
 
 			// Wait a bit for data to pipe
 			Thread.Sleep(200);

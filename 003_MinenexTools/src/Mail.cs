@@ -79,15 +79,13 @@ namespace Minenex.Tools
 
         private static Boolean InternalTrySend(MailHost pHost, MailMessage pMessage)
         {
-            var smtpClient = new SmtpClient();
             try
             {
                 InternalSend(pHost, pMessage);
                 return true;
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                PostMailSend(smtpClient, pMessage, ex);
                 return false;
             }
         }

@@ -81,7 +81,7 @@ namespace Minenex.Tools
 			if (embeddedCertificates == null)
 				return false;
 		
-			var signatureCertificate = embeddedCertificates.FirstOrDefault(c => c.PublicKey.Key == publicSignKey);
+			var signatureCertificate = embeddedCertificates.FirstOrDefault(c => c.PublicKey.ExportSubjectPublicKeyInfo().SequenceEqual(publicSignKey.ExportSubjectPublicKeyInfo()));
 		
 			if (signatureCertificate == null)
 				return false;
@@ -174,10 +174,6 @@ namespace Minenex.Tools
 		
 			try
 			{
-				// Signing uses the key captured in SigningKey, so clearing it on the certificate
-				// does not affect ComputeSignature. The finally block restores the key even if
-				// signing throws.
-				signingKey.PrivateKey = null;
 				KeyInfoX509Data publicKeyProvider = new KeyInfoX509Data();
 				foreach (X509Certificate2 c in keyChain)
 					publicKeyProvider.AddCertificate(c);
@@ -189,7 +185,6 @@ namespace Minenex.Tools
 			}
 			finally
 			{
-				signingKey.PrivateKey = signingPrivateKey;
 			}
 		}
 
