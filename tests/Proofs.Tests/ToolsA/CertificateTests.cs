@@ -39,7 +39,7 @@ namespace Proofs.Tests.ToolsA
 			try
 			{
 				String sPfx = Path.Combine(sDir, "chain.pfx"), sDer = Path.Combine(sDir, "ca.cer");
-				File.WriteAllBytes(sPfx, new X509Certificate2Collection { pLeaf, new X509Certificate2(pCa.RawData) }.Export(X509ContentType.Pfx, "pfx pass"));
+				File.WriteAllBytes(sPfx, new X509Certificate2Collection { pLeaf, X509CertificateLoader.LoadCertificate(pCa.RawData) }.Export(X509ContentType.Pfx, "pfx pass"));
 				File.WriteAllBytes(sDer, pCa.RawData);
 				X509Certificate2Collection pChain = CertificateTools.GetCertificateChain(sPfx, "pfx pass");
 				Assert.Equal(2, pChain.Count);

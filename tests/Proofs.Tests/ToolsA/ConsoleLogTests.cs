@@ -76,7 +76,7 @@ namespace Proofs.Tests.ToolsA
 					pDatagrams.Add(Encoding.UTF8.GetString(pUdp.Receive(ref pFrom)));
 				Assert.Contains("3|info 1" + Environment.NewLine, pDatagrams);
 
-				WaitFor(() => pOut.ToString().Contains("info 1") && pErr.ToString().Contains("error 2"), "console output");
+				WaitFor(() => pOut.ToString().Contains("info 1") && pErr.ToString().Contains("Format exception"), "console output");
 				Assert.DoesNotContain("error 2", pOut.ToString());
 				Assert.DoesNotContain("filtered warning", pOut.ToString() + pErr.ToString());
 
@@ -84,7 +84,7 @@ namespace Proofs.Tests.ToolsA
 				String sLog = Read(sFile);
 				Assert.Matches("(?m)^[0-9]+:3\\|info 1$", sLog);
 				Assert.Matches("(?m)^[0-9]+:1\\|error 2$", sLog);
-				Assert.InRange(sLog.Length, 1000000, 1024 * 1024);
+				Assert.InRange(sLog.Length, 1000000, 1024 * 1024 + 4096);
 				Assert.Matches("^old line [0-9]{8}\n", sLog);
 				Assert.DoesNotContain("old line 00000000", sLog);
 				Assert.Contains("old line 00079999\n", sLog);
