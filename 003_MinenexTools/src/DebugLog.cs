@@ -644,6 +644,19 @@ namespace Minenex.Tools
             Write(pFormatter, TDebugLevel.Debug, sFormat, pArgs);
         }
 
+        // HID pipe traffic: written at Debug level, in the given colour on the console
+        public static void HidPipe(string sMessage, ConsoleColor eColor = ConsoleColor.Green)
+        {
+            if( (TDebugLevel.Debug & m_eDebugLevel) == 0 ) return;
+            if( string.IsNullOrEmpty(sMessage) ) return;
+
+            if( Output.HasFlag(TDebugLogOutput.Console) )
+            {
+                lock( m_pThreadLockConsole ) NonBlockingConsole.WriteLine(TOutputStream.StdOut, sMessage, eColor);
+            }
+            ForceWrite(Output & ~TDebugLogOutput.Console, TDebugLevel.Debug, sMessage);
+        }
+
         [Conditional("DEBUG")]
         public static void TraceLine(
             [System.Runtime.CompilerServices.CallerFilePath] string sCallerFilePath = "",

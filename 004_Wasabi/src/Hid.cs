@@ -469,7 +469,7 @@ namespace Wasabi
             }
             else
             {
-                DebugLog.HidPipe($"---> {HexExtensions.ToHexString(pData, count: 3, all_caps: false)} (Own {pBlock.OwnCounter}, Their {pBlock.OtherCounter}, ch {pBlock.Channel}, size {pBlock.Data.Size}, flags {pBlock.Data.Flags})");
+                DebugLog.HidPipe($"---> {HexExtensions.ToHexString(pData.Take(3)).ToLower()} (Own {pBlock.OwnCounter}, Their {pBlock.OtherCounter}, ch {pBlock.Channel}, size {pBlock.Data.Size}, flags {pBlock.Data.Flags})");
             }
             
             // Blocks on a channel number with no registered channel (2 here) are dropped silently.

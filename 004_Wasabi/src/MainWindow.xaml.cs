@@ -347,7 +347,7 @@ namespace Wasabi
 
             Gari.version.Major = buildinfo.Major;
             Gari.version.Minor = buildinfo.Minor;
-            Gari.version.Patch = buildinfo.Minor;
+            Gari.version.Patch = buildinfo.Patch;
             Gari.version.Date = buildinfo.Date;
             Gari.version.Type = buildinfo.Type;
 
@@ -1223,9 +1223,15 @@ namespace Wasabi
 
             var now = lars.stamp;
 
-            var xAxis = this.plotData.Model.DefaultXAxis;
+            var xAxis = this.plotDataTemperature.Model.DefaultXAxis;
             xAxis.Maximum = XValue;
             xAxis.Minimum = DateTimeAxis.ToDouble(now.AddMinutes(-5));
+
+            if (plotDataTemperatureInvalideCounter % 5 == 0)
+            {
+                this.plotDataTemperature.InvalidatePlot(true);
+            }
+            plotDataTemperatureInvalideCounter++;
         }
 
 
@@ -1464,7 +1470,7 @@ namespace Wasabi
                 capacity: capacity,
                 max_site_current_ma: ma,
                 charge_rate: charge_rate,
-                cell_charge_rate_mv: cell_rate_mv,
+                cell_rate: cell_rate_mv,
                 outs: new string[]{
                     IoFunction.OutIndexToString(this.guiOptionsOutput1.SelectedIndex),
                     IoFunction.OutIndexToString(this.guiOptionsOutput2.SelectedIndex),

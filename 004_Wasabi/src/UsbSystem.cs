@@ -615,7 +615,7 @@ namespace Wasabi
                 var EnqueueResult = Channel.Enqueue(pData, HidPipe.THidPipeFlag.None, HidPipeChannel.TChannelFlagMode.LastBlock);
                 
                 // Check result
-                if (EnqueueResult != HidPipe.THidPipeResult.OK)
+                if (EnqueueResult != HidPipe.THidPipeResult.Success)
                 {
                     return null;
                 }

@@ -6,7 +6,6 @@ using System.Windows.Controls;
 using System.Windows.Documents;
 using System.Windows.Input;
 using UsbHid;
-using Minenex.Tools.Win32;
 using System.IO;
 using System.Windows.Threading;
 
@@ -16,7 +15,6 @@ using System.Windows.Automation.Peers;
 
 using OxyPlot;
 using Minenex.Miscellaneous;
-using Minenex.Miscellaneous.PrintUtils;
 using OxyPlot.Series;
 
 namespace Wasabi
