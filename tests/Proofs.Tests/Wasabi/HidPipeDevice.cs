@@ -1,0 +1,79 @@
+using System;
+using System.Collections.Concurrent;
+using System.Linq;
+using UsbHid;
+using Wasabi;
+using Xunit;
+
+namespace Proofs.Tests.Wasabi
+{
+    /// <summary>
+    /// The device side of a HidPipe link over a UsbHidSimulator: it records the reports the host
+    /// sends and hands the host one queued report per read pass (on the pass's first, waiting read).
+    /// </summary>
+    sealed class HidPipeDevice
+    {
+        public readonly UsbHidSimulator Device = new UsbHidSimulator();
+        private readonly BlockingCollection<byte[]> m_pToHost = new BlockingCollection<byte[]>();
+        private readonly BlockingCollection<byte[]> m_pFromHost = new BlockingCollection<byte[]>();
+
+        public HidPipeDevice()
+        {
+            Device.OnSend += (byte[] data, int timeoutMs) => { m_pFromHost.Add((byte[])data.Clone()); return TUsbResult.Success; };
+            Device.OnRecv += (out byte[] data, int timeoutMs) =>
+            {
+                data = null;
+                return timeoutMs > 0 && m_pToHost.TryTake(out data, timeoutMs) ? TUsbResult.Success : TUsbResult.Empty;
+            };
+        }
+
+        public void Send(byte[] report) => m_pToHost.Add(report);
+
+        /// <summary>
+        /// The host's next report, skipping repeats (resends) of <paramref name="previous"/>.
+        /// </summary>
+        public byte[] Next(byte[] previous = null)
+        {
+            byte[] report;
+            do Assert.True(m_pFromHost.TryTake(out report, 3000), "no report from the host");
+            while (previous != null && report.SequenceEqual(previous));
+            return report;
+        }
+
+        /// <summary>
+        /// CRC-8 Dallas/Maxim (reflected polynomial 0x8C) over report bytes 1..count.
+        /// </summary>
+        public static byte Crc(byte[] report, int count)
+        {
+            byte crc = 0;
+            foreach (var b in report.Skip(1).Take(count))
+            {
+                crc ^= b;
+                for (int i = 0; i < 8; i++)
+                    crc = (crc & 1) != 0 ? (byte)((crc >> 1) ^ 0x8C) : (byte)(crc >> 1);
+            }
+            return crc;
+        }
+
+        public static byte[] Report(int own, int other, HidPipe.THidPipeFlag flags, int channel, byte[] payload)
+        {
+            var report = new byte[64];
+            report[1] = (byte)((own << 6) | (other << 4) | (int)flags);
+            report[2] = (byte)((channel << 6) | payload.Length);
+            payload.CopyTo(report, 3);
+            report[0] = Crc(report, 2 + payload.Length);
+            return report;
+        }
+
+        /// <summary>
+        /// Checks a host report's header, size byte, payload and CRC byte.
+        /// </summary>
+        public static void AssertReport(byte[] report, int header, int channel, byte[] payload)
+        {
+            Assert.Equal((byte)header, report[1]);
+            Assert.Equal((byte)((channel << 6) | payload.Length), report[2]);
+            Assert.Equal(payload, report.Skip(3).Take(payload.Length).ToArray());
+            Assert.Equal(Crc(report, 2 + payload.Length), report[0]);
+        }
+    }
+}
