@@ -80,7 +80,8 @@ namespace Proofs.Tests.Wasabi
                 ack = dev.Next(ack);
                 HidPipeDevice.AssertReport(ack, (2 << 4) | 1, 0, NONE);
                 Assert.True(got.TryTake(out var packet, 3000));
-                Assert.Equal((3, payload), (packet.Item1, packet.Item2.ToArray()));
+                Assert.Equal(3, packet.Item1);
+                Assert.Equal(payload, packet.Item2);
 
                 // The ack was lost: the device repeats the block, which is acked again but not delivered again
                 dev.Send(last);
