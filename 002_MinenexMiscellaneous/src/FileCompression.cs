@@ -40,6 +40,23 @@ namespace Minenex.Miscellaneous
 				}
 			}
 			/// <summary>
+			/// Writes the file entry at sInternalPath to sTargetFile, overwriting it. Throws
+			/// InvalidOperationException if there is no such entry.
+			/// </summary>
+			public static void ReadFile(string sZipFilePath, string sInternalPath, string sTargetFile)
+			{	using (ZipFile zf = new ZipFile(sZipFilePath))
+				{	ZipEntry entry = zf.GetEntry(sInternalPath);
+					if (entry == null || !entry.IsFile)
+						throw new InvalidOperationException(string.Format("No match of file \"{0}\" in zip \"{1}\"",
+							sInternalPath, sZipFilePath));
+					using (Stream zipStream = zf.GetInputStream(entry))
+					{	using (FileStream streamWriter = File.Create(sTargetFile))
+						{	StreamUtils.Copy(zipStream, streamWriter, new byte[1024]);
+						}
+					}
+				}
+			}
+			/// <summary>
 			/// Wraps Extract so every exception becomes false; files written before the failure
 			/// stay on disk.
 			/// </summary>
@@ -155,7 +172,7 @@ namespace Minenex.Miscellaneous
 									// Tar names use forward slashes; they are turned into Windows
 									// form and stripped of any root so they compare with the
 									// relative paths the caller passes.
-									string sName = tarEntry.Name.ToWindowsPath(replaceUncServer: false);
+									string sName = tarEntry.Name.ToWindowsPath();
 									if (Path.IsPathRooted(sName))
 										sName = sName.Substring(Path.GetPathRoot(sName).Length);
 									// Remove on a name not in the set does nothing, so unrelated
@@ -196,7 +213,7 @@ namespace Minenex.Miscellaneous
 							while ((tarEntry = tarStream.GetNextEntry()) != null)
 							{	if (tarEntry.IsDirectory)
 									continue;
-								string sName = tarEntry.Name.ToWindowsPath(replaceUncServer: false);
+								string sName = tarEntry.Name.ToWindowsPath();
 								if (Path.IsPathRooted(sName))
 									sName = sName.Substring(Path.GetPathRoot(sName).Length);
 								if (sName != sInternalPath)
@@ -261,7 +278,7 @@ namespace Minenex.Miscellaneous
 			            {	// Note that the RootPath is currently case sensitive and must be forward slashes
 			                // Entry names are stored relative to this root, so the archive holds
 			                // no absolute source paths.
-			                tarArchive.RootPath = sSourcePath.ToUnixPath(replaceUncServer: true);
+			                tarArchive.RootPath = sSourcePath.ToUnixPath();
 							AddDirectoryFilesToTar(tarArchive, sSourcePath, bRecurse: true);
 						}
 					}

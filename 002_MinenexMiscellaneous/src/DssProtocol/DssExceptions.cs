@@ -16,7 +16,7 @@ namespace Minenex.Miscellaneous.DssProtocol {
     /// The message text embeds the source's ToString, so a subclass's data formatting runs while
     /// the exception is being built.
     /// </summary>
-    protected DssMessageException(DssMessage pSource, string sMessage, Exception pInnerException): base(string.Format("{0}. Source: {1}.", sMessage, pSource != null ? pSource.ToString( ) : "<null>"), pInnerException) {
+    protected DssMessageException(DssMessage pSource, string sMessage, Exception pInnerException = null): base(string.Format("{0}. Source: {1}.", sMessage, pSource != null ? pSource.ToString( ) : "<null>"), pInnerException) {
       SourceMessage = pSource;
       SourceData = null;
     }

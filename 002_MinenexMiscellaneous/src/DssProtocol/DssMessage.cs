@@ -53,9 +53,9 @@ namespace Minenex.Miscellaneous.DssProtocol {
           // Poll
           m_eType = TDssMessageType.Poll;
         } else {
-          // An Undefined type accepts whatever type byte arrives; any other type must match the
+          // An Unknown type accepts whatever type byte arrives; any other type must match the
           // second byte.
-          if (m_eType != (TDssMessageType)pData[ 1 ] && m_eType != TDssMessageType.Undefined) // In case some messags will be added with no type (subclasses)
+          if (m_eType != (TDssMessageType)pData[ 1 ] && m_eType != TDssMessageType.Unknown) // In case some messags will be added with no type (subclasses)
             throw new DssDeserializationException(pData, string.Format("Can't be deserialized to a message of type: {0}", m_eType));
 
 
@@ -119,7 +119,7 @@ namespace Minenex.Miscellaneous.DssProtocol {
       MessageDataToString(pProperties);
       pSB.AppendFormat("DssMessage {{ address: {0}, type: {1} (0x{2})", sAddress, sType, ((byte)m_eType).ToString("X2"));
 
-      string sData = pProperties.DumpToString();
+      string sData = ((IDictionary<string, object>)pProperties).DumpToString();
       if (!string.IsNullOrEmpty(sData))
         pSB.AppendFormat(" {0}", sData);
 

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Minenex.Miscellaneous.DssProtocol.Messages;
-using Minenex.Miscellaneous.DssProtocol.Codecs;
 using Minenex.Tools.DataStructures;
 using Minenex.Tools.Algorithms;
 using Minenex.Miscellaneous.DssProtocol;

@@ -40,7 +40,7 @@ namespace Minenex.Miscellaneous.DssProtocol.Messages
 			m_pData.AddRange(pMessage.Data);
 
 			if(m_pData.Count > TotalDataLength)
-				throw new DssMessageSplitException(string.Format("Too much data in chunked messages (expected: {0}): {1}", TotalDataLength, m_pData.ToHexString(" ",true, false)));
+				throw new InvalidDssChunkedMessageException(this, string.Format("Too much data in chunked messages (expected: {0}): {1}", TotalDataLength, m_pData.ToHexString(" ",true, false)));
 
 			// The message returns null until exactly TotalDataLength bytes have been collected.
 			// Overshooting throws instead of truncating.
@@ -55,7 +55,7 @@ namespace Minenex.Miscellaneous.DssProtocol.Messages
 			ushort iChecksum = CRC16.CCITT.Checksum(pData);
 
 			if(iChecksum != iExpectedChecksum)
-				throw new DssMessageSplitException(string.Format("Invalid checksum of chunked message. Expected: {0}. Actual: {1}", iExpectedChecksum.ToHexString(true), iChecksum.ToHexString(true)));
+				throw new InvalidDssChunkedMessageException(this, string.Format("Invalid checksum of chunked message. Expected: {0}. Actual: {1}", iExpectedChecksum.ToHexString(true), iChecksum.ToHexString(true)));
 
 			// The reassembled bytes carry no address, so this start message's address is put first
 			// to form a full frame for the factory.

@@ -2,6 +2,7 @@ using Minenex.Tools;
 using System;
 using System.Collections.Generic;
 using Minenex.Tools.DataStructures;
+using Minenex.Tools.Extensions;
 using System.Linq;
 
 namespace Minenex.Miscellaneous.DssProtocol.Messages

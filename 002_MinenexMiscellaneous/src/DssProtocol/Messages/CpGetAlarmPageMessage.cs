@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using Minenex.Tools.DataStructures;
-using Minenex.Miscellaneous.DssProtocol.Extensions;
 using Minenex.Tools;
 
 namespace Minenex.Miscellaneous.DssProtocol.Messages {

@@ -1,5 +1,4 @@
 using Minenex.Tools.DataStructures;
-using Minenex.Miscellaneous.DssProtocol.Extensions;
 using System.Collections.Generic;
 using Minenex.Tools.Extensions;
 
