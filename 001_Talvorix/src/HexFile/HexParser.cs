@@ -62,7 +62,7 @@ namespace HexFile
                 {
                     // Only data records contribute, and their addresses are ignored, so bytes are
                     // joined in file order with no gaps filled.
-                    case HexType.DataRecord:
+                    case HexType.Data:
                         data.AddRange(record.Data);
                         break;
                     default:

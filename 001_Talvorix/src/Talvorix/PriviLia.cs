@@ -33,6 +33,7 @@ namespace Talvorix
     {
         Application = 1,
         Settings = 2,
+        TALVORIX_FLASH_CODE_ADDRESS = Application,
     };
 
     public enum TTalvorixControlPanelCapabilities : int
