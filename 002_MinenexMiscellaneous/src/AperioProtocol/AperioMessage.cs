@@ -164,9 +164,9 @@ namespace Minenex.Miscellaneous.AperioProtocol
 						return null;
 					}
 
-					byte[] dataByte = new byte[length];
-					// Only length-1 data bytes are copied into a buffer of size length, so the
-					// last element stays zero. The BCC is not verified.
+					byte[] dataByte = new byte[length - 1];
+					// length counts the command byte, so length-1 data bytes follow it. The BCC is
+					// not verified.
 					m_pData.CopyTo(4, dataByte, 0, length - 1);
 
 					AperioMessage aperio = new AperioMessage((TAperioAddress)m_pData[0], (TAperioAddress)m_pData[1], (TAperioMessageType)m_pData[3], dataByte);
