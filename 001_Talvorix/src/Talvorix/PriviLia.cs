@@ -193,13 +193,13 @@ namespace Talvorix
         {
             var eUsage = (TPriviLiaUsage)pDevice.Usage;
 
-            // HidPipe (260) has no text and reports as unknown usage.
             switch (eUsage)
             {
                 case TPriviLiaUsage.Bootloader: return "Bootloader";
                 case TPriviLiaUsage.Console: return "Log source";
                 case TPriviLiaUsage.CpLegacy: return "Legacy";
                 case TPriviLiaUsage.HidTunnel: return "Hid Tunnel";
+                case TPriviLiaUsage.HidPipe: return "Hid Pipe";
             }
 
             return String.Format("Unknown usage ({0})", pDevice.UsageHex);
@@ -209,12 +209,12 @@ namespace Talvorix
         {
             var eProduct = (TPriviLiaProduct)pDevice.ProductId;
 
-            // GARI has no text and reports as unknown device.
             switch (eProduct)
             {
                 case TPriviLiaProduct.Bootloader: return "Talvorix Bootloader";
                 case TPriviLiaProduct.TTC2: return "TTC2 Device";
                 case TPriviLiaProduct.DssTouch: return "DSS Touch";
+                case TPriviLiaProduct.GARI: return "GARI Device";
             }
 
             return String.Format("Unknown device ({0})", pDevice.ProductIdHex);

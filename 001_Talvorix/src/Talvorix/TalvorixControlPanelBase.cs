@@ -476,9 +476,8 @@ namespace Talvorix
 
             foreach (string sDir in Directory.GetDirectories(sDirectoryPath))
             {
-                // Only the last name segment is taken, which relies on Windows backslash
-                // separators.
-                var sPathName = sDir.Substring(sDir.LastIndexOf("\\") + 1);
+                // Only the last name segment is taken.
+                var sPathName = Path.GetFileName(sDir);
 
                 pDirectories.Add(Path.Combine(sCurrentLocation, sPathName));
 

@@ -504,7 +504,7 @@ namespace Talvorix
 		/// anything else.
 		/// </summary>
 		private Dictionary<THidTunnelChannel, HidTunnelChannel> m_pChannels = new Dictionary<THidTunnelChannel, HidTunnelChannel>();
-		private Minenex.Tools.DataStructures.Waiter m_pSyncDataWait = new Minenex.Tools.DataStructures.Waiter();
+		private Minenex.Tools.DataStructures.Waiter m_pSyncDataWait = new Minenex.Tools.DataStructures.Waiter() { HandleDoneBeforeWait = true }; // a reply ending before Wait() still releases it
 		private List<byte> m_pSyncDataRecv = new List<byte>();
 		private List<byte> m_pLogDataRecv = new List<byte>();
 
