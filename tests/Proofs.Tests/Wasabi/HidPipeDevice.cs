@@ -13,7 +13,7 @@ namespace Proofs.Tests.Wasabi
     /// </summary>
     sealed class HidPipeDevice
     {
-        public readonly UsbHidSimulator Device = new UsbHidSimulator(0x249E, 0x105, 0);    // a Gari in application mode
+        public readonly UsbHidSimulator Device = new UsbHidSimulator(0x249E, 0x105, 0x104);    // a Gari running its application (HID pipe usage)
         private readonly BlockingCollection<byte[]> m_pToHost = new BlockingCollection<byte[]>();
         private readonly BlockingCollection<byte[]> m_pFromHost = new BlockingCollection<byte[]>();
 
