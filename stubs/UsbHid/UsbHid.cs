@@ -34,7 +34,9 @@ namespace UsbHid
         public string UsageHex { get { return String.Format("0x{0:X4}", Usage); } }
         public string ProductIdHex { get { return String.Format("0x{0:X4}", ProductId); } }
 
+#pragma warning disable 67 // simulated devices are never unplugged
         public event Action<UsbHidBaseDevice> OnDisconnected;
+#pragma warning restore 67
         public event Action<UsbHidBaseDevice, byte[]> OnDataRead;
         public event Action<UsbHidBaseDevice, byte[]> OnDataWrite;
 
@@ -56,11 +58,6 @@ namespace UsbHid
         public override string ToString()
         {
             return String.Format("{0} [{1:X4}:{2:X4} {3}]", Product, VendorId, ProductId, UsageHex);
-        }
-
-        protected void RaiseDisconnected()
-        {
-            if (OnDisconnected != null) OnDisconnected(this);
         }
 
         protected void RaiseDataRead(byte[] report)
@@ -94,8 +91,6 @@ namespace UsbHid
     /// <summary>A device whose other side is played in software through OnSend and OnRecv</summary>
     public class UsbHidSimulator : UsbHidBaseDevice
     {
-        private bool m_bConnected = true;
-
         public event UsbHidSimulatorSend OnSend;
         public event UsbHidSimulatorRecv OnRecv;
 
@@ -112,7 +107,7 @@ namespace UsbHid
         public override TUsbResult Send(byte[] report, int timeoutMs)
         {
             var pHandler = OnSend;
-            if (!m_bConnected || pHandler == null) return TUsbResult.NotConnected;
+            if (pHandler == null) return TUsbResult.NotConnected;
             RaiseDataWrite(report);
             return pHandler(report, timeoutMs);
         }
@@ -120,7 +115,7 @@ namespace UsbHid
         public override TUsbResult Recv(ref byte[] report, int timeoutMs)
         {
             var pHandler = OnRecv;
-            if (!m_bConnected || pHandler == null) return TUsbResult.NotConnected;
+            if (pHandler == null) return TUsbResult.NotConnected;
             byte[] pData;
             var eResult = pHandler(out pData, timeoutMs);
             if (eResult != TUsbResult.Success) return eResult;
@@ -128,15 +123,6 @@ namespace UsbHid
             Array.Copy(pData, report, Math.Min(pData.Length, report.Length));
             RaiseDataRead(report);
             return eResult;
-        }
-
-        /// <summary>Unplugs the device: OnDisconnected, then the hosts' OnDeviceRemoved</summary>
-        public void Disconnect()
-        {
-            if (!m_bConnected) return;
-            m_bConnected = false;
-            RaiseDisconnected();
-            UsbHidHost.Remove(this);
         }
     }
 
@@ -149,8 +135,8 @@ namespace UsbHid
         public UInt16[] VendorId { get; set; }
 
         public event Action<UsbHidBaseDevice> OnDeviceAdded;
+#pragma warning disable 67 // simulated devices are never unplugged nor changed
         public event Action<UsbHidBaseDevice> OnDeviceRemoved;
-#pragma warning disable 67 // devices here never change
         public event Action<UsbHidBaseDevice> OnDeviceChanged;
 #pragma warning restore 67
 
@@ -186,18 +172,6 @@ namespace UsbHid
             }
             foreach (var pHost in pHosts)
                 pHost.Raise(pHost.OnDeviceAdded, pDevice);
-        }
-
-        internal static void Remove(UsbHidSimulator pDevice)
-        {
-            UsbHidHost[] pHosts;
-            lock (s_pDevices)
-            {
-                s_pDevices.Remove(pDevice);
-                pHosts = s_pStarted.ToArray();
-            }
-            foreach (var pHost in pHosts)
-                pHost.Raise(pHost.OnDeviceRemoved, pDevice);
         }
 
         private void Raise(Action<UsbHidBaseDevice> pEvent, UsbHidBaseDevice pDevice)
