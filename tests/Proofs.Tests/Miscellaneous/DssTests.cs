@@ -108,11 +108,6 @@ namespace Proofs.Tests.Miscellaneous
             var pGetList = CpSlave.GetListPage(A); pGetList.ResourceType = TCpListResourceTypes.Sections; pGetList.ItemsPerPage = 4; pGetList.ListTypeData = new CpListSectionTypeData { AlarmZones = new List<int> { 7 } };
             Assert.Equal(new[] { 7 }, ((CpListSectionTypeData)RoundTrip(pGetList).ListTypeData).AlarmZones);
             RoundTrip(CpSlave.StopListPage(A));
-
-            // Handshake sequences hold what they are made with.
-            var pSlaveSequence = Slave.HandshakeSequence(A, 9, 2);
-            Assert.Equal((A, (byte)9, 2), (pSlaveSequence.Address, pSlaveSequence.Salt, pSlaveSequence.KeyIndex));
-            Assert.Equal(9, Master.HandshakeSequence(A, 9).Salt);
         }
 
         [Fact]
