@@ -22,7 +22,7 @@ namespace UsbHid
 
     public abstract class UsbHidBaseDevice
     {
-        public const int REPORT_SIZE = 64;
+        internal const int REPORT_SIZE = 64;
 
         public ushort VendorId { get; protected set; }
         public ushort ProductId { get; protected set; }
@@ -187,7 +187,7 @@ namespace UsbHid
         public const ushort DeviceUsageBootloader = 0x200;
 
         /// <summary>Command byte of the report that starts the application or aborts</summary>
-        public const byte COMMAND_START_OR_ABORT = 0x10;
+        private const byte COMMAND_START_OR_ABORT = 0x10;
 
         /// <summary>One report: [0] command, [1] 1 to abort, 0 to start the application</summary>
         public byte[] GenerateStartOrAbort(bool abort)

@@ -123,10 +123,10 @@ namespace Proofs.Tests.Talvorix
                 var pLogs = new List<byte[]>();
                 var pReceived = new SemaphoreSlim(0);
                 pPanel.LogDataRecv += (p, pData) => { pLogs.Add(pData); pReceived.Release(); };
-                if (bLegacy) // the legacy transport drops log data while the log is inactive
+                if (bLegacy) // the legacy transport drops log data while the log is inactive; the command's reply comes after it
                 {
                     pDevice.Log(new byte[] { 9 });
-                    Thread.Sleep(50);
+                    Assert.Equal(TPriviLiaResult.Success, pPanel.CreateDirectory("x"));
                 }
                 pPanel.RealTimeLogActive = true;
                 Assert.True(pPanel.RealTimeLogActive);
@@ -146,8 +146,7 @@ namespace Proofs.Tests.Talvorix
         public void TunnelReplyEndingBeforeWaitIsKept()
         {
             // A reply's end can arrive between the command being queued and Wait(); it must still release the wait.
-            var (pPanel, pDevice) = Open(false);
-            pPanel.Dispose();
+            var pPanel = new TalvorixControlPanelHidTunnel(new UsbHidSimulator(0x249E, 0x105, 0x103));
             var pWaiter = (Minenex.Tools.DataStructures.Waiter)typeof(TalvorixControlPanelHidTunnel)
                 .GetField("m_pSyncDataWait", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(pPanel);
             pWaiter.Done();
