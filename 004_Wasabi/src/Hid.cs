@@ -370,6 +370,7 @@ namespace Wasabi
                 m_iOwnCounter = GetNextCounterValue(TCounterType.Own);
                 m_pLastSent = pChannel.Dequeue();
                 m_bShouldAck = false;
+                m_iSendAttemps = 0;
 
                 m_iNumBlocksSent++;
                 return Serialize(pChannel, m_pLastSent, out pData);

@@ -52,6 +52,32 @@ namespace Proofs.Tests.Wasabi
         }
 
         [Fact]
+        public void SendAttempts_CountPerBlock_SoTwentyOnceResentBlocksCauseNoReset()
+        {
+            var dev = new HidPipeDevice();
+            var pipe = new HidPipe(dev.Device);
+            for (int i = 0; i < 21; i++)
+                pipe.GetChannel(0).Enqueue(new[] { (byte)i });
+            pipe.Start();
+            try
+            {
+                var report = dev.Next();
+                HidPipeDevice.AssertReport(report, 0x01, 0, NONE);
+                for (int i = 0, own = 1; i < 21; i++, own = own % 3 + 1)
+                {
+                    report = dev.Next(report);
+                    HidPipeDevice.AssertReport(report, (own << 6) | (int)(F.InternalFixed | F.EndOfPacket), 0, new[] { (byte)i });
+                    Assert.Equal(report, dev.Next());       // resent once, then acked
+                    dev.Send(HidPipeDevice.Report(0, own, F.InternalFixed, 0, NONE));
+                }
+            }
+            finally
+            {
+                pipe.Stop();
+            }
+        }
+
+        [Fact]
         public void DeviceData_IsAckedAndDeliveredWholeOnItsChannel_BadCrcDropped_RepeatNotDeliveredTwice()
         {
             var dev = new HidPipeDevice();
