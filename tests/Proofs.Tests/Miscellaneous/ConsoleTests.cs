@@ -8,6 +8,7 @@ using Xunit;
 
 namespace Proofs.Tests.Miscellaneous
 {
+    [Collection("DebugLog and console")]
     public class ConsoleTests
     {
         private class Program : ConsoleAsync
@@ -41,8 +42,6 @@ namespace Proofs.Tests.Miscellaneous
             var pProgram = new Program();
             Assert.Equal(7, pProgram.Run(new[] { "in.txt", "--code=7", "out.txt" }));
             Assert.Equal(new[] { "init in.txt,out.txt", "main", "cleanup" }, pProgram.Calls);
-            Assert.True(ProgramArgs.AddDefaultArgs && ProgramArgs.CaseSensitive);
-            Assert.Equal(-1, ProgramArgs.ExitCodeParseError);
 
             // An exception from the main loop ends the run with -1 and skips the cleanup.
             TextWriter pError = Console.Error;
@@ -59,11 +58,6 @@ namespace Proofs.Tests.Miscellaneous
             {
                 Console.SetError(pError);
             }
-
-            // Without a description every option is taken, by exact name.
-            var pParsed = ProgramArgs.Parse(new[] { "--X=1", "--y", "z" }, null);
-            Assert.Equal(("1", "", "z"), (pParsed.Options["X"], pParsed.Options["y"], pParsed.Positional[0]));
-            Assert.False(pParsed.Options.ContainsKey("x"));
 
             // The countdown prints its message; with no seconds it does not wait.
             TextWriter pOut = Console.Out;

@@ -119,8 +119,13 @@ namespace Proofs.Tests.Miscellaneous
             Assert.Throws<UnhandledDssMessageException>(() => DssMessageFactory.Deserialize(new byte[] { 0x2D, 0xA1 }));
             Assert.Throws<DssMessageMissingRequiredFields>(() => CpMaster.TextReply(A).Serialize());
             Assert.Throws<InvalidMessageAddressException>(() => Master.GetUnitInfo().Serialize());
-            // A type byte of 0 is Unknown and kept with its raw payload.
-            Assert.Equal(new byte[] { 5, 6 }, Assert.IsType<UnknownMessage>(DssMessageFactory.Deserialize(new byte[] { 0x2D, 0x00, 5, 6 })).Data);
+            // A type byte of 0 is Unknown and kept with its raw payload; an Unknown message takes a
+            // frame of any type, a typed one only its own.
+            var pUnknown = Assert.IsType<UnknownMessage>(DssMessageFactory.Deserialize(new byte[] { 0x2D, 0x00, 5, 6 }));
+            Assert.Equal(new byte[] { 5, 6 }, pUnknown.Data);
+            pUnknown.Deserialize(new byte[] { 0x2D, 0xA1, 0x42 });
+            Assert.Equal(new byte[] { 0x42 }, pUnknown.Data);
+            Assert.Throws<DssDeserializationException>(() => Common.Ack(A, 1).Deserialize(new byte[] { 0x2D, 0xA3, 0x01 }));
             // Non-terminated text as the last field reads to the end; a flag byte with no enum name
             // passes through.
             Assert.Equal("ok", ((DebugMessage)DssMessageFactory.Deserialize(new byte[] { 0x2D, 0xDE, 0x01, (byte)'o', (byte)'k' })).Message);
