@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Linq;
 using System.Security.Cryptography;
 
 namespace Minenex.Tools
@@ -33,8 +32,6 @@ namespace Minenex.Tools
 		public static String GetString(Int32 iLength, IEnumerable<String> pAlphabets)
 		{
 			String sCharacters = String.Concat(pAlphabets);
-			if (sCharacters.Length == 0)
-				throw new ArgumentException("No characters to choose from", "pAlphabets");
 			return RandomNumberGenerator.GetString(sCharacters, iLength);
 		}
 	}

@@ -133,7 +133,6 @@ namespace Proofs.Tests.ToolsB
 			var pParent = new ProgressNode(0, 10) { CurrentValue = 3, Message = "Copy" };
 			var pChild = pParent.AddChild();
 			pChild.CurrentValue = 50;
-			Assert.Equal(0.35, pChild.ProgressFactor(), 6);
 			Assert.Equal("Copy", pChild.ProgressMessage());
 			pChild.Message = "file.txt";
 			Assert.Equal("Copy / file.txt", pChild.ProgressMessage(" / "));

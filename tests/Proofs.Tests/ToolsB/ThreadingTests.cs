@@ -52,8 +52,15 @@ namespace Proofs.Tests.ToolsB
 			Assert.Equal("none", pObject.Wait(20));
 			Task.Run(() => { Thread.Sleep(20); pObject.Done("value"); });
 			Assert.Equal("value", pObject.Wait(5000));
-			Assert.Equal("value", pObject.Wait(0));
 			Assert.Throws<InvalidOperationException>(() => pObject.Done("again"));
+			// A Wait right after the released one still gets the value, even while Done has not returned yet
+			for (int i = 0; i < 200; i++)
+			{
+				var pHandOver = new PCObject<string>("none");
+				Task pDone = Task.Run(() => pHandOver.Done("value"));
+				Assert.Equal(("value", "value"), (pHandOver.Wait(5000), pHandOver.Wait(0)));
+				pDone.Wait();
+			}
 
 			using var pWaiter = new Waiter();
 			// Without HandleDoneBeforeWait a Done before the Wait is lost
