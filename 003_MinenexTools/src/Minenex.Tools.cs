@@ -172,20 +172,14 @@ namespace Minenex.Tools
 		
 			KeyInfo keyInfo = new KeyInfo();
 		
-			try
-			{
-				KeyInfoX509Data publicKeyProvider = new KeyInfoX509Data();
-				foreach (X509Certificate2 c in keyChain)
-					publicKeyProvider.AddCertificate(c);
-			
-				keyInfo.AddClause(publicKeyProvider);
-				signedXml.KeyInfo = keyInfo;
-				signedXml.ComputeSignature();
-				xml.DocumentElement.AppendChild(xml.ImportNode(signedXml.GetXml(), /*deep=*/true));
-			}
-			finally
-			{
-			}
+			KeyInfoX509Data publicKeyProvider = new KeyInfoX509Data();
+			foreach (X509Certificate2 c in keyChain)
+				publicKeyProvider.AddCertificate(c);
+		
+			keyInfo.AddClause(publicKeyProvider);
+			signedXml.KeyInfo = keyInfo;
+			signedXml.ComputeSignature();
+			xml.DocumentElement.AppendChild(xml.ImportNode(signedXml.GetXml(), /*deep=*/true));
 		}
 
 		public static X509Certificate2 GetCertificateFromString(string certString)

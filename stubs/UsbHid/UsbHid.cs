@@ -50,9 +50,7 @@ namespace UsbHid
         public TUsbResult Write(byte[] report, out byte[] reply, int timeoutMs)
         {
             reply = null;
-            var eResult = Send(report, timeoutMs);
-            if (eResult != TUsbResult.Success) return eResult;
-            return Recv(ref reply, timeoutMs);
+            return UsbHidBaseDeviceExtensions.Write(this, report, ref reply, timeoutMs);
         }
 
         public override string ToString()
