@@ -50,10 +50,11 @@ namespace Proofs.Tests.ToolsA
 			Assert.InRange(pResult.TotalDuration, 1000, 10000);
 			Assert.True((pResult.ExitTime - pResult.StartTime).TotalMilliseconds >= 1000);
 
-			// A timeout kills the child long before its own end
+			// A timeout kills the child long before its own end; the timeout runs from just before
+			// the start, so the measured run may be a little shorter than it
 			ForkExecResult pKilled = ForkExec.Run("/bin/sleep", new[] { "20" }, false, 300);
 			Assert.False(pKilled.Success);
-			Assert.InRange(pKilled.TotalDuration, 300, 10000);
+			Assert.InRange(pKilled.TotalDuration, 200, 10000);
 
 			Assert.Equal(5, ForkExec.Wait("/bin/sh", "-c", "exit 5"));
 			Process pProcess = ForkExec.Fork("/bin/sleep", "0");
