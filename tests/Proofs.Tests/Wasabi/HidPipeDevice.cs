@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Concurrent;
 using System.Linq;
+using Minenex.Tools.Algorithms;
 using UsbHid;
 using Wasabi;
 using Xunit;
@@ -40,28 +41,13 @@ namespace Proofs.Tests.Wasabi
             return report;
         }
 
-        /// <summary>
-        /// CRC-8 Dallas/Maxim (reflected polynomial 0x8C) over report bytes 1..count.
-        /// </summary>
-        public static byte Crc(byte[] report, int count)
-        {
-            byte crc = 0;
-            foreach (var b in report.Skip(1).Take(count))
-            {
-                crc ^= b;
-                for (int i = 0; i < 8; i++)
-                    crc = (crc & 1) != 0 ? (byte)((crc >> 1) ^ 0x8C) : (byte)(crc >> 1);
-            }
-            return crc;
-        }
-
         public static byte[] Report(int own, int other, HidPipe.THidPipeFlag flags, int channel, byte[] payload)
         {
             var report = new byte[64];
             report[1] = (byte)((own << 6) | (other << 4) | (int)flags);
             report[2] = (byte)((channel << 6) | payload.Length);
             payload.CopyTo(report, 3);
-            report[0] = Crc(report, 2 + payload.Length);
+            report[0] = CRC8.DallasMaxim.Checksum(report, 1, 2 + payload.Length);
             return report;
         }
 
@@ -73,7 +59,7 @@ namespace Proofs.Tests.Wasabi
             Assert.Equal((byte)header, report[1]);
             Assert.Equal((byte)((channel << 6) | payload.Length), report[2]);
             Assert.Equal(payload, report.Skip(3).Take(payload.Length).ToArray());
-            Assert.Equal(Crc(report, 2 + payload.Length), report[0]);
+            Assert.Equal(CRC8.DallasMaxim.Checksum(report, 1, 2 + payload.Length), report[0]);
         }
     }
 }
