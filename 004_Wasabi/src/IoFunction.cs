@@ -9,30 +9,29 @@ namespace Wasabi
     /// </summary>
     public static class IoFunction
     {
-        private static readonly string[] s_pOutputs = { "", "tamper", "vin_fail", "battery_low", "battery_forced" };
-        private static readonly string[] s_pInputs  = { "", "tamper", "vin_fail", "battery_low", "battery_forced" };
+        private static readonly string[] s_pFunctions = { "", "tamper", "vin_fail", "battery_low", "battery_forced" };
 
         /// <summary>
         /// An unknown or missing function gives 0, the first entry.
         /// </summary>
         public static int OutStringToIndex(string sFunction)
         {
-            return Math.Max(0, Array.IndexOf(s_pOutputs, sFunction));
+            return Math.Max(0, Array.IndexOf(s_pFunctions, sFunction));
         }
 
         public static int InStringToIndex(string sFunction)
         {
-            return Math.Max(0, Array.IndexOf(s_pInputs, sFunction));
+            return Math.Max(0, Array.IndexOf(s_pFunctions, sFunction));
         }
 
         public static string OutIndexToString(int iIndex)
         {
-            return s_pOutputs[iIndex];
+            return s_pFunctions[iIndex];
         }
 
         public static string InIndexToString(int iIndex)
         {
-            return s_pInputs[iIndex];
+            return s_pFunctions[iIndex];
         }
     }
 }
