@@ -154,7 +154,7 @@ namespace Minenex.Miscellaneous
       foreach( KeyValuePair<string, JToken> pKVP in pJsonObject )
       {
         // Keys with a null value are left out of the result rather than stored as null.
-        if( pKVP.Value == null )
+        if( pKVP.Value == null || pKVP.Value.Type == JTokenType.Null )
           continue;
         Type pType = pKVP.Value.GetType();
         if( pType == typeof( JObject ) )

@@ -158,10 +158,12 @@ namespace Talvorix
 
         protected virtual void m_pUsbHidDevice_DataRecv(UsbHidBaseDevice pDevice, byte[] pData)
         {
+            RaiseDataRead(pDevice, pData);
         }
 
         protected virtual void m_pUsbHidDevice_DataSend(UsbHidBaseDevice pDevice, byte[] pData)
         {
+            RaiseDataWrite(pData);
         }
 
         public static String DeviceToString(UsbHidBaseDevice pDevice)

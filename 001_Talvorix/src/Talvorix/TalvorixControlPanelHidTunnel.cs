@@ -633,6 +633,10 @@ namespace Talvorix
 		/// <summary>Handle incoming log data</summary>
 		private void Channel_LogDataRecv(HidTunnelChannel pChannel, HidTunnelBlock pBlock)
 		{
+			// While the real-time log is inactive, log blocks are dropped without being buffered.
+			if (!RealTimeLogActive)
+				return;
+
 			var pData = pBlock.Data.Slice(0, pBlock.Size);
 
 			lock (m_pLogDataRecv)

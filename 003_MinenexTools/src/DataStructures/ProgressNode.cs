@@ -112,7 +112,7 @@ namespace Minenex.Tools.DataStructures
 			// Summarize child progress?
 			if (eType == TProgressType.SummarizeChildren) {
 				if (IsLeaf)
-					return ProgressFactor(TProgressType.Default);
+					return ProgressFactor(TProgressType.Local);
 				else {
 					double dSum = 0;
 					

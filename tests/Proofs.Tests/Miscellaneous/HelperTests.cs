@@ -35,7 +35,8 @@ namespace Proofs.Tests.Miscellaneous
             Assert.Equal(false, ((Dictionary<string, object>)pDict["o"])["f"]);
             var pList = (List<object>)pDict["l"];
             Assert.Equal(1L, pList[0]);
-            Assert.Null(((Dictionary<string, object>)pList[1])["k"]);
+            Assert.Empty((Dictionary<string, object>)pList[1]);
+            Assert.False(pDict.ContainsKey("z"));
             Assert.Equal(new Dictionary<string, int> { ["a"] = 1, ["b"] = 2 }, JsonHelper.DeserializeDictionary<int>("{\"a\":1,\"b\":2}"));
             Assert.Equal(new List<string> { "x", "y" }, JsonHelper.DeserializeList<string>("[\"x\",\"y\"]"));
             Assert.Equal(new List<object> { 5L, "q" }, JsonHelper.DeserializeList("[5,\"q\"]", true));

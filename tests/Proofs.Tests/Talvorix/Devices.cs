@@ -102,6 +102,12 @@ namespace Proofs.Tests.Talvorix
             lock (this) Enqueue(1, pData);
         }
 
+        /// <summary>Every log block was sent and acknowledged, so the host has handled it</summary>
+        public bool LogDelivered
+        {
+            get { lock (this) return m_pChannels[1].Pending.Count == 0 && m_pChannels[1].LastSent == null; }
+        }
+
         protected override TUsbResult DataRecv(byte[] pData, int iTimeoutMs)
         {
             lock (this)

@@ -49,8 +49,12 @@ namespace Proofs.Tests.Talvorix
                 pPanel.WriteStatus += (p, s) => pStatus.Add(s);
                 pPanel.ReadStatus += (p, s) => pStatus.Add(s);
                 pPanel.WriteProgress += (p, iMin, iMax, iCurrent) => iProgress = iCurrent;
+                int iRead = 0, iWritten = 0;
+                pPanel.DataRead += (p, pData) => Interlocked.Increment(ref iRead);
+                pPanel.DataWrite += (p, pData) => Interlocked.Increment(ref iWritten);
 
                 Assert.Equal(TPriviLiaResult.Success, pPanel.CreateDirectories(new List<string> { "a", "a/b" }));
+                Assert.True(Volatile.Read(ref iRead) > 0 && Volatile.Read(ref iWritten) > 0);
                 Assert.Contains("Created directory: a/b", pStatus);
                 var pBig = Enumerable.Range(0, 300).Select(i => (byte)i).ToArray();
                 Assert.Equal(TPriviLiaResult.Success, pPanel.WriteFiles(new Dictionary<string, byte[]> { { "a/b/big.bin", pBig }, { "small.txt", new byte[] { 1, 2, 3 } } }));
@@ -123,16 +127,24 @@ namespace Proofs.Tests.Talvorix
                 var pLogs = new List<byte[]>();
                 var pReceived = new SemaphoreSlim(0);
                 pPanel.LogDataRecv += (p, pData) => { pLogs.Add(pData); pReceived.Release(); };
-                if (bLegacy) // the legacy transport drops log data while the log is inactive; the command's reply comes after it
+                // Both transports drop log data while the log is inactive. The legacy reply to a command comes
+                // after the log data; the tunnel's log channel is done when the device has its block acknowledged.
+                void LogWhileInactive(byte[] pData)
                 {
-                    pDevice.Log(new byte[] { 9 });
-                    Assert.Equal(TPriviLiaResult.Success, pPanel.CreateDirectory("x"));
+                    pDevice.Log(pData);
+                    if (bLegacy)
+                        Assert.Equal(TPriviLiaResult.Success, pPanel.CreateDirectory("x"));
+                    else
+                        Assert.True(SpinWait.SpinUntil(() => ((TunnelDevice)pDevice).LogDelivered, 5000));
                 }
+                LogWhileInactive(new byte[] { 9 });
                 pPanel.RealTimeLogActive = true;
                 Assert.True(pPanel.RealTimeLogActive);
                 var pLog = Enumerable.Range(0, 100).Select(i => (byte)i).ToArray();
                 pDevice.Log(pLog);
                 Assert.True(pReceived.Wait(5000));
+                pPanel.RealTimeLogActive = false;
+                LogWhileInactive(new byte[] { 8 });
                 Assert.Equal(pLog, pLogs.Single());
             }
             finally

@@ -138,8 +138,8 @@ namespace Proofs.Tests.ToolsB
 			Assert.Equal("Copy / file.txt", pChild.ProgressMessage(" / "));
 			pParent.RemoveChild(pChild);
 			Assert.Null(pChild.Parent);
-			// Summing children: with a parent frame of 0..1 at 0, the children's own factors
-			var pTotal = new ProgressNode(0, 1);
+			// Summing children: each child counts by its own factor, whatever the parent's frame
+			var pTotal = new ProgressNode(0, 10) { CurrentValue = 3 };
 			pTotal.AddChild().CurrentValue = 50;
 			pTotal.AddChild().CurrentValue = 150;
 			Assert.Equal(75, pTotal.ProgressPercent(TProgressType.SummarizeChildren), 6);
