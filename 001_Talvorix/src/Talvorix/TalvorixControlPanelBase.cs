@@ -119,11 +119,11 @@ namespace Talvorix
             if (string.IsNullOrEmpty(sFileName))
                 throw new Exception(Properties.Resources.strFileNameCannotBeEmpty);
 
+            m_bAbortCurrentProgress = false;
+
             int iAttempt = 0;
             while (iAttempt < iAttempts)
             {
-                // This checks the abort flag but never clears it, so a flag left set by an earlier
-                // aborted batch makes this return null at once.
                 if (m_bAbortCurrentProgress)
                     return null;
 
@@ -231,6 +231,8 @@ namespace Talvorix
         {
             if (string.IsNullOrEmpty(sFileName))
                 throw new Exception(Properties.Resources.strFileNameCannotBeEmpty);
+
+            m_bAbortCurrentProgress = false;
 
             int iAttempt = 0;
             while (iAttempt < iAttempts)

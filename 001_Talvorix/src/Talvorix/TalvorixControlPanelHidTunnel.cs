@@ -705,8 +705,8 @@ namespace Talvorix
 
 				try
 				{
-					// Drains every queued input report but processes only the last one. The first
-					// Recv waits 10 ms, and later ones do not block.
+					// Drains and processes every queued input report. The first Recv waits 10 ms, and
+					// later ones do not block.
 					do
 					{
 						int iWaitMs = pReadIncoming == null ? USB_READ_TIMEOUT_MS : 0;
@@ -716,15 +716,13 @@ namespace Talvorix
 						if (eStatus == TUsbResult.Success)
 						{
 							pReadIncoming = pRead;
+							HandleData(pReadIncoming);
 						}
 						else if (eStatus != TUsbResult.Empty)
 						{
 							Minenex.Tools.DebugLog.Error("Failed to read HID tunnel report {0}", eStatus);
 						}
 					} while (eStatus == TUsbResult.Success);
-
-					if (pReadIncoming != null)
-						HandleData(pReadIncoming);
 				}
 				catch (Exception e)
 				{

@@ -72,6 +72,20 @@ namespace Proofs.Tests.Talvorix
                 Assert.Null(pPanel.ReadFile("small.txt", false, 2));
                 Assert.Equal(TPriviLiaResult.Failure, pPanel.WriteFile("small.txt", new byte[] { 4 }, true, 2));
                 Assert.Equal("Failed: Invalid checksum", pStatus.Last());
+
+                // a batch aborted part way leaves a later single read or write working
+                bool bAbort = false;
+                pPanel.WriteProgress += (p, iMin, iMax, iCurrent) => { if (bAbort) pPanel.AbortCurrentProgress(); };
+                void AbortBatch()
+                {
+                    bAbort = true;
+                    Assert.Equal(TPriviLiaResult.Aborted, pPanel.CreateDirectories(new List<string> { "c", "c/d" }));
+                    bAbort = false;
+                }
+                AbortBatch();
+                Assert.Equal(pBig, pPanel.ReadFile("a/b/big.bin", false));
+                AbortBatch();
+                Assert.Equal(TPriviLiaResult.Success, pPanel.WriteFile("c/e.txt", new byte[] { 5 }));
             }
             finally
             {
