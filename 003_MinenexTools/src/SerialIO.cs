@@ -403,7 +403,7 @@ namespace Minenex.Tools
             try { int i = WriteInternal(pData); return i; }
             catch (ThreadAbortException) { throw; }
             catch (Exception) { throw; }
-            finally { m_pSerialPort.WriteTimeout = iTimeout; }
+            finally { if (m_pSerialPort != null) m_pSerialPort.WriteTimeout = iTimeout; }
         }
 
         /// <summary>
@@ -490,7 +490,7 @@ namespace Minenex.Tools
             try { return ReadInternal(iTimeToReadFromFirstByteMs).ToArray(); }
             catch (ThreadAbortException) { throw; }
             catch (Exception) { throw; }
-            finally { m_pSerialPort.ReadTimeout = iTimeout; }
+            finally { if (m_pSerialPort != null) m_pSerialPort.ReadTimeout = iTimeout; }
         }
 
         /// <summary>
@@ -551,7 +551,7 @@ namespace Minenex.Tools
                 }
                 // Restored only on normal exit; a ThreadAbortException leaves the short timeout in
                 // place.
-                m_pSerialPort.ReadTimeout = iTimeout;
+                if (m_pSerialPort != null) m_pSerialPort.ReadTimeout = iTimeout;
             }
 
             if (m_pByteStuffing.Count > 0)

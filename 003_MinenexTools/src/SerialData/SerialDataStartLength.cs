@@ -45,7 +45,7 @@ namespace Minenex.Tools.SerialData
 				else
 				{
 					// A broken STX match drops the partial start; the mismatching byte itself is
-					// not rechecked as a new STX start.
+					// rechecked as a new STX start.
 					if (m_pStream.Length > 0L)
 					{
 						pDiscarded = m_pStream.ToArray();
@@ -55,6 +55,12 @@ namespace Minenex.Tools.SerialData
 					m_iOffsetSTX = 0;
 					m_pLengthBytes.Clear();
 					m_iDataLength = -1;
+					if (iByte == STX[0])
+					{
+						m_iOffsetSTX++;
+						m_pStream.WriteByte(iByte);
+						return true; // handled as a new STX start
+					}
 					return false; // not handled
 				}
 			}

@@ -46,6 +46,12 @@ namespace Minenex.Tools.SerialData
 					}
 					m_iOffsetSTX = 0;
 					m_iOffsetETX = 0;
+					if (iByte == STX[0])
+					{
+						m_iOffsetSTX++;
+						m_pStream.WriteByte(iByte);
+						return true; // handled as a new STX start
+					}
 					return false; // not handled
 				}
 			}

@@ -97,6 +97,10 @@ namespace Proofs.Tests.ToolsB
 			var pFrames = Frames(pParser, new byte[] { 0xFF, 0x02, 0x31, 0x32, 0x0D, 0x0A, 0x02, 0x31, 0x0D, 0x55, 0x02, 0x33, 0x0D, 0x0A }, pDiscarded);
 			Assert.Equal(new[] { new byte[] { 0x02, 0x31, 0x32, 0x0D, 0x0A }, new byte[] { 0x02, 0x33, 0x0D, 0x0A } }, pFrames);
 			Assert.Equal(new byte[] { 0xFF, 0x02, 0x31, 0x0D, 0x55 }, pDiscarded);
+
+			// A stray copy of the first byte of a two byte STX does not hide the frame behind it
+			pParser = new SerialDataStartStop { STX = new byte[] { 0xAA, 0x55 }, ETX = new byte[] { 0x0D } };
+			Assert.Equal(new[] { new byte[] { 0xAA, 0x55, 0x31, 0x0D } }, Frames(pParser, new byte[] { 0xAA, 0xAA, 0x55, 0x31, 0x0D }, pDiscarded));
 		}
 
 		[Fact]
@@ -108,10 +112,11 @@ namespace Proofs.Tests.ToolsB
 			Assert.Equal(new[] { new byte[] { 0xAA, 0x7F, 0x02, 0x11, 0x22 }, new byte[] { 0xAA, 0x7F, 0x00 }, new byte[] { 0xAA, 0x7F, 0x01, 0x33 } }, pFrames);
 			Assert.Equal(new byte[] { 0x00 }, pDiscarded);
 
-			// A two byte length is read with BitConverter (little endian here)
+			// A two byte length is read with BitConverter (little endian here); a stray copy of the first STX byte is dropped alone
 			pParser = new SerialDataStartLength { STX = new byte[] { 0xAA, 0x55 }, LengthOffset = 2, LengthBytes = 2 };
-			pFrames = Frames(pParser, new byte[] { 0xAA, 0x55, 0x01, 0x00, 0x44 }, pDiscarded);
+			pFrames = Frames(pParser, new byte[] { 0xAA, 0xAA, 0x55, 0x01, 0x00, 0x44 }, pDiscarded);
 			Assert.Equal(new[] { new byte[] { 0xAA, 0x55, 0x01, 0x00, 0x44 } }, pFrames);
+			Assert.Equal(new byte[] { 0x00, 0xAA }, pDiscarded);
 		}
 	}
 }
