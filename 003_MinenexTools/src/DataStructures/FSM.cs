@@ -208,10 +208,11 @@ namespace Minenex.Tools.DataStructures
                 // StepStateMachine.
                 if (pState.StateDurationMs > pTransisiton.TimeoutMs)
                 {
-                    ChangeState(pTransisiton.NextState, "Delayed transition");
-                    // The entry is dropped even if ChangeState refused the target, so a refused
-                    // delayed transition is not retried.
-                    m_pDelayedTransition.Remove(pState.Identifier);
+                    // A refused delayed transition is dropped here so it is not retried. A performed
+                    // one was dropped by StateTransitionPerformed, and one set anew by a state
+                    // entered on the way back must stay.
+                    if (!ChangeState(pTransisiton.NextState, "Delayed transition"))
+                        m_pDelayedTransition.Remove(pState.Identifier);
                 }
             }
 

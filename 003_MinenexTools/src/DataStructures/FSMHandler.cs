@@ -80,15 +80,15 @@ namespace Minenex.Tools.DataStructures
                 return false;
             }
 
-            m_pStateMachines.Add(pId, pFSM);
-            // The machine is indexed under its initial state before Start. A startup redirect then
-            // finds it in that bucket when OnStateChanged moves it.
-            AddToState(pFSM, pInitialState);
-
             // A count of 1 is the built-in no-op handler. Any other listener would run before the
             // index is updated.
             if (pFSM.OnStateChangedSubscriberCount() > 1)
                 throw new InvalidOperationException("No previous listeners to event FSM.OnStateChanged is allowed. Listeners executed before the FSMHandler can alter the state and mess up caching. Preferably use FSMHandler.OnStateChanged instead!");
+
+            m_pStateMachines.Add(pId, pFSM);
+            // The machine is indexed under its initial state before Start. A startup redirect then
+            // finds it in that bucket when OnStateChanged moves it.
+            AddToState(pFSM, pInitialState);
 
             // Subscribed before Start so that transitions made while starting also update the
             // index.

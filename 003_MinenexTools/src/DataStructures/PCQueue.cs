@@ -410,11 +410,9 @@ namespace Minenex.Tools.DataStructures
                     m_pWaitHandle.Reset();
             }
 
-            // Wait until more data is ready
-            bool bSuccess = m_pWaitHandle.Wait(iTimeoutMs);
-
-            // Succeeded?
-            if (bSuccess) {
+            // Wait until more data is ready, again for the time left if a signal finds nothing
+            int iStartMs = Environment.TickCount;
+            while (m_pWaitHandle.Wait(iTimeoutMs < 0 ? iTimeoutMs : Math.Max(0, iTimeoutMs - (Environment.TickCount - iStartMs)))) {
                 // The signal can come from ReportPendingData with nothing queued, or another
                 // reader may have taken the item, so the queue is checked again.
                 lock(m_pQueue) {

@@ -89,6 +89,9 @@ namespace Minenex.Tools.DataStructures
             if (m_bIsDisposed) throw new ObjectDisposedException("Waiter was disposed");
             lock (m_pLocker)
             {
+                // A Done that came after the timeout has already cleared the flag and set the
+                // event, so that signal is taken here and not left for the next Wait.
+                if (!bSuccess && !m_bInProgress) bSuccess = m_pWaitForSignal.WaitOne(0);
                 m_bInProgress = false;
             }
             return bSuccess;
@@ -110,8 +113,8 @@ namespace Minenex.Tools.DataStructures
                 // Cleared under the lock before Set, so a second Done racing in is treated as a
                 // Done with no waiter, not as a second signal.
                 m_bInProgress = false;
+                m_pWaitForSignal.Set();
             }
-            m_pWaitForSignal.Set();
             return true;
         }
 

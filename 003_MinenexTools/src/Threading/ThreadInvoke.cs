@@ -305,6 +305,7 @@ public static class ThreadInvoke
         if (pQueuedMethods.Length > 100)
             DebugLog.Warning("{0} had {1} methods to invoke, too much?", ThreadRegister.ThreadToString(iThreadId), pQueuedMethods.Length);
 
+        System.Runtime.ExceptionServices.ExceptionDispatchInfo pAsyncException = null;
         foreach (var pMethod in pQueuedMethods)
         {
             var pQueuedMethod = pMethod as QueuedMethod;
@@ -323,9 +324,9 @@ public static class ThreadInvoke
             }
             catch (Exception e) {
                 DebugLog.Error(e.ToString());
-                // Async callers are not waiting, so their exceptions propagate out of this loop
-                // and the rest of the batch stays unrun.
-                if (pQueuedMethod.IsAsync) throw;
+                // Async callers are not waiting, so the first of their exceptions propagates out
+                // of this method once the rest of the batch has run.
+                if (pQueuedMethod.IsAsync && pAsyncException == null) pAsyncException = System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(e);
                 pException = e;
                 pResult = null;
             }
@@ -346,6 +347,8 @@ public static class ThreadInvoke
                 }
             }
         }
+        if (pAsyncException != null)
+            pAsyncException.Throw();
     }
 
 

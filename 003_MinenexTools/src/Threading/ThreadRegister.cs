@@ -66,30 +66,30 @@ namespace Minenex.Tools.Threading
 			if (string.IsNullOrEmpty(pThread.Name))
 				pThread.Name = sName;
 
-			/* The thread must not already be registered */
-			long iExistingThreadId;
-			// This check runs outside the lock, so two concurrent registrations of the same thread
-			// can both pass it; the later write then overwrites the first tid without releasing
-			// it.
-			if (m_pRegisteredThreads.TryGetByKey(pThread, out iExistingThreadId))
-				throw new InvalidThreadException(pThread, iExistingThreadId, "Thread has already been registered");
-
-			// Starts from the last handed out value and probes upward until a tid not in use is
-			// found; freed dynamic tids below the counter are never reused.
-			long iTid = m_iCurrentTid;
-			lock (m_pUsedTids)
-			{
-				while (!m_pUsedTids.Add(iTid))
-				{
-					// Checked before incrementing so the counter cannot wrap to a negative value.
-					if (iTid == long.MaxValue)
-						throw new System.OverflowException("Dynamic thread ID overflow: unable to generate another dynamic tid");
-					iTid = ++m_iCurrentTid;
-				}
-			}
-
+			long iTid;
+			// The check and the mapping share one lock, so two concurrent registrations of the
+			// same thread cannot both pass the check.
 			lock (m_pRegisteredThreads)
 			{
+				/* The thread must not already be registered */
+				long iExistingThreadId;
+				if (m_pRegisteredThreads.TryGetByKey(pThread, out iExistingThreadId))
+					throw new InvalidThreadException(pThread, iExistingThreadId, "Thread has already been registered");
+
+				// Starts from the last handed out value and probes upward until a tid not in use is
+				// found; freed dynamic tids below the counter are never reused.
+				iTid = m_iCurrentTid;
+				lock (m_pUsedTids)
+				{
+					while (!m_pUsedTids.Add(iTid))
+					{
+						// Checked before incrementing so the counter cannot wrap to a negative value.
+						if (iTid == long.MaxValue)
+							throw new System.OverflowException("Dynamic thread ID overflow: unable to generate another dynamic tid");
+						iTid = ++m_iCurrentTid;
+					}
+				}
+
 				// The tid is reserved in the used set before the thread is mapped, so a concurrent
 				// caller cannot be given the same value in between.
 				m_pRegisteredThreads[pThread] = iTid;
@@ -126,29 +126,30 @@ namespace Minenex.Tools.Threading
 			if (string.IsNullOrEmpty(pThread.Name))
 				pThread.Name = sName;
 
-			/* The thread must not already be registered */
-			if (m_pRegisteredThreads.ContainsKey(pThread))
-				throw new InvalidThreadException(pThread, InvalidTid, "Thread has already been registered");
-
-			/* If the tid shall be registered statically, it must be within the range allowed for static values */
-			if (iTid < 0L)
-				throw new InvalidThreadIdException(pThread, iTid, "Negative tid of thread is not allowed during registration");
-			// Static tids must stay in 0..int.MaxValue; values from LowestDynamicTid upward belong
-			// to the dynamic allocator.
-			if (iTid >= LowestDynamicTid)
-				throw new InvalidThreadIdException(pThread, iTid, "Requested tid of thread is not allowed because it is in the range of the dynamic ones");
-
-			/* Register on given tid */
-			lock (m_pUsedTids)
-			{
-				// A duplicate static tid is rejected here; the thread mapping stays untouched in
-				// that case.
-				if (!m_pUsedTids.Add(iTid))
-					throw new InvalidThreadIdException(pThread, iTid, "Attempt to register tid which has already been registered");
-			}
-
+			// The check and the mapping share one lock, as in the dynamic registration.
 			lock (m_pRegisteredThreads)
 			{
+				/* The thread must not already be registered */
+				if (m_pRegisteredThreads.ContainsKey(pThread))
+					throw new InvalidThreadException(pThread, InvalidTid, "Thread has already been registered");
+
+				/* If the tid shall be registered statically, it must be within the range allowed for static values */
+				if (iTid < 0L)
+					throw new InvalidThreadIdException(pThread, iTid, "Negative tid of thread is not allowed during registration");
+				// Static tids must stay in 0..int.MaxValue; values from LowestDynamicTid upward belong
+				// to the dynamic allocator.
+				if (iTid >= LowestDynamicTid)
+					throw new InvalidThreadIdException(pThread, iTid, "Requested tid of thread is not allowed because it is in the range of the dynamic ones");
+
+				/* Register on given tid */
+				lock (m_pUsedTids)
+				{
+					// A duplicate static tid is rejected here; the thread mapping stays untouched in
+					// that case.
+					if (!m_pUsedTids.Add(iTid))
+						throw new InvalidThreadIdException(pThread, iTid, "Attempt to register tid which has already been registered");
+				}
+
 				m_pRegisteredThreads[pThread] = iTid;
 			}
 

@@ -19,9 +19,15 @@ namespace Proofs.Tests.Build
 	{
 		public TLight BodyResult;
 		public Func<TSignal, TLight> OnEvent;
+		public Func<TLight, TLight> OnEnter;
 		public int BodyRuns;
 
 		public LightState(TLight eLight) : base(eLight) { BodyResult = eLight; }
+
+		protected override TLight StateEnter(TLight ePrevious)
+		{
+			return OnEnter == null ? Identifier : OnEnter(ePrevious);
+		}
 
 		protected override TLight StateBody()
 		{
@@ -106,6 +112,19 @@ namespace Proofs.Tests.Build
 			pFSM.DoWork();
 			Assert.Equal(TLight.Yellow, pFSM.State);
 			Assert.Equal("Green>Yellow:Stop:late", pChanges.Last());
+
+			// A delayed transition whose target goes straight back fires again when the state sets it anew on entry.
+			int iGreenEntries = 0;
+			pFSM.All[TLight.Green].OnEnter = e => { iGreenEntries++; return TLight.Yellow; };
+			pFSM.All[TLight.Yellow].OnEnter = e => { pFSM.All[TLight.Yellow].SetStateTimeout(TLight.Green, 0); return TLight.Yellow; };
+			pFSM.All[TLight.Yellow].SetStateTimeout(TLight.Green, 0);
+			for (int i = 0; i < 2; i++)
+			{
+				Thread.Sleep(5);
+				pFSM.DoWork();
+			}
+			Assert.Equal(2, iGreenEntries);
+			Assert.Equal(TLight.Yellow, pFSM.State);
 		}
 
 		[Fact]

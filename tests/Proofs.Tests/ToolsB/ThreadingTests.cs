@@ -42,6 +42,14 @@ namespace Proofs.Tests.ToolsB
 			pPlain.Enqueue(new[] { "a", "b", "c" });
 			Assert.Equal("a", pPlain.Dequeue());
 			Assert.Equal(new[] { "b", "c" }, pPlain.DequeueAll());
+			// A wake-up with nothing queued leaves a reader without timeout waiting for the next item
+			Task<string> pReader = Task.Run(() => pPlain.Dequeue());
+			var pWaitHandle = (Waiter)typeof(PCQueue<string>).GetField("m_pWaitHandle", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(pPlain);
+			Assert.True(SpinWait.SpinUntil(() => pWaitHandle.IsWaiting, 5000));
+			pPlain.ReportPendingData();
+			Assert.True(SpinWait.SpinUntil(() => pReader.IsCompleted || pWaitHandle.IsWaiting, 5000));
+			pPlain.Enqueue("d");
+			Assert.Equal("d", pReader.Result);
 			pPlain.Dispose();
 		}
 
@@ -79,12 +87,13 @@ namespace Proofs.Tests.ToolsB
 			long iTid = ThreadRegister.InvalidTid;
 			using var pRegistered = new ManualResetEventSlim();
 			bool bStop = false;
+			Exception pAsyncError = null;
 			var pTarget = new Thread(() =>
 			{
 				iTid = ThreadRegister.Register("invoke target");
 				pRegistered.Set();
 				while (!Volatile.Read(ref bStop))
-					ThreadInvoke.InvokeQueuedMethods(iTid, 50);
+					try { ThreadInvoke.InvokeQueuedMethods(iTid, 50); } catch (Exception pEx) { pAsyncError = pEx; }
 				ThreadRegister.Unregister();
 			});
 			pTarget.Start();
@@ -103,9 +112,20 @@ namespace Proofs.Tests.ToolsB
 			var xEx = Assert.Throws<TargetInvocationException>(() => ThreadInvoke.Invoke<int>(iTid, new Func<int>(() => throw new ArgumentException("bad"))));
 			Assert.IsType<ArgumentException>(xEx.InnerException);
 			Assert.Throws<Exception>(() => ThreadInvoke.Invoke<int>(ThreadRegister.InvalidTid, new Func<int>(() => 1)));
+			// An async method that throws lets the rest of its batch run before its exception comes out
+			using var pBlocked = new ManualResetEventSlim();
+			using var pGate = new ManualResetEventSlim();
+			using var pAfterRan = new ManualResetEventSlim();
+			ThreadInvoke.AsyncInvoke(iTid, new Action(() => { pBlocked.Set(); pGate.Wait(); }));
+			Assert.True(pBlocked.Wait(5000));
+			ThreadInvoke.AsyncInvoke(iTid, new Action(() => throw new ArgumentException("async")));
+			ThreadInvoke.AsyncInvoke(iTid, new Action(pAfterRan.Set));
+			pGate.Set();
+			Assert.True(pAfterRan.Wait(5000));
 
 			Volatile.Write(ref bStop, true);
 			Assert.True(pTarget.Join(5000));
+			Assert.IsType<ArgumentException>(pAsyncError.InnerException);
 			Assert.Equal(ThreadRegister.InvalidTid, ThreadRegister.GetThreadId(pTarget));
 		}
 	}
