@@ -90,6 +90,7 @@ namespace Wasabi
         private byte m_iOtherCounter     = 0;
         private int  m_iSendAttemps      = 0;
         private HidPipeBlock   m_pLastSent       = null;
+        private HidPipeChannel m_pLastSentChannel = null;
         
         private long m_iLastSentAt = long.MinValue;
         private long m_iLastRecvAt = long.MinValue;
@@ -307,12 +308,12 @@ namespace Wasabi
         }
 
         /// <summary>
-        /// True when an ack is owed, or when unacknowledged data has waited longer than
-        /// RESEND_TIMEOUT_MS (100 ms).
+        /// True when a reset is scheduled, when an ack is owed, or when unacknowledged data has
+        /// waited longer than RESEND_TIMEOUT_MS (100 ms).
         /// </summary>
         public bool IsReportPending()
         {
-            if (m_bShouldAck) return true;
+            if (m_bResetScheduled || m_bShouldAck) return true;
             else if (m_pLastSent != null && Minenex.Tools.Timing.ElapsedMilliseconds(m_iLastSentAt) > RESEND_TIMEOUT_MS)
             {
                 // Resend because our data and/or ack might have been lost
@@ -353,7 +354,7 @@ namespace Wasabi
                     // The resend carries the current other counter, so it also serves as the
                     // pending ack.
                     m_bShouldAck = false; // An ack for m_i_need_to_ack_counter_value will be sent together with the resend
-                    return Serialize(pChannel, m_pLastSent, out pData);
+                    return Serialize(m_pLastSentChannel, m_pLastSent, out pData);
                 }
             }
             else if (m_bShouldAck)
@@ -369,6 +370,7 @@ namespace Wasabi
                 // m_iOwnCounter directly.
                 m_iOwnCounter = GetNextCounterValue(TCounterType.Own);
                 m_pLastSent = pChannel.Dequeue();
+                m_pLastSentChannel = pChannel;
                 m_bShouldAck = false;
                 m_iSendAttemps = 0;
 
@@ -522,19 +524,17 @@ namespace Wasabi
                     // Read in a blocking way until all data has been received
                     try
                     {
-                        // The loop drains every queued report and keeps only the last one. The
-                        // first read waits USB_READ_TIMEOUT_MS and later reads do not wait.
-                        // Earlier reports in a burst are overwritten, because aData is reused.
+                        // The loop drains every queued report and handles each one as it is read.
+                        // The first read waits USB_READ_TIMEOUT_MS and later reads do not wait.
                         do
                         {
                             eResult = m_pUsbHidDevice.Recv(ref aData, pRecvData is null ? USB_READ_TIMEOUT_MS : 0);
                             if (eResult == TUsbResult.Success)
                             {
                                 pRecvData = aData;
+                                HandleData(pRecvData);
                             }
                         } while (eResult == TUsbResult.Success);
-
-                        if (pRecvData != null) HandleData(pRecvData);
                     }
                     catch (Exception ex)
                     {
@@ -600,10 +600,8 @@ namespace Wasabi
             catch (Exception ex)
             {
                 Minenex.Tools.DebugLog.Error("Error in HidPipe thread: {0}", ex);
-                // Listeners are told the link is no longer synchronized before the exception ends
-                // the thread.
+                // Listeners are told the link is no longer synchronized, and the thread ends.
                 Synchronized?.Invoke(m_pUsbHidDevice, false);
-                throw;
             }
         }
 
@@ -704,21 +702,21 @@ namespace Wasabi
         }
 
         /// <summary>
-        /// This is read without the lock, while Enqueue may run on another thread.
+        /// This is read under the lock, because Enqueue may run on another thread.
         /// </summary>
         public int PendingCount()
         {
-            return m_pPending.Count;
+            lock (m_pPending) return m_pPending.Count;
         }
 
         public HidPipe.HidPipeBlock Dequeue()
         {
-            return m_pPending.Dequeue();
+            lock (m_pPending) return m_pPending.Dequeue();
         }
 
         public bool IsReportPending()
         {
-            if (m_pPending.Count() > 0)
+            if (PendingCount() > 0)
             {
                 return true;
             }

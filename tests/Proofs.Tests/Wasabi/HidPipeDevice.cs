@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Concurrent;
+using System.Collections.Generic;
 using System.Linq;
 using Minenex.Tools.Algorithms;
 using UsbHid;
@@ -10,12 +11,14 @@ namespace Proofs.Tests.Wasabi
 {
     /// <summary>
     /// The device side of a HidPipe link over a UsbHidSimulator: it records the reports the host
-    /// sends and hands the host one queued report per read pass (on the pass's first, waiting read).
+    /// sends and hands the host one queued burst of reports per read pass (the first on the pass's
+    /// waiting read, the rest on the reads that follow it).
     /// </summary>
     sealed class HidPipeDevice
     {
         public readonly UsbHidSimulator Device = new UsbHidSimulator(0x249E, 0x105, 0x104);    // a Gari running its application (HID pipe usage)
-        private readonly BlockingCollection<byte[]> m_pToHost = new BlockingCollection<byte[]>();
+        private readonly BlockingCollection<byte[][]> m_pToHost = new BlockingCollection<byte[][]>();
+        private readonly Queue<byte[]> m_pBurst = new Queue<byte[]>();      // read on the host's pipe thread only
         private readonly BlockingCollection<byte[]> m_pFromHost = new BlockingCollection<byte[]>();
 
         public HidPipeDevice()
@@ -23,12 +26,13 @@ namespace Proofs.Tests.Wasabi
             Device.OnSend += (byte[] data, int timeoutMs) => { m_pFromHost.Add((byte[])data.Clone()); return TUsbResult.Success; };
             Device.OnRecv += (out byte[] data, int timeoutMs) =>
             {
-                data = null;
-                return timeoutMs > 0 && m_pToHost.TryTake(out data, timeoutMs) ? TUsbResult.Success : TUsbResult.Empty;
+                if (timeoutMs > 0 && m_pToHost.TryTake(out var burst, timeoutMs))
+                    foreach (var report in burst) m_pBurst.Enqueue(report);
+                return m_pBurst.TryDequeue(out data) ? TUsbResult.Success : TUsbResult.Empty;
             };
         }
 
-        public void Send(byte[] report) => m_pToHost.Add(report);
+        public void Send(params byte[][] reports) => m_pToHost.Add(reports);
 
         /// <summary>
         /// The host's next report, skipping repeats (resends) of <paramref name="previous"/>.

@@ -3,6 +3,8 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
 using System.Text;
+using System.Threading;
+using UsbHid;
 using Wasabi;
 using Xunit;
 using F = Wasabi.HidPipe.THidPipeFlag;
@@ -44,6 +46,12 @@ namespace Proofs.Tests.Wasabi
                     }
                     dev.Send(HidPipeDevice.Report(0, owns[k], F.InternalFixed, 0, NONE));
                 }
+
+                // A block on the bulk channel is resent on that channel
+                pipe.GetChannel(3).Enqueue(new byte[] { 7 });
+                report = dev.Next(report);
+                HidPipeDevice.AssertReport(report, (2 << 6) | (int)(F.InternalFixed | F.EndOfPacket), 3, new byte[] { 7 });
+                Assert.Equal(report, dev.Next());
             }
             finally
             {
@@ -92,6 +100,7 @@ namespace Proofs.Tests.Wasabi
                 var first = payload.Take(61).ToArray();
                 var rest = payload.Skip(61).ToArray();
 
+                HidPipeDevice.AssertReport(dev.Next(), 0x01, 0, NONE);     // host reset
                 dev.Send(HidPipeDevice.Report(0, 0, F.InternalFixed, 0, NONE));     // device reset
                 dev.Send(HidPipeDevice.Report(1, 0, F.InternalFixed, 3, first));
                 var ack = dev.Next();
@@ -114,8 +123,9 @@ namespace Proofs.Tests.Wasabi
                 ack = dev.Next();
                 HidPipeDevice.AssertReport(ack, (2 << 4) | 1, 0, NONE);
 
-                dev.Send(HidPipeDevice.Report(3, 0, F.InternalFixed | F.EndOfPacket, 1, Encoding.ASCII.GetBytes("dbg")));
-                HidPipeDevice.AssertReport(dev.Next(ack), (3 << 4) | 1, 0, NONE);
+                // The device restarts: its reset and its first block come in one burst, and both are handled
+                dev.Send(HidPipeDevice.Report(0, 0, F.InternalFixed, 0, NONE), HidPipeDevice.Report(1, 0, F.InternalFixed | F.EndOfPacket, 1, Encoding.ASCII.GetBytes("dbg")));
+                HidPipeDevice.AssertReport(dev.Next(ack), (1 << 4) | 1, 0, NONE);
                 Assert.True(got.TryTake(out packet, 3000));
                 Assert.Equal((1, "dbg"), (packet.Item1, Encoding.ASCII.GetString(packet.Item2.ToArray())));
                 Assert.Empty(got);
@@ -148,15 +158,28 @@ namespace Proofs.Tests.Wasabi
                 Assert.True(errors.TryTake(out var error, 3000));
                 Assert.Equal(HidPipe.THidPipeResult.ErrorSequence, error);
 
-                pipe.GetChannel(0).Enqueue(Encoding.ASCII.GetBytes("yo"));
+                // The reset goes out at once, with no data queued
                 var reset = dev.Next(report);
                 HidPipeDevice.AssertReport(reset, 0x01, 0, NONE);
+                pipe.GetChannel(0).Enqueue(Encoding.ASCII.GetBytes("yo"));
                 HidPipeDevice.AssertReport(dev.Next(reset), 0x40 | 0x05, 0, Encoding.ASCII.GetBytes("yo"));
             }
             finally
             {
                 pipe.Stop();
             }
+        }
+
+        [Fact]
+        public void FailedSend_EndsThePipeThread_AndReportsTheLinkLost()
+        {
+            var pipe = new HidPipe(new UsbHidSimulator(0x249E, 0x105, 0x104));     // no device side: every send fails
+            var lost = new ManualResetEventSlim();
+            pipe.Synchronized += (d, synchronized) => { if (!synchronized) lost.Set(); };
+            pipe.GetChannel(0).Enqueue(new byte[] { 1 });
+            pipe.Start();
+            Assert.True(lost.Wait(3000));
+            pipe.Stop();
         }
     }
 }
