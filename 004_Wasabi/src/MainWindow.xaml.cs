@@ -494,7 +494,7 @@ namespace Wasabi
 
         /// <summary>
         /// Maps a USB status to a mode, then updates the controls on the UI thread and, on
-        /// ApplicationRunning, runs the handshake.
+        /// ApplicationRunning, runs the handshake on a pool thread.
         /// </summary>
         private  void GariDeviceStatus(UsbHid.UsbHidBaseDevice device, UsbSystem.GariDeviceStatus status)
         {
@@ -662,16 +662,21 @@ namespace Wasabi
 
                 labelConnected.Content = labelConnectedText;
 
-                // The handshake runs here, then realtime logging starts even if the handshake
-                // failed.
+                // The handshake runs on a pool thread, then realtime logging starts even if the
+                // handshake failed.
                 if (status == UsbSystem.GariDeviceStatus.ApplicationRunning)
                 {
-                    if(!GariAddedInit())
-                    {
-                        this.labelConnected.Content = "Initialization failed!";
-                    }
+                    System.Threading.ThreadPool.QueueUserWorkItem((state) => {
+                        if(!GariAddedInit())
+                        {
+                            Application.Current.Dispatcher.BeginInvoke(new Action(() =>
+                            {
+                                this.labelConnected.Content = "Initialization failed!";
+                            }));
+                        }
 
-                    UsbSystem.Instance.RealtimeLoggerStart();
+                        UsbSystem.Instance.RealtimeLoggerStart();
+                    });
                 }
             }));
         }
@@ -1638,6 +1643,9 @@ namespace Wasabi
             catch(Exception)
             {
                 MessageBox.Show("Failed: Could not load firmware file", "Error", MessageBoxButton.OK, MessageBoxImage.Error);
+                guiFirmwareProgressPanel.Visibility = Visibility.Collapsed;
+                guiFirmwareChooseFile.IsEnabled = true;
+                guiBootloaderStartApp.IsEnabled = true;
                 return;
             }
             
@@ -1668,6 +1676,12 @@ namespace Wasabi
                 catch (Exception o)
                 {
                     MessageBox.Show($"Error writing firmware: {o}", "Error", MessageBoxButton.OK, MessageBoxImage.Error);
+                    Application.Current.Dispatcher.BeginInvoke(new Action(() =>
+                    {
+                        guiFirmwareProgressPanel.Visibility = Visibility.Collapsed;
+                        guiFirmwareChooseFile.IsEnabled = true;
+                        guiBootloaderStartApp.IsEnabled = true;
+                    }));
                 }
             });
         }

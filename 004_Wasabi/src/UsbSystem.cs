@@ -513,13 +513,6 @@ namespace Wasabi
                     // Copy the queue in a thread safe manner
                     lock (this.m_pLogDataRecvQ)
                     {
-                        // The sync reply buffer and its waiter are cleared here as well as in
-                        // TransferSync. A channel-0 reply that arrives while a command is in
-                        // flight can be discarded when log data comes in at the same moment.
-                        this.m_pSyncDataRecv.Clear();
-                        this.m_pSyncDataWait.Reset();
-                        this.m_pSyncDataWait.HandleDoneBeforeWait = true;
-
                         while (m_pLogDataRecvQ.Count > 0)
                         {
                             List<byte> data = m_pLogDataRecvQ.Dequeue();
@@ -599,7 +592,7 @@ namespace Wasabi
                 // The buffer and waiter are reset before sending. Any late reply to an earlier
                 // timed-out command that arrives after this point is treated as the reply to this
                 // one.
-                m_pSyncDataRecv.Clear();
+                lock (m_pSyncDataRecv) m_pSyncDataRecv.Clear();
                 m_pSyncDataWait.Reset();
                 // HandleDoneBeforeWait makes a reply that lands between Enqueue and Wait still
                 // release the wait instead of being missed.
@@ -628,10 +621,10 @@ namespace Wasabi
                 {
                     return null;
                 }
-            }
 
-            // Copy the data
-            return m_pSyncDataRecv.ToArray();
+                // Copy the data
+                lock (m_pSyncDataRecv) return m_pSyncDataRecv.ToArray();
+            }
         }
 
         private void HidPipeSynchronized(UsbHidBaseDevice device, bool synchronized)
@@ -908,9 +901,9 @@ namespace Wasabi
 
             if (response != null)
             {
-                // The cache is replaced even when the status is not "ok", and it can become null
-                // if the reply had no "c" member.
-                config = response.config;
+                // The cache is replaced even when the status is not "ok", but only by a reply
+                // that has a "c" member.
+                if (response.config != null) config = response.config;
             }
             else
                 Console.WriteLine("************************** ERROR: ConfigReply = null");
@@ -930,9 +923,9 @@ namespace Wasabi
 
             if (status != null)
             {
-                // Dereferences d, so a reply without "d" throws here. The status accessors index d
-                // from 0 to 13 and need at least 14 values.
-                Console.WriteLine(string.Format("Received system status: {0}.", status.d.ToArray()));
+                // A reply without "d" prints no values. The status accessors index d from 0 to 13
+                // and need at least 14 values.
+                Console.WriteLine(string.Format("Received system status: {0}.", status.d?.ToArray()));
             }
             else
                 Console.WriteLine("*************************** ERROR: SystemStatusReply = null");

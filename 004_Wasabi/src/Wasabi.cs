@@ -225,7 +225,7 @@ namespace Wasabi
 
         /// <summary>
         /// Fits the axis to the points inside the visible X range only. If that range holds no
-        /// points, min and max keep their sentinels and the limits come out non-finite.
+        /// points, the axis is left as it is.
         /// </summary>
         public static void ScaleYAxisToFit(LineSeries series, OxyPlot.Axes.LinearAxis axis, OxyPlot.Axes.DateTimeAxis axisX, double bottomOffset)
         {
@@ -235,6 +235,7 @@ namespace Wasabi
                 var start = axisX.ActualMinimum;
                 var end = axisX.ActualMaximum;
                 var l = series.Points.FindAll(p => p.X >= start && p.X <= end);
+                if (l.Count == 0) return;
 
                 double min = double.MaxValue;
                 double max = double.MinValue;

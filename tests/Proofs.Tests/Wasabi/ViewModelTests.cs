@@ -65,6 +65,13 @@ namespace Proofs.Tests.Wasabi
             Assert.Equal(0.0, voltage.Minimum);
             MainViewModel.AxisMinY(series, voltage, time, out min, out mid, out max);
             Assert.Equal((5.0, 24.0, 26.0), (min, mid, max));
+
+            var before = (voltage.Minimum, voltage.Maximum, voltage.MajorStep, voltage.MinorStep);
+            time.Minimum = 10;      // no point in view: the axis stays as it is
+            time.Maximum = 12;
+            ((IPlotModel)model).Update(true);
+            MainViewModel.ScaleYAxisToFit(series, voltage, time, 0);
+            Assert.Equal(before, (voltage.Minimum, voltage.Maximum, voltage.MajorStep, voltage.MinorStep));
         }
     }
 }
