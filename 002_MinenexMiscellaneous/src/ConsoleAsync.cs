@@ -100,11 +100,17 @@ namespace Minenex.Miscellaneous
       ParseArgs( pArgs );
       Initialize();
 
-      int iExitCode = await MainLoop();
-
-      Cleanup();
-      // Cleanup always runs first when MainLoop returns normally; after Ctrl+C this throw turns
-      // the exit code into -1 in Run.
+      int iExitCode;
+      try
+      {
+        iExitCode = await MainLoop();
+      }
+      finally
+      {
+        Cleanup();
+      }
+      // Cleanup always runs first, also when MainLoop throws; after Ctrl+C this throw turns the
+      // exit code into -1 in Run.
       CancellationToken.ThrowIfCancellationRequested();
 
       return iExitCode;

@@ -237,7 +237,7 @@ namespace Minenex.Miscellaneous
 
       foreach( object pJsonObject in pJsonList )
       {
-        Type pType = pJsonObject.GetType();
+        Type pType = pJsonObject?.GetType();
         if( pType == typeof( JObject ) )
         {
           pList.Add( DeserializeDictionaryRecursively( pJsonObject as JObject ) );
@@ -262,8 +262,8 @@ namespace Minenex.Miscellaneous
     
     /// <summary>
     /// JSON objects are deserialized to T; scalar tokens are converted with ConvertJToken and then
-    /// cast, so T must match its result exactly, e.g. Int32 not Int64 for integers, or the cast
-    /// throws InvalidCastException.
+    /// cast, so T must match its result exactly, e.g. Int32 not Int64 for small integers, or the
+    /// cast throws InvalidCastException. Other values that are not a T are converted to T.
     /// </summary>
     private static T ConvertObject<T>( object pValue ) {
       T ret = default( T );
@@ -285,7 +285,7 @@ namespace Minenex.Miscellaneous
       }
       else
       {
-        ret = ( T )pValue;
+        ret = pValue is T ? ( T )pValue : ( T )Convert.ChangeType( pValue, typeof( T ) );
       }
 
       return ret;
@@ -298,8 +298,8 @@ namespace Minenex.Miscellaneous
     /// <param name="pJsonToken">The JToken to convert.</param>
     private static object ConvertJToken( JToken pJsonToken )
     {
-      // Values are converted from their text form: floats become Single, so precision beyond float
-      // is lost, and integers become Int32, so values outside its range throw OverflowException.
+      // Values are converted from their text form: floats become Double, integers Int32, or Int64
+      // when outside the range of Int32; dates keep their DateTime value.
       Type pTargetType;
       switch( pJsonToken.Type )
       {
@@ -307,14 +307,16 @@ namespace Minenex.Miscellaneous
           pTargetType = typeof( Boolean );
           break;
         case JTokenType.Float:
-          pTargetType = typeof( Single );
+          pTargetType = typeof( Double );
           break;
         case JTokenType.Integer:
-          pTargetType = typeof( Int32 );
+          pTargetType = ( long )pJsonToken >= Int32.MinValue && ( long )pJsonToken <= Int32.MaxValue ? typeof( Int32 ) : typeof( Int64 );
           break;
+        case JTokenType.Date:
+          return ( ( JValue )pJsonToken ).Value;
         case JTokenType.None:
         case JTokenType.Null:
-          // Null-like and unlisted token kinds, e.g. Date or Guid, all yield null.
+          // Null-like and unlisted token kinds, e.g. Guid, all yield null.
           return null;
         case JTokenType.String:
           pTargetType = typeof( String );

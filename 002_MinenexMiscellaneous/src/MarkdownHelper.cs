@@ -44,8 +44,9 @@ namespace Minenex.Miscellaneous
       if( sMarkdown == null )
         return null;
       // Tables are turned into HTML before MarkdownSharp runs, so it passes the table tags
-      // through.
-      sMarkdown = ParseElements( sMarkdown );
+      // through. The parsers keep their stage between rows, so one call at a time uses them.
+      lock( MARKDOWN_ELEMENT_PARSERS )
+        sMarkdown = ParseElements( sMarkdown );
       try
       {
         Markdown pConverter = new Markdown();

@@ -18,10 +18,10 @@ namespace Minenex.Miscellaneous
 		{	public static KeyPair Generate(string sAlgorithm, string sPassword, string sUserComment)
 			{	try
 				{	KeyPair pairs = new KeyPair();
-					// Creates a 2048-bit RSA key with public exponent 3 and prime certainty 80.
+					// Creates a 2048-bit RSA key with public exponent 65537 and prime certainty 80.
 					IAsymmetricCipherKeyPairGenerator pairGenerator = new RsaKeyPairGenerator();
 					KeyGenerationParameters keyGenerationParameters = new RsaKeyGenerationParameters(
-						BigInteger.ValueOf(3), new SecureRandom(), 2048, 80);
+						BigInteger.ValueOf(65537), new SecureRandom(), 2048, 80);
 					pairGenerator.Init(keyGenerationParameters);
 					AsymmetricCipherKeyPair keyPair = pairGenerator.GenerateKeyPair();
 					// An empty password writes the private key as unencrypted PEM; otherwise

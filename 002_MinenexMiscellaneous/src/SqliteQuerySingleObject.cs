@@ -39,6 +39,7 @@ namespace Minenex.Miscellaneous
     public override void Load( IDataReader pReader )
     {
       m_pObject = m_pParser( pReader );
+      Items = new[] { m_pObject };
     }
 
     #endregion

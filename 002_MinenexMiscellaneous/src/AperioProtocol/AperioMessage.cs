@@ -152,6 +152,14 @@ namespace Minenex.Miscellaneous.AperioProtocol
 					// starts at 4. The BCC is still the last byte in m_pData.
 					int length = m_pData[2];
 
+					// The BCC is the XOR over all bytes before it, as Encode computes it.
+					byte bcc = m_pData.Take(m_pData.Count - 1).Aggregate((byte)0, (b, x) => (byte)(b ^ x));
+					if (bcc != m_pData[m_pData.Count - 1])
+					{
+						DebugLog.Error("Invalid BCC of Aperio message. Computed BCC: {0}, received BCC: {1}", bcc, m_pData[m_pData.Count - 1]);
+						return null;
+					}
+
 					if (length == 0) // Length of 0 = Poll message
 					{
 						// Poll takes (source, destination), so byte 1 is passed as source and byte
@@ -165,8 +173,7 @@ namespace Minenex.Miscellaneous.AperioProtocol
 					}
 
 					byte[] dataByte = new byte[length - 1];
-					// length counts the command byte, so length-1 data bytes follow it. The BCC is
-					// not verified.
+					// length counts the command byte, so length-1 data bytes follow it.
 					m_pData.CopyTo(4, dataByte, 0, length - 1);
 
 					AperioMessage aperio = new AperioMessage((TAperioAddress)m_pData[0], (TAperioAddress)m_pData[1], (TAperioMessageType)m_pData[3], dataByte);

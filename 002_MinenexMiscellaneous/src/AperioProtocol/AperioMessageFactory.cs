@@ -235,7 +235,7 @@ namespace Minenex.Miscellaneous.AperioProtocol
 
 				bytes.Add((byte)eEvent);
 
-				byte[] pAperioDataIndex = new byte[2];
+				byte[] pAperioDataIndex = new byte[] { iIndex0, iIndex1 };
 
 				bytes.Add(pAperioDataIndex[0]);
 				bytes.Add(pAperioDataIndex[1]);

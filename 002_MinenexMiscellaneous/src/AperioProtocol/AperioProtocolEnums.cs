@@ -92,11 +92,7 @@ namespace Minenex.Miscellaneous.AperioProtocol
 	{	Unknown				= 0,
 		Unlocked			= 1,
 		Locked				= 2,
-		/// <summary>
-		/// Secured shares 0 with Unknown, so a value of 0 formats as the first matching name and
-		/// cannot tell the two apart.
-		/// </summary>
-		Secured				= 0,
+		Secured				= 3,
 		Jammed				= 4
 	}
 

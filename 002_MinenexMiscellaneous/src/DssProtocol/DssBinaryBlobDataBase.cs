@@ -32,7 +32,7 @@ namespace Minenex.Miscellaneous.DssProtocol
 		internal DssBinaryBlobDataBase(TDssBinaryBlobType eType, int iTarget)
 		{
 			if (iTarget < 0)
-				throw new ArgumentOutOfRangeException("Target cannot be negative.", "iTarget");
+				throw new ArgumentOutOfRangeException("iTarget", "Target cannot be negative.");
 
 			Type = eType;
 			Target = iTarget;

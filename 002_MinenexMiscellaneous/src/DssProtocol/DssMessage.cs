@@ -20,7 +20,7 @@ namespace Minenex.Miscellaneous.DssProtocol {
     /// <summary>
     /// Reading an address that was never set throws instead of returning a default.
     /// </summary>
-    public TDssAddress Address { get {if (!m_eAddress.HasValue) throw new InvalidMessageTypeException(this, "Address not set"); return m_eAddress.Value;} set {m_eAddress = value;} }
+    public TDssAddress Address { get {if (!m_eAddress.HasValue) throw new InvalidMessageAddressException(this, "Address not set"); return m_eAddress.Value;} set {m_eAddress = value;} }
 
     public bool AddressIncludedInCRC = true;
 

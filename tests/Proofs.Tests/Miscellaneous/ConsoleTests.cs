@@ -43,7 +43,7 @@ namespace Proofs.Tests.Miscellaneous
             Assert.Equal(7, pProgram.Run(new[] { "in.txt", "--code=7", "out.txt" }));
             Assert.Equal(new[] { "init in.txt,out.txt", "main", "cleanup" }, pProgram.Calls);
 
-            // An exception from the main loop ends the run with -1 and skips the cleanup.
+            // An exception from the main loop ends the run with -1, after the cleanup.
             TextWriter pError = Console.Error;
             var pCaught = new StringWriter();
             Console.SetError(pCaught);
@@ -51,7 +51,7 @@ namespace Proofs.Tests.Miscellaneous
             {
                 pProgram = new Program();
                 Assert.Equal(-1, pProgram.Run(new[] { "--fail" }));
-                Assert.DoesNotContain("cleanup", pProgram.Calls);
+                Assert.Equal(new[] { "init ", "main", "cleanup" }, pProgram.Calls);
                 Assert.Contains("failed", pCaught.ToString());
             }
             finally

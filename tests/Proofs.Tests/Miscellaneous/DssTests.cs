@@ -71,6 +71,11 @@ namespace Proofs.Tests.Miscellaneous
             RoundTrip(CpMaster.SessionStatus(A, new ControlPanelSessionStatus { SessionStatus = TCpAlarmSumStatus.Disarmed, NewAlarmCount = 2, NextEventAt = dtNow, NextEventType = TCpAlarmZoneTimeoutType.Entry }));
             var pZones = new Dictionary<int, CpAlarmZoneInfo> { [5] = new CpAlarmZoneInfo { State = TCpAlarmZoneState.Armed, StatusFlags = TCpAlarmZoneStatusFlag.AutoArm, TimeoutTimestamp = dtNow, TimeoutType = TCpAlarmZoneTimeoutType.Prewarning } };
             Assert.Equal(0, pZones[5].CompareTo(RoundTrip(CpMaster.AlarmZoneStatus(A, pZones)).AlarmZonesInfo[5]));
+            // Zone records longer than the 11 bytes read are skipped to their end.
+            pZones[6] = pZones[5];
+            byte[] pZoneBytes = CpMaster.AlarmZoneStatus(A, pZones).Serialize();
+            byte[] pLonger = pZoneBytes.Take(2).Append((byte)12).Concat(pZoneBytes.Skip(3).Take(11)).Append((byte)0).Concat(pZoneBytes.Skip(14)).Append((byte)0).ToArray();
+            Assert.Equal(new[] { 5, 6 }, ((CpAlarmZoneStatusMessage)DssMessageFactory.Deserialize(pLonger)).AlarmZonesInfo.Keys);
             Assert.True(RoundTrip(CpMaster.AlarmZoneReply(A, true)).Succeeded);
             var pSections = RoundTrip(CpMaster.SectionStatusMessage(A, true, new[] { new ControlPanelSectionState { Id = 8, Tamper = true } })).SectionStates;
             Assert.True(pSections[0].Tamper && !pSections[0].Alarm);

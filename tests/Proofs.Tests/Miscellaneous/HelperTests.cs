@@ -39,7 +39,11 @@ namespace Proofs.Tests.Miscellaneous
             Assert.False(pDict.ContainsKey("z"));
             Assert.Equal(new Dictionary<string, int> { ["a"] = 1, ["b"] = 2 }, JsonHelper.DeserializeDictionary<int>("{\"a\":1,\"b\":2}"));
             Assert.Equal(new List<string> { "x", "y" }, JsonHelper.DeserializeList<string>("[\"x\",\"y\"]"));
-            Assert.Equal(new List<object> { 5L, "q" }, JsonHelper.DeserializeList("[5,\"q\"]", true));
+            Assert.Equal(new List<object> { 5L, "q", null }, JsonHelper.DeserializeList("[5,\"q\",null]", true));
+            Assert.Equal(new List<int> { 1, 2 }, JsonHelper.DeserializeList<int>("[1,2]"));
+            // Large integers, full double precision and ISO dates come through.
+            var pValues = JsonHelper.DeserializeDictionary("{\"t\":1700000000000,\"f\":0.1,\"d\":\"2024-05-06T07:08:09.123\"}", true);
+            Assert.Equal(new object[] { 1700000000000L, 0.1, new DateTime(2024, 5, 6, 7, 8, 9, 123) }, pValues.Values);
             Assert.Throws<JsonException>(() => JsonHelper.DeserializeDictionary("[1]"));
             Assert.True(JsonHelper.IsValid("{\"a\":\"}\"}"));
             Assert.True(JsonHelper.IsValid(" ", true));
@@ -58,6 +62,11 @@ namespace Proofs.Tests.Miscellaneous
             Assert.Contains("</tbody></table>", sHtml);
             Assert.Contains("<p>Text <em>c</em></p>", sHtml);
             Assert.Null(MarkdownHelper.ToHTML(null));
+
+            // Threads converting at the same time each get their own tables.
+            string sTables = string.Concat(Enumerable.Repeat("| a | b |\n| c | d |\n\n", 50));
+            string sExpected = MarkdownHelper.ToHTML(sTables);
+            Assert.All(Enumerable.Range(0, 200).AsParallel().WithDegreeOfParallelism(4).Select(i => MarkdownHelper.ToHTML(sTables)).ToList(), s => Assert.Equal(sExpected, s));
         }
 
         [Fact]
@@ -82,6 +91,7 @@ namespace Proofs.Tests.Miscellaneous
             var pKey = (Org.BouncyCastle.Crypto.AsymmetricCipherKeyPair)new PemReader(new StringReader(pLocked.PrivatePEM), new Password()).ReadObject();
             var pPublic = (RsaKeyParameters)new PemReader(new StringReader(pLocked.PublicPEM)).ReadObject();
             Assert.Equal(pPublic.Modulus, ((RsaKeyParameters)pKey.Public).Modulus);
+            Assert.Equal(65537, pPublic.Exponent.IntValue);
         }
 
         private class Password : IPasswordFinder

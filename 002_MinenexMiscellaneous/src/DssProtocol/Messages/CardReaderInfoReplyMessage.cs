@@ -85,9 +85,9 @@ namespace Minenex.Miscellaneous.DssProtocol.Messages
             pWriter.WriteByte(CardReader1OutputCount);
             pWriter.WriteByte(CardReader2OutputCount);
 
-            // Columns and rows are written only when positive. If columns is 0 and rows is 5, only
-            // the rows byte is sent, and the reader then takes it as columns.
-            if (TextColumns > 0)
+            // Columns and rows are written only when positive; columns are also written when only
+            // rows are positive, so the reader does not take the rows byte as columns.
+            if (TextColumns > 0 || TextRows > 0)
                 pWriter.WriteByte(TextColumns);
             if (TextRows > 0)
                 pWriter.WriteByte(TextRows);

@@ -74,8 +74,8 @@ namespace Minenex.Miscellaneous.DssProtocol.Messages
             AlarmZonesInfo = new Dictionary<int, CpAlarmZoneInfo>();
             int iChunkSize = pReader.ReadByte();
 
-            // Records are read while a whole record remains; a shorter tail is left unread. A
-            // record larger than 11 bytes is not skipped past.
+            // Records are read while a whole record remains; a shorter tail is left unread. The
+            // bytes of a record larger than 11 bytes beyond the known fields are skipped.
             while (pReader.UnreadBytes() >= iChunkSize)
             {
                 CpAlarmZoneInfo pInfo = new CpAlarmZoneInfo();
@@ -85,6 +85,8 @@ namespace Minenex.Miscellaneous.DssProtocol.Messages
                 pInfo.TimeoutTimestamp = pReader.ReadInt32().FromUnixTimestamp();
                 pInfo.TimeoutType = pReader.ReadByteEnum<TCpAlarmZoneTimeoutType>();
                 pInfo.StatusFlags = pReader.ReadByteEnum<TCpAlarmZoneStatusFlag>();
+                if (iChunkSize > 11)
+                    pReader.Skip(iChunkSize - 11);
 
                 // A repeated id overwrites the earlier entry.
                 AlarmZonesInfo[iId] = pInfo;
