@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Data;
+using System.Formats.Asn1;
 using System.Xml;
 using System.Net.Mime;
 using System.Xml.Serialization;
@@ -142,7 +143,26 @@ namespace Minenex.Tools
 			IEnumerable<byte> signerSubjectKeyId = signerExtension.RawData.Skip(signerExtension.RawData.Count() - 20);
 			IEnumerable<byte> signeeAuthorityKeyId = signeeExtension.RawData.Skip(signeeExtension.RawData.Count() - 20);
 
-			return signerSubjectKeyId.SequenceEqual(signeeAuthorityKeyId);
+			// Matching identifiers only name the issuer; the signer's public key must also verify
+			// the signature over the signee's to-be-signed part.
+			AsnReader signeeReader = new AsnReader(signee.RawData, AsnEncodingRules.DER).ReadSequence();
+			byte[] signedData = signeeReader.ReadEncodedValue().ToArray();
+			signeeReader.ReadSequence();
+			byte[] signature = signeeReader.ReadBitString(out _);
+			HashAlgorithmName? signatureHash = signee.SignatureAlgorithm.Value switch
+			{
+				"1.2.840.113549.1.1.5" or "1.2.840.10045.4.1" => HashAlgorithmName.SHA1,
+				"1.2.840.113549.1.1.11" or "1.2.840.10045.4.3.2" => HashAlgorithmName.SHA256,
+				"1.2.840.113549.1.1.12" or "1.2.840.10045.4.3.3" => HashAlgorithmName.SHA384,
+				"1.2.840.113549.1.1.13" or "1.2.840.10045.4.3.4" => HashAlgorithmName.SHA512,
+				_ => null
+			};
+
+			using (RSA signerRsa = signer.GetRSAPublicKey())
+			using (ECDsa signerEcdsa = signer.GetECDsaPublicKey())
+				return signerSubjectKeyId.SequenceEqual(signeeAuthorityKeyId) && signatureHash.HasValue
+					&& (signerRsa != null ? signerRsa.VerifyData(signedData, signature, signatureHash.Value, RSASignaturePadding.Pkcs1)
+						: signerEcdsa != null && signerEcdsa.VerifyData(signedData, signature, signatureHash.Value, DSASignatureFormat.Rfc3279DerSequence));
 		}
 
 		public static void SignXML(this XmlDocument xml, X509Certificate2Collection keyChain)

@@ -60,6 +60,16 @@ namespace Proofs.Tests.ToolsA
 				Assert.False(CertificateTools.VerifySignedXML(sSigned.Replace("<seats>5</seats>", "<seats>500</seats>"), pTrusted));
 				Assert.False(CertificateTools.VerifySignedXML("<license><seats>5</seats></license>", pTrusted));
 				Assert.Throws<ArgumentException>(() => pXml.SignXML(new X509Certificate2Collection(pTrusted)));
+
+				// A self-issued certificate that copies the CA's key identifier, signed by another key, is not issued by the CA
+				CertificateRequest pForge = new CertificateRequest("CN=Proofs Forged", pOtherKey, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+				pForge.CertificateExtensions.Add(X509AuthorityKeyIdentifierExtension.CreateFromCertificate(pCa, true, false));
+				using X509Certificate2 pForged = pForge.CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddDays(10));
+				Assert.False(CertificateTools.IsSignedBy(pForged, pCa));
+				XmlDocument pForgedXml = new XmlDocument();
+				pForgedXml.LoadXml("<license><owner>Proofs</owner><seats>500</seats></license>");
+				pForgedXml.SignXML(new X509Certificate2Collection(pForged));
+				Assert.False(CertificateTools.VerifySignedXML(pForgedXml.OuterXml, pTrusted, pCa));
 			}
 			finally
 			{
