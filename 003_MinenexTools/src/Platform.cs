@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 
 namespace Minenex.Tools
@@ -166,7 +167,8 @@ namespace Minenex.Tools
                 // through to the "{type}/Unknown" default below.
                 if ( eOS == OperatingSystemType.Unix && File.Exists( "/bin/uname" ) == true )
                 {
-                    m_sOperatingSystemName = "Linux";
+                    using ( Process pUname = Process.Start( new ProcessStartInfo( "/bin/uname", "-s" ) { RedirectStandardOutput = true } ) )
+                        m_sOperatingSystemName = pUname.StandardOutput.ReadToEnd().Trim();
                     if ( m_sOperatingSystemName == "Linux" && File.Exists(@"/etc/build") == true )
                     {
                         // Read errors are ignored and the name stays "Linux".
