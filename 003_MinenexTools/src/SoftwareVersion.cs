@@ -146,9 +146,9 @@ public class SoftwareVersion
         
         public override int GetHashCode()
         {
-            // Hashes the display string, which includes ChangeSet and BuildDate, so instances that
-            // Equals treats as equal can hash differently.
-            return ToString().GetHashCode();
+            // Hashes only Type and Generation: Equals ignores ChangeSet, a BuildDate missing on one
+            // side, and the Version when one side has none.
+            return m_eType.GetHashCode() ^ m_iGeneration;
         }
 
     #endregion
@@ -306,13 +306,13 @@ public class SoftwareVersion
             m_eType = VersionType.Final;
         }
         // Check if ending contains beta token
-        else if (sEnding.Contains("b") ||
+        else if (Regex.IsMatch(sEnding, "(?<![a-z])b(?![a-z])") ||
                  sEnding.Contains("beta"))
         {
             m_eType = VersionType.Beta;
         }
         // Check if ending contains alpha token
-        else if (sEnding.Contains("a") ||
+        else if (Regex.IsMatch(sEnding, "(?<![a-z])a(?![a-z])") ||
                  sEnding.Contains("alpha"))
         {
             m_eType = VersionType.Alpha;

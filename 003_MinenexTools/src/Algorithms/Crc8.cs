@@ -79,9 +79,7 @@ namespace Minenex.Tools.Algorithms
 
             static CCITT()
             {
-                // The table is built reflected, but Helper.Checksum is called with bRefl false;
-                // with an initial value of 0 the mirroring has no effect anyway.
-                m_pTable = Helper.Generate(Polynomial.CRC8_CCITT, true);            
+                m_pTable = Helper.Generate(Polynomial.CRC8_CCITT, false);            
             }
 
             public static byte Checksum(IEnumerable<byte> pData, int iOffset, int iCount)

@@ -35,8 +35,8 @@ namespace Minenex.Tools.Extensions
             // wraps by modulo to 7 as well.
             if (iOffset < 0)
             {
-                iOffset %= pArray.Length; // Modulo source array size
-                iOffset = pArray.Length + iOffset; // Get position from end of pArray
+                iOffset %= Math.Max(pArray.Length, 1); // Modulo source array size
+                iOffset = (pArray.Length + iOffset) % Math.Max(pArray.Length, 1); // Get position from end of pArray
             }
 
             // An offset past the end is clamped to the length, so the result is empty rather than
@@ -117,13 +117,13 @@ namespace Minenex.Tools.Extensions
                 return null;
 
             StringBuilder pData = new StringBuilder();
+            int iItem = 0;
 
             foreach (var pValue in pValues)
             {
-                // The delimiter goes before every item but the first; an item that formats to an
-                // empty string leaves the builder empty, so no delimiter is written ahead of the
-                // next item.
-                if (pData.Length > 0)
+                // The delimiter goes before every item but the first, also after an item that
+                // formats to an empty string.
+                if (iItem++ > 0)
                     pData.Append(strDelimiter);
 
                 if (pFormatter == null)
@@ -138,7 +138,7 @@ namespace Minenex.Tools.Extensions
         public static IEnumerable<string[]> FromCSV(this string sText)
         {
             // Lines are split on Environment.NewLine only, so text with other line endings stays
-            // on one line; empty lines and empty fields are kept here, unlike the typed overloads.
+            // on one line; empty lines are kept here, unlike the typed overloads.
             foreach (string sLine in sText.Split(new[] { Environment.NewLine }, StringSplitOptions.None))
                 yield return sLine.Split(new[] { ',' }, StringSplitOptions.None);
         }
@@ -153,11 +153,10 @@ namespace Minenex.Tools.Extensions
             int[] pIndexes = pSelectColumns != null ? pSelectColumns.Distinct().ToArray() : new[] { 0, 1 };
             int iHighestIndex = pIndexes.Max();
 
-            // Empty lines are skipped, and empty fields are removed before indexing, so a blank
-            // cell shifts every later column one place left.
+            // Empty lines are skipped, but empty fields are kept, so a blank cell keeps its column.
             foreach (string sLine in sText.Split(new[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries))
             {
-                string[] pFields = sLine.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
+                string[] pFields = sLine.Split(new[] { ',' }, StringSplitOptions.None);
                 // Each row must reach the highest selected index; the message reports that index,
                 // not the required count, which is one higher.
                 if (pFields.Length <= iHighestIndex)
@@ -184,7 +183,7 @@ namespace Minenex.Tools.Extensions
 
             foreach (string sLine in sText.Split(new[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries))
             {
-                string[] pFields = sLine.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
+                string[] pFields = sLine.Split(new[] { ',' }, StringSplitOptions.None);
                 if (pFields.Length <= iHighestIndex)
                     throw new IndexOutOfRangeException(string.Format("Row item count must be at least {0}, is {1}: \"{2}\".", iHighestIndex, pFields.Length, sLine));
 
@@ -209,7 +208,7 @@ namespace Minenex.Tools.Extensions
 
             foreach (string sLine in sText.Split(new[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries))
             {
-                string[] pFields = sLine.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
+                string[] pFields = sLine.Split(new[] { ',' }, StringSplitOptions.None);
                 if (pFields.Length <= iHighestIndex)
                     throw new IndexOutOfRangeException(string.Format("Row item count must be at least {0}, is {1}: \"{2}\".", iHighestIndex, pFields.Length, sLine));
 
@@ -235,7 +234,7 @@ namespace Minenex.Tools.Extensions
 
             foreach (string sLine in sText.Split(new[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries))
             {
-                string[] pFields = sLine.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
+                string[] pFields = sLine.Split(new[] { ',' }, StringSplitOptions.None);
                 if (pFields.Length <= iHighestIndex)
                     throw new IndexOutOfRangeException(string.Format("Row item count must be at least {0}, is {1}: \"{2}\".", iHighestIndex, pFields.Length, sLine));
 
@@ -262,7 +261,7 @@ namespace Minenex.Tools.Extensions
 
             foreach (string sLine in sText.Split(new[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries))
             {
-                string[] pFields = sLine.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
+                string[] pFields = sLine.Split(new[] { ',' }, StringSplitOptions.None);
                 if (pFields.Length <= iHighestIndex)
                     throw new IndexOutOfRangeException(string.Format("Row item count must be at least {0}, is {1}: \"{2}\".", iHighestIndex, pFields.Length, sLine));
 
@@ -290,7 +289,7 @@ namespace Minenex.Tools.Extensions
 
             foreach (string sLine in sText.Split(new[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries))
             {
-                string[] pFields = sLine.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
+                string[] pFields = sLine.Split(new[] { ',' }, StringSplitOptions.None);
                 if (pFields.Length <= iHighestIndex)
                     throw new IndexOutOfRangeException(string.Format("Row item count must be at least {0}, is {1}: \"{2}\".", iHighestIndex, pFields.Length, sLine));
 

@@ -83,7 +83,7 @@ namespace Minenex.Tools.Extensions
 
 
             // Adjust to Local TimeZone            
-            dt = dt.AddHours(TimeZone.CurrentTimeZone.GetUtcOffset(dt).Hours);
+            dt = dt.Add(TimeZone.CurrentTimeZone.GetUtcOffset(dt));
 
             DateTime pLastWriteDate = File.GetLastWriteTime(filePath);
 

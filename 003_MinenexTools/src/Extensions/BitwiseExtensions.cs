@@ -63,9 +63,7 @@ namespace Minenex.Tools.Extensions
             if (!HasOneBitSet(iValue))
                 throw new ArgumentException(@"Value must only have one bit set");
 
-            // Only the low 8 bits are searched, so a char such as 0x100 passes the check but
-            // returns -1.
-            for (var i = 0; i < 8; i++)
+            for (var i = 0; i < 16; i++)
                 if ((iValue & (1 << i)) > 0)
                     return i;
 
@@ -89,10 +87,9 @@ namespace Minenex.Tools.Extensions
             if (!HasOneBitSet(iValue))
                 throw new ArgumentException(@"Value must only have one bit set");
 
-            // For int.MinValue, 1 << 31 is negative and the > 0 test fails, so the sign bit
-            // returns -1.
+            // The test is != 0, as 1 << 31 is negative, so the sign bit gives index 31.
             for (var i = 0; i < 32; i++)
-                if ((iValue & (1 << i)) > 0)
+                if ((iValue & (1 << i)) != 0)
                     return i;
 
             return -1;

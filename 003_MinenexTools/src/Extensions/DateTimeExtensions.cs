@@ -64,8 +64,9 @@ namespace Minenex.Tools.Extensions
         /// </summary>
         public static int ToUnixTimestamp(this DateTime dtTimestamp)
         {
-            // The epoch has Kind Unspecified, so a local input is compared without conversion to
-            // UTC.
+            // A local input is converted to UTC first; an unspecified one is taken as UTC, as the
+            // int FromUnixTimestamp returns it.
+            if (dtTimestamp.Kind == DateTimeKind.Local) dtTimestamp = dtTimestamp.ToUniversalTime();
             DateTime dtUnixStartDate = new DateTime(1970, 1, 1, 0, 0, 0, 0);
 
             // Timestamp is before unix timestamp start date; return 0 if so

@@ -36,10 +36,9 @@ namespace Minenex.Tools.Extensions
             // components, for which we then create a comparison
             Func<T, IEnumerable<IComparable>> naturalSortPermutation = (s) =>
                     from System.Text.RegularExpressions.Match m in Regex.Matches(selector(s))
-                    select char.IsDigit(m.Value[0]) ? (IComparable)int.Parse(m.Value) : (IComparable)m.Value;
+                    select char.IsDigit(m.Value[0]) ? (IComparable)System.Numerics.BigInteger.Parse(m.Value) : (IComparable)m.Value;
 
-            // Digit runs are parsed as int, so runs longer than int.MaxValue throw an
-            // OverflowException.
+            // Digit runs are parsed as BigInteger, so runs of any length compare by value.
             return source.OrderBy(naturalSortPermutation, Comparer);
         }
 
@@ -51,10 +50,11 @@ namespace Minenex.Tools.Extensions
         {
             public int Compare(IEnumerable<IComparable> x, IEnumerable<IComparable> y)
             {
-                // Compares only up to the shorter key, so "a1" and "a1b" are equal; comparing an
-                // int with a string at the same position throws.
+                // A number and a text at the same position compare as text; when one key is the
+                // start of the other, the shorter one comes first, so "a1" sorts before "a1b".
                 return x.Zip(y, (a, b) => new { a, b })
-                        .Select(pair => pair.a.CompareTo(pair.b))
+                        .Select(pair => pair.a.GetType() == pair.b.GetType() ? pair.a.CompareTo(pair.b) : pair.a.ToString().CompareTo(pair.b.ToString()))
+                        .Concat(new[] { x.Count().CompareTo(y.Count()) })
                         .FirstOrDefault(result => result != 0);
             }
         }

@@ -119,7 +119,7 @@ namespace Minenex.Tools.Extensions
             }
             else if (pObject is String)
                 return String.Format("\"{0}\"", pObject);
-            else if (pObject is IEnumerable)
+            else if (pObject is IEnumerable && !(pObject is IDictionary))
                 return DumpToString(pObject as IEnumerable);
             else if (pObject is IDictionary)
                 return DumpToString(pObject as IDictionary);

@@ -70,8 +70,8 @@ namespace Minenex.Tools.Extensions
             sType = sType.Trim().ToLower();
 
             if (sType.Contains("rc")) eType = VersionType.ReleaseCandidate; else
-            if (sType.Contains("b") || sType.Contains("beta")) eType = VersionType.Beta; else
-            if (sType.Contains("a") || sType.Contains("alpha")) eType = VersionType.Alpha; else 
+            if (Regex.IsMatch(sType, "(?<![a-z])b(?![a-z])") || sType.Contains("beta")) eType = VersionType.Beta; else
+            if (Regex.IsMatch(sType, "(?<![a-z])a(?![a-z])") || sType.Contains("alpha")) eType = VersionType.Alpha; else 
 
             eType = VersionType.Development; 
 

@@ -158,6 +158,7 @@ namespace Proofs.Tests.ToolsB
 			Assert.Equal(0, "ABC1".CompareNatural("abc01".Substring(0, 3) + "1"));
 			Assert.True("ABC1".CompareNatural("abc1", CultureInfo.InvariantCulture, CompareOptions.None) != 0);
 			Assert.True("a".CompareNatural(null) < 0);
+			Assert.Equal(new[] { "1", "12345678901", "12345678901a", "a1", "a1b" }, new[] { "a1b", "a1", "12345678901a", "12345678901", "1" }.OrderByNatural(s => s));
 		}
 	}
 }

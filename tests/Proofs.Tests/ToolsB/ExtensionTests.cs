@@ -41,6 +41,7 @@ namespace Proofs.Tests.ToolsB
 			Assert.Equal(40, (1L << 40).GetIndexOfBit());
 			Assert.Equal(2, TFlags.C.GetIndexOfBit());
 			Assert.Throws<ArgumentException>(() => TFlags.AB.GetIndexOfBit());
+			Assert.Equal((9, 31), (((char)0x200).GetIndexOfBit(), int.MinValue.GetIndexOfBit()));
 		}
 
 		[Fact]
@@ -67,16 +68,20 @@ namespace Proofs.Tests.ToolsB
 			int[] pArray = { 1, 2, 3, 4, 5 };
 			Assert.Equal(new[] { 2, 3 }, pArray.Slice(1, 2));
 			Assert.Equal(new[] { 4, 5 }, pArray.Slice(-2));
+			Assert.Equal(pArray, pArray.Slice(-5));
+			Assert.Empty(new int[0].Slice(-1));
 			Assert.Equal(new[] { 0, 0, 1 }, new[] { 1 }.PadFirst(3));
 			Assert.Equal(new[] { 1, 9 }, new[] { 1 }.PadLast(2, 9));
 			Assert.Equal(new[] { 1, 2, 3 }, new[] { 1 }.Append(2).Append(new[] { 3 }));
 			Assert.Equal("1;2;3", new[] { 1, 2, 3 }.ToCSV(null, ";"));
 			Assert.Equal("x1,x2", new[] { 1, 2 }.ToCSV(i => "x" + i));
+			Assert.Equal(",b,c", new[] { "", "b", "c" }.ToCSV());
 			string sCsv = "1,a,true" + Environment.NewLine + "2,b,false";
 			Assert.Equal(new[] { "1", "a", "true" }, sCsv.FromCSV().First());
 			Assert.Equal(new[] { Tuple.Create(1, "a", true), Tuple.Create(2, "b", false) }, sCsv.FromCSV<int, string, bool>());
 			Assert.Equal(new[] { Tuple.Create(true, 1), Tuple.Create(false, 2) }, sCsv.FromCSV<bool, int>(new[] { 2, 0 }));
 			Assert.Throws<IndexOutOfRangeException>(() => "1,a".FromCSV<int, string, bool>().ToList());
+			Assert.Equal(new[] { Tuple.Create("", 3) }, "1,,3".FromCSV<string, int>(new[] { 1, 2 }));
 			Assert.Equal(new[] { 1, 2 }, "1,2".ToTypeList<int>());
 		}
 
@@ -141,6 +146,7 @@ namespace Proofs.Tests.ToolsB
 			Assert.Equal(0, new DateTime(1960, 1, 1).ToUnixTimestamp());
 			Assert.Equal(new DateTime(2021, 3, 4, 5, 6, 7), 1614834367L.FromUnixTimestamp().ToUniversalTime());
 			Assert.Equal(new DateTime(2021, 3, 4, 5, 6, 7, 500), 1614834367.5.FromUnixTimestamp().ToUniversalTime());
+			Assert.Equal(1614834367, 1614834367L.FromUnixTimestamp().ToUnixTimestamp());
 			Assert.Equal("2021-03-04 05:06:07", dtTime.ToISO8601());
 			Assert.Equal("2021-03-04T05:06:07.8900", dtTime.ToISO8601('T', true));
 			Assert.Equal(DateTimeKind.Utc, dtTime.AsUTC().Kind);
@@ -220,6 +226,7 @@ namespace Proofs.Tests.ToolsB
 			Assert.Equal("a, b", ((object)new[] { "a", "b" }).DumpToString());
 			Assert.Equal("{ \"k\": { 1, 2 } }", ((IDictionary<string, List<int>>)new Dictionary<string, List<int>> { { "k", new List<int> { 1, 2 } } }).DumpToString());
 			Assert.Equal("{ 1, \"x\" }", new List<object> { 1, "x" }.DumpToString());
+			Assert.Equal("{ \"k\": 1 }", ((object)new Dictionary<string, int> { { "k", 1 } }).DumpToString());
 		}
 
 		[Fact]

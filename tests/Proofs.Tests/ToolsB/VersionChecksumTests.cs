@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using Minenex.Tools;
@@ -32,6 +33,7 @@ namespace Proofs.Tests.ToolsB
 			Assert.True(pNext > pFinal && pFinal >= pRc && pRc <= pFinal && pFinal != pRc);
 			Assert.True(pFinal == SoftwareVersion.Parse("1.2.3 final") && pFinal.Equals(new Version(1, 2, 3)));
 			Assert.True(pFinal == new Version(1, 2, 3) && pFinal > new Version(1, 2) && pFinal < new Version(1, 3));
+			Assert.Contains(new SoftwareVersion("1.2.3", "abc", new DateTime(2020, 1, 2)), new HashSet<SoftwareVersion> { pFinal });
 
 			// No version number: a development version above every release, shown as written
 			SoftwareVersion pTrunk = SoftwareVersion.Parse("trunk");
@@ -51,6 +53,13 @@ namespace Proofs.Tests.ToolsB
 			Assert.Null("none".FindVersion());
 			Assert.True("v1.2".IsVersionStable());
 			Assert.False("1.2b".IsVersionStable());
+			// Letters inside a word do not mark a stage
+			Assert.Equal(VersionType.Development, SoftwareVersion.Parse("1.2.3 patch 1").Type);
+			Version pVersion;
+			VersionType eType;
+#pragma warning disable CS0618
+			Assert.True("1.2.3 patch".TryParseVersion(out pVersion, out eType) && eType == VersionType.Development);
+#pragma warning restore CS0618
 			Assert.Equal("1.2.3 build 4", new Version(1, 2, 3, 4).GetVersionString(VersionType.Final));
 			Assert.Equal("1.2 Beta 7", new Version(1, 2).GetVersionString(VersionType.Beta, 7));
 		}
@@ -61,8 +70,8 @@ namespace Proofs.Tests.ToolsB
 			byte[] pCheck = Encoding.ASCII.GetBytes("123456789");
 			// CRC-8/MAXIM-DOW
 			Assert.Equal(0xA1, CRC8.DallasMaxim.Checksum(pCheck));
-			// Polynomial 0x07 with the reflected table the code builds, initial value 0
-			Assert.Equal(0x20, CRC8.CCITT.Checksum(pCheck));
+			// CRC-8 (polynomial 0x07, not reflected, initial value 0)
+			Assert.Equal(0xF4, CRC8.CCITT.Checksum(pCheck));
 			Assert.Equal(CRC8.CCITT.Checksum(pCheck.Skip(2).Take(4)), CRC8.CCITT.Checksum(pCheck, 2, 4));
 			Assert.Equal(CRC8.DallasMaxim.Checksum(pCheck.Skip(2).Take(4)), CRC8.DallasMaxim.Checksum(pCheck, 2, 4));
 			// CRC-16/CCITT-FALSE
