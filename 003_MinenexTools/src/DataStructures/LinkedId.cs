@@ -146,8 +146,7 @@ namespace Minenex.Tools.DataStructures
 
         int IComparable<LinkedId>.CompareTo(LinkedId x)
         {
-            bool equal = ToString() == x.ToString();
-            return equal ? 0 : 1;
+            return string.CompareOrdinal(ToString(), x.ToString());
           }
 
         public bool Equals(LinkedId x, LinkedId y)

@@ -186,15 +186,15 @@ namespace Minenex.Tools.DataStructures
         /// Scans every per-item set on both sides, so the cost grows with the total number of
         /// relations, not with the size of this item's set.
         /// </summary>
-        protected bool RemoveRelation(Enum eRelation, R1 pItem1, R2 pItem2)
+        protected virtual bool RemoveRelation(Enum eRelation, R1 pItem1, R2 pItem2)
         {
             var iItem1 = GetItemId(pItem1);
             var iItem2 = GetItemId(pItem2);
 
             var iHashR1 = GetRelationHash(eRelation, pItem1);
             var iHashR2 = GetRelationHash(eRelation, pItem2);
-            m_pHashR1.Remove(iHashR2);
-            m_pHashR2.Remove(iHashR1);
+            if (Equals(GetItem1(eRelation, pItem2), pItem1)) m_pHashR1.Remove(iHashR2);
+            if (Equals(GetItem2(eRelation, pItem1), pItem2)) m_pHashR2.Remove(iHashR1);
 
             var pRemoveR2 = new HashSet<int>();
             // Collects the empty keys and removes them after the loop, because a dictionary cannot
@@ -203,7 +203,7 @@ namespace Minenex.Tools.DataStructures
             {
                 var pRemoveR1 = new HashSet<ItemRelation<R1>>();
                 foreach (var pItemRelation in pPair.Value)
-                    if (pItemRelation.Id == iHashR1) pRemoveR1.Add(pItemRelation);
+                    if (pPair.Key == iItem2 && pItemRelation.Id == iHashR1) pRemoveR1.Add(pItemRelation);
                 foreach (var pItemRelation in pRemoveR1) pPair.Value.Remove(pItemRelation);
                 if (pPair.Value.Count == 0) pRemoveR2.Add(pPair.Key);
             }
@@ -214,7 +214,7 @@ namespace Minenex.Tools.DataStructures
             {
                 var pRemoveR1 = new HashSet<ItemRelation<R2>>();
                 foreach (var pItemRelation in pPair.Value)
-                    if (pItemRelation.Id == iHashR2) pRemoveR1.Add(pItemRelation);
+                    if (pPair.Key == iItem1 && pItemRelation.Id == iHashR2) pRemoveR1.Add(pItemRelation);
                 foreach (var pItemRelation in pRemoveR1) pPair.Value.Remove(pItemRelation);
                 if (pPair.Value.Count == 0) pRemoveR2.Add(pPair.Key);
             }
@@ -310,20 +310,22 @@ namespace Minenex.Tools.DataStructures
             if (m_pRelationsByR1.TryGetValue(iR1, out pItem2SetRelations))
             {
                 var pRemoveItem2Relations = new HashSet<ItemRelation<HashSet<R2>>>();
+                var bFound = false;
                 foreach (var pItemRelation in pItem2SetRelations)
                 {
                     if (pItemRelation.Relation.CompareTo(eRelation) != 0) continue;
-                    if (!pItemRelation.Item.Remove(pItem2)) bSuccess = false;
+                    if (pItemRelation.Item.Remove(pItem2)) bFound = true;
                     // Collects emptied entries to remove after the loop, because the outer set
                     // cannot change while being enumerated.
                     if (pItemRelation.Item.Count == 0) pRemoveItem2Relations.Add(pItemRelation);
                 }
                 foreach (var pItemRelation in pRemoveItem2Relations) pItem2SetRelations.Remove(pItemRelation);
+                if (!bFound) bSuccess = false;
             }
             else bSuccess = false;
 
-            //relation from R2 to his R1 (items relative to R2)
-            if (pItem2Set != null)
+            //relation from R2 to his R1 (items relative to R2), dropped once the set is empty
+            if (pItem2Set != null && pItem2Set.Count == 0)
             {
                 int iR2 = GetItemId(pItem2Set);
                 HashSet<ItemRelation<R1>> pItem1Relations;
@@ -353,11 +355,11 @@ namespace Minenex.Tools.DataStructures
                 foreach (var pRelation1 in GetRelations1(pItem2Set))
                     if (pRelation1.Relation.CompareTo(eRelation) == 0)
                     {
-                        pItem2Set.Remove(pItem2);
+                        Remove(pRelation1.Relation, pRelation1.Item, pItem2);
                         if (pItem2Set.Count == 0) pRelatedItem2.Add(pItem2Set);
                     }
-            // Calls the base overload with the emptied set object, which drops its back links by
-            // the set's own hash.
+            // Calls the base overload with the emptied set object, which drops its entry by the
+            // set's own hash.
             foreach (var pItem2Set in pRelatedItem2) RemoveItem2(pItem2Set);
             // Always returns true.
             return bSuccess;
@@ -372,7 +374,7 @@ namespace Minenex.Tools.DataStructures
                 {
                     // Runs once per relation of the set; after the first pass the extra Remove
                     // calls do nothing.
-                    pItem2Set.Remove(pItem2);
+                    Remove(pRelation1.Relation, pRelation1.Item, pItem2);
                     if (pItem2Set.Count == 0) pRelatedItem2.Add(pItem2Set);
                 }
             foreach (var pItem2Set in pRelatedItem2) RemoveItem2(pItem2Set);
@@ -394,6 +396,19 @@ namespace Minenex.Tools.DataStructures
             // Returns an empty array, never null, when no set exists.
             if (pItem2Set == null) return new HashSet<R2>().ToArray();
             return pItem2Set.ToArray();
+        }
+
+        #endregion
+        #region Protected
+
+        /// <summary>
+        /// The R1 side holds single-item sets, not the shared set, so a relation removed through
+        /// the base class is removed item by item.
+        /// </summary>
+        protected override bool RemoveRelation(Enum eRelation, R1 pItem1, HashSet<R2> pItem2)
+        {
+            foreach (var pItem in pItem2.ToArray()) Remove(eRelation, pItem1, pItem);
+            return true;
         }
 
         #endregion

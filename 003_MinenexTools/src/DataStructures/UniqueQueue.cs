@@ -25,10 +25,6 @@ namespace Minenex.Tools.DataStructures
             m_pUnique = new HashSet<T>();
         }
 
-        /// <summary>
-        /// The comparer applies only to the HashSet; Remove still uses Equals, so the two can
-        /// disagree.
-        /// </summary>
         public UniqueQueue(IEqualityComparer<T> comparer)
         {
             m_pQueue = new Queue<T>();
@@ -140,8 +136,7 @@ namespace Minenex.Tools.DataStructures
             while (m_pQueue.Count > 0)
             {
                 T pItem2 = m_pQueue.Dequeue();
-                // Throws if the queue holds a null item.
-                if (pItem2.Equals(pItem)) //it's the same object as the one we're removing, just ignore it and not put it back in the queue
+                if (m_pUnique.Comparer.Equals(pItem2, pItem)) //it's the same object as the one we're removing, just ignore it and not put it back in the queue
                 {
                     bFound = true;
                     continue;

@@ -46,6 +46,14 @@ namespace Proofs.Tests.ToolsB
 			Assert.True(pQueue.Remove(3) && !pQueue.Contains(3));
 			Assert.True(pQueue.Enqueue(2));
 			Assert.Equal(new[] { 1, 2 }, pQueue.ToArray());
+			// Remove matches by the queue's comparer and takes null items
+			var pNames = new UniqueQueue<string>(StringComparer.OrdinalIgnoreCase) { MoveNewItemLast = true };
+			pNames.Enqueue("a");
+			pNames.Enqueue("b");
+			Assert.True(pNames.Enqueue("A"));
+			Assert.Equal(new[] { "b", "A" }, pNames);
+			Assert.True(pNames.Enqueue(null) && pNames.Remove("b"));
+			Assert.Equal(new[] { "A", null }, pNames);
 		}
 
 		[Fact]
@@ -95,6 +103,14 @@ namespace Proofs.Tests.ToolsB
 			Assert.Equal(new[] { "bob" }, pMap.GetRelations1("car").Select(r => r.Item));
 			Assert.True(pMap.RemoveItem2("car"));
 			Assert.Empty(pMap.GetRelations1("car"));
+			// Removing one pair keeps the others: alice owns car, then van, which bob owned first
+			pMap.Add(TRelation.Owner, "alice", "car");
+			pMap.Add(TRelation.Owner, "bob", "van");
+			pMap.Add(TRelation.Owner, "alice", "van");
+			Assert.True(pMap.RemoveItem2("car") && pMap.RemoveItem1(TRelation.Owner, "bob"));
+			Assert.Equal(("van", "alice"), (pMap.GetItem2(TRelation.Owner, "alice"), pMap.GetItem1(TRelation.Owner, "van")));
+			Assert.Equal(new[] { "alice" }, pMap.GetRelations1("van").Select(r => r.Item));
+			Assert.Contains("van", pMap.GetRelations2("alice").Select(r => r.Item));
 
 			var pMulti = new RelationMapMulti<string, string>();
 			pMulti.Add(TRelation.Owner, "alice", "car");
@@ -107,7 +123,11 @@ namespace Proofs.Tests.ToolsB
 			Assert.Equal(new[] { "bike" }, pMulti.GetItems2(TRelation.Owner, "alice"));
 			Assert.Empty(pMulti.GetItems2(TRelation.User, "bob"));
 			Assert.Empty(pMulti.GetRelations1("car"));
-			pMulti.Remove(TRelation.Owner, "alice", "bike");
+			Assert.Equal(new[] { "bike" }, pMulti.GetRelations2("alice").SelectMany(r => r.Item));
+			pMulti.Add(TRelation.Owner, "alice", "van");
+			Assert.True(pMulti.Remove(TRelation.Owner, "alice", "bike"));
+			Assert.Equal(new[] { "alice" }, pMulti.GetRelations1("van").Select(r => r.Item));
+			pMulti.Remove(TRelation.Owner, "alice", "van");
 			Assert.Empty(pMulti.GetItems2(TRelation.Owner, "alice"));
 		}
 
@@ -121,6 +141,7 @@ namespace Proofs.Tests.ToolsB
 			Assert.Equal(new LinkedId(1, 2, 3, 4), new LinkedId(pId, 4));
 			Assert.Equal("0/1/2/3", new LinkedId(0, pId).ToString());
 			Assert.Throws<InvalidOperationException>(() => pId.SubPath(2, 2));
+			Assert.Equal(new[] { "1", "1/2", "2" }, new[] { new LinkedId(2), new LinkedId(1, 2), new LinkedId(1) }.OrderBy(i => i).Select(i => i.ToString()));
 
 			var pIdentifier = new ObjectIdentifier();
 			int iUID = pIdentifier.GetUID("a", 1);
