@@ -141,7 +141,7 @@ namespace Proofs.Tests.ToolsB
 			Assert.Equal(new LinkedId(1, 2, 3, 4), new LinkedId(pId, 4));
 			Assert.Equal("0/1/2/3", new LinkedId(0, pId).ToString());
 			Assert.Throws<InvalidOperationException>(() => pId.SubPath(2, 2));
-			Assert.Equal(new[] { "1", "1/2", "2" }, new[] { new LinkedId(2), new LinkedId(1, 2), new LinkedId(1) }.OrderBy(i => i).Select(i => i.ToString()));
+			Assert.Equal(new[] { "1", "1/2", "2" }, new SortedSet<LinkedId> { new LinkedId(2), new LinkedId(1, 2), new LinkedId(1) }.Select(i => i.ToString()));
 
 			var pIdentifier = new ObjectIdentifier();
 			int iUID = pIdentifier.GetUID("a", 1);
