@@ -60,13 +60,13 @@ namespace Minenex.Tools.DataStructures
 
             //relation from R1 to his R2 (items relative to R1)
             var iR1 = GetItemId(pItem1);
-            if (!m_pRelationsByR1.ContainsKey(iR1)) m_pRelationsByR1[iR1] = new HashSet<ItemRelation<R2>>();
+            if (!m_pRelationsByR1.ContainsKey(iR1)) m_pRelationsByR1[iR1] = new HashSet<ItemRelation<R2>>(new ItemRelation<R2>());
             var pR2 = NewItemRelation2(eRelation, pItem2); //you need to store item relations from r2 to r1 because R1 is identified irrespective of relation while R2 need to hold the relation data
             m_pRelationsByR1[iR1].Add(pR2);
 
             //relation from R2 to his R1 (items relative to R2)
             var iR2 = GetItemId(pItem2);
-            if (!m_pRelationsByR2.ContainsKey(iR2)) m_pRelationsByR2[iR2] = new HashSet<ItemRelation<R1>>();
+            if (!m_pRelationsByR2.ContainsKey(iR2)) m_pRelationsByR2[iR2] = new HashSet<ItemRelation<R1>>(new ItemRelation<R1>());
             var pR1 = NewItemRelation1(eRelation, pItem1);
             m_pRelationsByR2[iR2].Add(pR1);
 
@@ -283,7 +283,7 @@ namespace Minenex.Tools.DataStructures
 
             //relation from R2 to his R1 (items relative to R2)
             var iR2 = GetItemId(pItem2Set);
-            if (!m_pRelationsByR2.ContainsKey(iR2)) m_pRelationsByR2[iR2] = new HashSet<ItemRelation<R1>>();
+            if (!m_pRelationsByR2.ContainsKey(iR2)) m_pRelationsByR2[iR2] = new HashSet<ItemRelation<R1>>(new ItemRelation<R1>());
             var pR1 = NewItemRelation1(eRelation, pItem1);
             m_pRelationsByR2[iR2].Add(pR1);
 

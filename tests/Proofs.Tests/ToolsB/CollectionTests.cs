@@ -93,6 +93,7 @@ namespace Proofs.Tests.ToolsB
 			pMap.Add(TRelation.Owner, "alice", "car");
 			pMap.Add(TRelation.User, "bob", "car");
 			pMap.Add(TRelation.User, "alice", "bike");
+			pMap.Add(TRelation.User, "bob", "car");
 			Assert.Equal("car", pMap.GetItem2(TRelation.Owner, "alice"));
 			Assert.Equal("bob", pMap.GetItem1(TRelation.User, "car"));
 			Assert.Null(pMap.GetItem2(TRelation.Owner, "bob"));
