@@ -261,9 +261,8 @@ namespace Minenex.Miscellaneous
     }
     
     /// <summary>
-    /// JSON objects are deserialized to T; scalar tokens are converted with ConvertJToken and then
-    /// cast, so T must match its result exactly, e.g. Int32 not Int64 for small integers, or the
-    /// cast throws InvalidCastException. Other values that are not a T are converted to T.
+    /// JSON objects are deserialized to T; scalar tokens are converted with ConvertJToken, and a
+    /// value that is not a T, e.g. Int32 for an Int64 T, is converted to T.
     /// </summary>
     private static T ConvertObject<T>( object pValue ) {
       T ret = default( T );
@@ -280,7 +279,8 @@ namespace Minenex.Miscellaneous
           ret = JsonConvert.DeserializeObject<T>( pToken.ToString() );
         else
         {
-          ret = ( T )ConvertJToken( pToken );
+          object pConverted = ConvertJToken( pToken );
+          ret = pConverted is T ? ( T )pConverted : ( T )Convert.ChangeType( pConverted, typeof( T ) );
         }
       }
       else

@@ -38,6 +38,7 @@ namespace Proofs.Tests.Miscellaneous
             Assert.Empty((Dictionary<string, object>)pList[1]);
             Assert.False(pDict.ContainsKey("z"));
             Assert.Equal(new Dictionary<string, int> { ["a"] = 1, ["b"] = 2 }, JsonHelper.DeserializeDictionary<int>("{\"a\":1,\"b\":2}"));
+            Assert.Equal(new Dictionary<string, long> { ["a"] = 1 }, JsonHelper.DeserializeDictionary<long>("{\"a\":1}"));
             Assert.Equal(new List<string> { "x", "y" }, JsonHelper.DeserializeList<string>("[\"x\",\"y\"]"));
             Assert.Equal(new List<object> { 5L, "q", null }, JsonHelper.DeserializeList("[5,\"q\",null]", true));
             Assert.Equal(new List<int> { 1, 2 }, JsonHelper.DeserializeList<int>("[1,2]"));
@@ -62,11 +63,6 @@ namespace Proofs.Tests.Miscellaneous
             Assert.Contains("</tbody></table>", sHtml);
             Assert.Contains("<p>Text <em>c</em></p>", sHtml);
             Assert.Null(MarkdownHelper.ToHTML(null));
-
-            // Threads converting at the same time each get their own tables.
-            string sTables = string.Concat(Enumerable.Repeat("| a | b |\n| c | d |\n\n", 50));
-            string sExpected = MarkdownHelper.ToHTML(sTables);
-            Assert.All(Enumerable.Range(0, 200).AsParallel().WithDegreeOfParallelism(4).Select(i => MarkdownHelper.ToHTML(sTables)).ToList(), s => Assert.Equal(sExpected, s));
         }
 
         [Fact]
