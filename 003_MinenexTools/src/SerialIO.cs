@@ -547,6 +547,7 @@ namespace Minenex.Tools
                         pBytesRead.AddRange(pReadBytes);
                     }
                     catch (ThreadAbortException) { throw; }
+                    catch (IOException) { throw; }
                     catch (Exception) { continue; }
                 }
                 // Restored only on normal exit; a ThreadAbortException leaves the short timeout in

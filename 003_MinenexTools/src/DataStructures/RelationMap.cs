@@ -327,6 +327,7 @@ namespace Minenex.Tools.DataStructures
             //relation from R2 to his R1 (items relative to R2), dropped once the set is empty
             if (pItem2Set != null && pItem2Set.Count == 0)
             {
+                m_pHashR2.Remove(iHashR1);
                 int iR2 = GetItemId(pItem2Set);
                 HashSet<ItemRelation<R1>> pItem1Relations;
                 if (m_pRelationsByR2.TryGetValue(iR2, out pItem1Relations))

@@ -28,8 +28,8 @@ namespace Minenex.Tools.Extensions
         /// </summary>
         public static double UtcNowDiffMinutes(this DateTime dtCompare)
         {
-            // The input's Kind is ignored, so a local time is treated as if it were UTC and the
-            // result is off by the zone offset.
+            // A local input is converted to UTC first.
+            if (dtCompare.Kind == DateTimeKind.Local) dtCompare = dtCompare.ToUniversalTime();
             return Math.Abs((DateTime.UtcNow - dtCompare).TotalMinutes);
         }
 
@@ -38,6 +38,7 @@ namespace Minenex.Tools.Extensions
         /// </summary>
         public static double UtcNowDiffSeconds(this DateTime dtCompare)
         {
+            if (dtCompare.Kind == DateTimeKind.Local) dtCompare = dtCompare.ToUniversalTime();
             return Math.Abs((DateTime.UtcNow - dtCompare).TotalSeconds);
         }
 
@@ -46,6 +47,7 @@ namespace Minenex.Tools.Extensions
         /// </summary>
         public static double UtcNowDiffMilliseconds(this DateTime dtCompare)
         {
+            if (dtCompare.Kind == DateTimeKind.Local) dtCompare = dtCompare.ToUniversalTime();
             return Math.Abs((DateTime.UtcNow - dtCompare).TotalMilliseconds);
         }
 

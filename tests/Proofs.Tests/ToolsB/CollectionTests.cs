@@ -130,6 +130,7 @@ namespace Proofs.Tests.ToolsB
 			Assert.Equal(new[] { "alice" }, pMulti.GetRelations1("van").Select(r => r.Item));
 			pMulti.Remove(TRelation.Owner, "alice", "van");
 			Assert.Empty(pMulti.GetItems2(TRelation.Owner, "alice"));
+			Assert.Null(pMulti.GetItem2(TRelation.Owner, "alice"));
 		}
 
 		[Fact]
