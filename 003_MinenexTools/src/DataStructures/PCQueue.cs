@@ -411,8 +411,8 @@ namespace Minenex.Tools.DataStructures
             }
 
             // Wait until more data is ready, again for the time left if a signal finds nothing
-            int iStartMs = Environment.TickCount;
-            while (m_pWaitHandle.Wait(iTimeoutMs < 0 ? iTimeoutMs : Math.Max(0, iTimeoutMs - (Environment.TickCount - iStartMs)))) {
+            long iStart = Timing.Start();
+            while (m_pWaitHandle.Wait(iTimeoutMs < 0 ? iTimeoutMs : (int)Math.Max(0, iTimeoutMs - Timing.ElapsedMilliseconds(iStart)))) {
                 // The signal can come from ReportPendingData with nothing queued, or another
                 // reader may have taken the item, so the queue is checked again.
                 lock(m_pQueue) {
