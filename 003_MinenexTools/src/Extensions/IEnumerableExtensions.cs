@@ -34,9 +34,11 @@ namespace Minenex.Tools.Extensions
             // Produce an enumerator of the regex split for each string
             // in the colleciton. This yields a number of aggregated string and int
             // components, for which we then create a comparison
+            // The keys are arrays, built once per item, so the comparer can walk and count them
+            // without running the regex again.
             Func<T, IEnumerable<IComparable>> naturalSortPermutation = (s) =>
-                    from System.Text.RegularExpressions.Match m in Regex.Matches(selector(s))
-                    select char.IsDigit(m.Value[0]) ? (IComparable)System.Numerics.BigInteger.Parse(m.Value) : (IComparable)m.Value;
+                    (from System.Text.RegularExpressions.Match m in Regex.Matches(selector(s))
+                    select char.IsDigit(m.Value[0]) ? (IComparable)System.Numerics.BigInteger.Parse(m.Value) : (IComparable)m.Value).ToArray();
 
             // Digit runs are parsed as BigInteger, so runs of any length compare by value.
             return source.OrderBy(naturalSortPermutation, Comparer);
