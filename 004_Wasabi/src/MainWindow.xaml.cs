@@ -1665,17 +1665,14 @@ namespace Wasabi
                     }
 
                     UsbSystem.Instance.BootloaderStartApp();
-
-                    Application.Current.Dispatcher.BeginInvoke(new Action(() =>
-                    {
-                        guiFirmwareProgressPanel.Visibility = Visibility.Collapsed;
-                        guiFirmwareChooseFile.IsEnabled = true;
-                        guiBootloaderStartApp.IsEnabled = true;
-                    }));
                 }
                 catch (Exception o)
                 {
                     MessageBox.Show($"Error writing firmware: {o}", "Error", MessageBoxButton.OK, MessageBoxImage.Error);
+                }
+                finally
+                {
+                    // The controls come back whether the write succeeded or failed.
                     Application.Current.Dispatcher.BeginInvoke(new Action(() =>
                     {
                         guiFirmwareProgressPanel.Visibility = Visibility.Collapsed;
