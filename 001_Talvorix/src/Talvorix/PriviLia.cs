@@ -22,11 +22,8 @@ namespace Talvorix
         Bootloader = 0x200,
         Console = 0x201,
         CpLegacy = 0x102,
-        /// <summary>
-        /// Binary 0x0103 is 259, next to HidPipe at 260.
-        /// </summary>
-        HidTunnel = 0b0000_0001_0000_0011,
-        HidPipe = 0b00000001_00000100, // 260
+        HidTunnel = 0x103,
+        HidPipe = 0x104,
     }
 
     public enum ETalvorixAddress : Byte
@@ -147,7 +144,7 @@ namespace Talvorix
         /// Order matters: subclasses see Disconnected first, then subscribers, and Dispose runs
         /// last, after which UsbHidDevice is null.
         /// </summary>
-        private void m_pUsbHidDevice_Disconnected(UsbHidBaseDevice obj)
+        private void m_pUsbHidDevice_Disconnected(UsbHidBaseDevice pDevice)
         {
             Disconnected();
             if (OnDisconnected != null) OnDisconnected(this);
