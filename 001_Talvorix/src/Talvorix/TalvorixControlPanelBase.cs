@@ -185,8 +185,8 @@ namespace Talvorix
             // Progress is measured in bytes, so a 10-byte file and a 90-byte file advance the bar
             // 10% and 90%. The sum is an int and overflows past about 2 GB in total.
             int iTotalSize = 0;
-            foreach (byte[] pI in pFiles.Values)
-                iTotalSize += pI.Length;
+            foreach (byte[] pFile in pFiles.Values)
+                iTotalSize += pFile.Length;
 
             RaiseWriteStatus(Properties.Resources.strWritingFiles);
             RaiseWriteProgress(0, iTotalSize, 0);
@@ -245,8 +245,8 @@ namespace Talvorix
                 if (bReportProgress)
                     RaiseWriteStatus(string.Format(Properties.Resources.strOpeningFileX, Path.GetFileName(sFileName)));
 
-                byte[] pData2 = SendSync(string.Format("fs write {0}", sFileName), DEFAULT_FILESYSTEM_COMMAND_DELAY_MS);
-                if (pData2 == null || pData2.Length == 0 || pData2[0] == 0)
+                byte[] pResponse = SendSync(string.Format("fs write {0}", sFileName), DEFAULT_FILESYSTEM_COMMAND_DELAY_MS);
+                if (pResponse == null || pResponse.Length == 0 || pResponse[0] == 0)
                     return WriteFileFailed(Properties.Resources.strCouldNotOpenFile);
                 DebugLog.Info(FMT, string.Format("File opened: \"{0}\"", sFileName));
 
@@ -259,8 +259,8 @@ namespace Talvorix
                 // the whole file is sent in one TransferSync call.
                 List<byte> lInput = new List<byte>(Encoding.UTF8.GetBytes("fs data "));
                 lInput.AddRange(pData);
-                pData2 = SendSync(lInput.ToArray(), DEFAULT_FILESYSTEM_COMMAND_DELAY_MS);
-                if (pData2 == null || pData2.Length == 0 || pData2[0] == 0)
+                pResponse = SendSync(lInput.ToArray(), DEFAULT_FILESYSTEM_COMMAND_DELAY_MS);
+                if (pResponse == null || pResponse.Length == 0 || pResponse[0] == 0)
                     return WriteFileFailed(Properties.Resources.strCouldNotWriteFileData);
                 DebugLog.Info(FMT, string.Format("File transfered: \"{0}\"", sFileName));
 
@@ -271,8 +271,8 @@ namespace Talvorix
 
                 // The checksum is only requested after "fs eof", so the device can evaluate the
                 // closed file.
-                pData2 = SendSync("fs eof", DEFAULT_FILESYSTEM_COMMAND_DELAY_MS);
-                if (pData2 == null || pData2.Length == 0 || pData2[0] == 0)
+                pResponse = SendSync("fs eof", DEFAULT_FILESYSTEM_COMMAND_DELAY_MS);
+                if (pResponse == null || pResponse.Length == 0 || pResponse[0] == 0)
                     return WriteFileFailed(Properties.Resources.strCouldNotCloseFile);
                 DebugLog.Info(FMT, string.Format("File written: \"{0}\"", sFileName));
 
@@ -281,17 +281,17 @@ namespace Talvorix
                 if (bReportProgress)
                     RaiseWriteStatus(string.Format(Properties.Resources.strEvaluatingChecksumOfX, sFileName));
 
-                pData2 = SendSync(string.Format("fs checksum {0}", sFileName), DEFAULT_FILESYSTEM_COMMAND_DELAY_MS);
+                pResponse = SendSync(string.Format("fs checksum {0}", sFileName), DEFAULT_FILESYSTEM_COMMAND_DELAY_MS);
 
                 byte[] pCrc32 = CalculateCrc32(pData);
                 bool bEqual = true;
-                if ((pData2 == null) || (pData2.Length != pCrc32.Length))
+                if ((pResponse == null) || (pResponse.Length != pCrc32.Length))
                     bEqual = false;
                 else
                 {
                     for (int i = 0; i < pCrc32.Length; ++i)
                     {
-                        if (pData2[i] != pCrc32[i])
+                        if (pResponse[i] != pCrc32[i])
                             bEqual = false;
                     }
                 }
@@ -300,7 +300,7 @@ namespace Talvorix
                 {
                     // On a mismatch the loop reopens the file and writes it again, up to iAttempts
                     // times.
-                    DebugLog.Error("File checksum failed of \"{0}\". Calculated: {1}. Reported: {2}. Attempting to read file again ({3} of {4})", sFileName, pCrc32 == null ? "<null>" : pCrc32.ToHexString(" ", true, false), pData2 == null ? "<null>" : pData2.ToHexString(" ", true, false), iAttempt+1, iAttempts);
+                    DebugLog.Error("File checksum failed of \"{0}\". Calculated: {1}. Reported: {2}. Attempting to read file again ({3} of {4})", sFileName, pCrc32 == null ? "<null>" : pCrc32.ToHexString(" ", true, false), pResponse == null ? "<null>" : pResponse.ToHexString(" ", true, false), iAttempt+1, iAttempts);
                     ++iAttempt;
                 }
                 else
@@ -351,9 +351,7 @@ namespace Talvorix
             MemoryStream pStream = new MemoryStream(pData);
 
             CRC32 pCrc = new CRC32();
-            byte[] pCrc32 = BitConverter.GetBytes(pCrc.GetCrc32(pStream));
-
-            return pCrc32;
+            return BitConverter.GetBytes(pCrc.GetCrc32(pStream));
         }
 #endregion
 #endregion
