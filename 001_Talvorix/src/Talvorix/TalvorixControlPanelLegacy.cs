@@ -125,7 +125,7 @@ namespace Talvorix
 				// outgoing report.
 				var eStatus = UsbHidDevice.Write(pDataOut, out pDataIn, USB_POLL_TIMEOUT_MS);
 
-				if (eStatus != 0) // device disconnected, ...
+				if (eStatus != TUsbResult.Success) // device disconnected, ...
 				{
 					continue;
 				}
