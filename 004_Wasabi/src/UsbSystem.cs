@@ -13,6 +13,7 @@ using Newtonsoft.Json.Linq;
 using Minenex.Tools;
 using Minenex.Tools.DataStructures;
 using Minenex.Miscellaneous;
+using Talvorix;
 
 namespace Wasabi
 {
@@ -257,8 +258,7 @@ namespace Wasabi
 
             public override bool CanConvert(Type objectType)
             {
-                bool isIGariLogType = typeof(IGariLogType).IsAssignableFrom(objectType);
-                return isIGariLogType;
+                return typeof(IGariLogType).IsAssignableFrom(objectType);
             }
 
             public override void WriteJson(JsonWriter writer, object value, JsonSerializer serializer)
@@ -688,9 +688,9 @@ namespace Wasabi
         {
             Console.WriteLine(string.Format($"UsbSystem: Device Removed: {device.ProductId:x}"));
 
-            // 0x105 is the product id this tool manages. Other devices from the filtered vendor
+            // GARI is the product this tool manages. Other devices from the filtered vendor
             // are ignored.
-            if(device.ProductId == 0x105)
+            if((TPriviLiaProduct)device.ProductId == TPriviLiaProduct.GARI)
             {
                 m_Device = null;
 
@@ -720,7 +720,7 @@ namespace Wasabi
         {
             Console.WriteLine(string.Format($"UsbSystem/{Thread.CurrentThread.Name}: Device Added: {device.ProductId:x}"));
 
-            if (device.ProductId == 0x105)
+            if ((TPriviLiaProduct)device.ProductId == TPriviLiaProduct.GARI)
             {
                 // The last device added wins. A second unit with the same product id replaces the
                 // reference but keeps the first pipe's handlers.
@@ -835,8 +835,7 @@ namespace Wasabi
                     // The reply is decoded as ASCII, so bytes above 0x7F become '?' before JSON
                     // parsing.
                     String sReply = Encoding.ASCII.GetString(pReply);
-                    T data = JsonHelper.Deserialize<T>(sReply);
-                    return data;
+                    return JsonHelper.Deserialize<T>(sReply);
                 }
                 catch (Exception e)
                 {
@@ -913,8 +912,7 @@ namespace Wasabi
 
         public GariJsonReply EnableLogging()
         {
-            GariJsonReply reply = SimpleCommand<GariJsonReply>("enable-log", TRANSFER_SYNC_TIMEOUT_MS);
-            return reply;
+            return SimpleCommand<GariJsonReply>("enable-log", TRANSFER_SYNC_TIMEOUT_MS);
         }
 
         public GariJsonSystemStatusReply SystemStatusGet()
@@ -1068,7 +1066,7 @@ namespace Wasabi
             DateTime now = DateTime.Now;
             Console.WriteLine(string.Format("Synch dt to {0}", now));
 
-            string s2 = JsonHelper.Serialize(new
+            string cmd = JsonHelper.Serialize(new
             {
                 t = "datetime-set",
                 c = new
@@ -1082,7 +1080,7 @@ namespace Wasabi
                 }
             }, false
         );
-            var reply = Command<GariJsonReply>(s2, TRANSFER_SYNC_TIMEOUT_MS);
+            var reply = Command<GariJsonReply>(cmd, TRANSFER_SYNC_TIMEOUT_MS);
 
             if (reply == null || !reply.OK)
             {
@@ -1104,7 +1102,7 @@ namespace Wasabi
             if (m_pUsbHid != null)
             {
                 // Trigger update of UI should be fired from the device events for now ... 
-                m_pUsbHid.VendorId = new UInt16[] { 0x249E };    // Filter events
+                m_pUsbHid.VendorId = new UInt16[] { (UInt16)TPriviLiaVendor.GalleFenWest };    // Filter events
                 m_pUsbHid.OnDeviceAdded += new Action<UsbHidBaseDevice>(AddDevice);    // When library access is ready and data is connected
                 m_pUsbHid.OnDeviceRemoved += new Action<UsbHidBaseDevice>(RemoveDevice); // When library access is ready and data is no longer connected
                 m_pUsbHid.OnDeviceChanged += new Action<UsbHidBaseDevice>(ChangedDevice); // This really is spammed 
