@@ -162,10 +162,10 @@ namespace Wasabi
             {
                 m_Writer.WriteLine("Datetime (ÅÅÅÅ-MM-DD tt:mm:ss,0);VSite;Asite;VBat;ABat;Vin;Temp;VBackupBattery");
                 // Writes from a copy, so snapshots added during the export are not written.
-                var a = m_q.ToArray();
-                for (var c = 0; c < a.Length; c++)
+                var snapshots = m_q.ToArray();
+                for (var c = 0; c < snapshots.Length; c++)
                 {
-                    var d = a[c];
+                    var d = snapshots[c];
                     // The ",f" gives tenths of a second after a comma, matching the header. Ticks
                     // are local time from DateTime.Now.
                     var sDate = new DateTime(d[0]).ToString("yyyy-MM-dd HH:mm:ss,f");
@@ -248,11 +248,11 @@ namespace Wasabi
                 var diff = max - min;
                 // Pads by half the visible span on each side. For example, values 24..28 give diff
                 // 4, pad 2, and a range of 22..30.
-                var ninety = diff * percent;
+                var padding = diff * percent;
 
                 // The lower limit is never allowed below zero.
-                var newMin = Math.Max(0,min - ninety);
-                var newMax = max + ninety;
+                var newMin = Math.Max(0,min - padding);
+                var newMax = max + padding;
                 var newDiff = newMax - newMin;
 
                 var calc = Math.Abs(newDiff);
