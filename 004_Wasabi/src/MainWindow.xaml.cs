@@ -196,7 +196,7 @@ namespace Wasabi
             public ABatMeasure abatmeasure = ABatMeasure.OK;
             public ASiteMeasure asitemeasure = ASiteMeasure.OK;
             internal long battery_age = 0;
-            internal DateTime last_citical_discharge;
+            internal DateTime last_critical_discharge;
             internal long battery_health = -1;
             internal bool battery_test_active = false;
 
@@ -391,7 +391,7 @@ namespace Wasabi
                 Gari.battery_health = status.BatteryHealth;
                 Gari.charge_eta_80 = status.MinutesLeftTo80PercentCharge;
                 Gari.battery_age = status.BatteryInstalledDays;
-                Gari.last_citical_discharge = status.LastCriticalDischarge;
+                Gari.last_critical_discharge = status.LastCriticalDischarge;
 
                 MaybeUpdateGariGuiState();
             }
@@ -846,11 +846,11 @@ namespace Wasabi
         /// requests a label refresh. It runs on the USB thread, so Gari is written off the UI
         /// thread.
         /// </summary>
-        private void HandleGariLogEventEntry(UsbSystem.GariLogEventEntry lars)
+        private void HandleGariLogEventEntry(UsbSystem.GariLogEventEntry entry)
         {
-            string type = lars.data.type;
-            long data = lars.data.data;
-            DateTime stamp = lars.stamp;
+            string type = entry.data.type;
+            long data = entry.data.data;
+            DateTime stamp = entry.stamp;
 
             // Update internal state with status changes and buid pretty entry
             string extra_info = "";
@@ -868,12 +868,12 @@ namespace Wasabi
                     {
                         // Each flag is the low bit of one byte of data. For example, 0x01000001
                         // gives Charge True and Vin True, with Fuse and VSite False.
-                        bool c = (data & 0x01000000) != 0;
-                        bool f = (data & 0x00010000) != 0;
-                        bool vs = (data & 0x00000100) != 0;
-                        bool vx = (data & 0x00000001) != 0;
+                        bool charge = (data & 0x01000000) != 0;
+                        bool fuse = (data & 0x00010000) != 0;
+                        bool vsite = (data & 0x00000100) != 0;
+                        bool vin = (data & 0x00000001) != 0;
 
-                        extra_info = $"FAULT CONDITION: SSF Power Output Fault: Charge {c} - Fuse {f} - VSite {vs} - Vin {vx}";
+                        extra_info = $"FAULT CONDITION: SSF Power Output Fault: Charge {charge} - Fuse {fuse} - VSite {vsite} - Vin {vin}";
                     }
 
                     break;
@@ -1043,13 +1043,13 @@ namespace Wasabi
         {
             string log = Encoding.ASCII.GetString(data.ToArray());
 
-            UsbSystem.IGariLogType lars = null;
+            UsbSystem.IGariLogType entry = null;
             Type t;
 
             // A message that fails to parse is printed and dropped; nothing else is updated.
             try
             {
-                lars = UsbSystem.DeserializeLog(log);
+                entry = UsbSystem.DeserializeLog(log);
             }
             catch (Exception e)
             {
@@ -1057,28 +1057,28 @@ namespace Wasabi
                 return;
             }
 
-            if(lars == null)
+            if(entry == null)
             {
                 System.Console.WriteLine($"Error parsing log: {log}");
                 return;
             }
-            t = lars.GetType();
+            t = entry.GetType();
 
             if (t == typeof(UsbSystem.GariLogDateTime))
             {
-                HandleGariLogDateTime((UsbSystem.GariLogDateTime)lars);
+                HandleGariLogDateTime((UsbSystem.GariLogDateTime)entry);
             }
             else if (t == typeof(UsbSystem.GariLogEventEntry))
             {
-                HandleGariLogEventEntry((UsbSystem.GariLogEventEntry)lars);
+                HandleGariLogEventEntry((UsbSystem.GariLogEventEntry)entry);
             }
             else if (t == typeof(UsbSystem.GariLogMovingEntry))
             {
-                var realLars = (UsbSystem.GariLogMovingEntry)lars;
+                var movingEntry = (UsbSystem.GariLogMovingEntry)entry;
                 // Plot series are changed only on the UI thread, so each update is queued through
                 // the dispatcher.
-                Application.Current.Dispatcher.BeginInvoke(new Action(() => PopulateSiteVoltage(realLars, null)));
-                Application.Current.Dispatcher.BeginInvoke(new Action(() => PopulateMovingCurrentEntry(realLars)));
+                Application.Current.Dispatcher.BeginInvoke(new Action(() => PopulateSiteVoltage(movingEntry, null)));
+                Application.Current.Dispatcher.BeginInvoke(new Action(() => PopulateMovingCurrentEntry(movingEntry)));
             }
             else if (t == typeof(UsbSystem.GariLogOlderEntry))
             {
@@ -1086,19 +1086,19 @@ namespace Wasabi
             }
             else if (t == typeof(UsbSystem.GariLogSnapshotEntry))
             {
-                var realLars = (UsbSystem.GariLogSnapshotEntry)lars;
+                var snapshotEntry = (UsbSystem.GariLogSnapshotEntry)entry;
                 // The snapshot goes to the file logger on the receiving thread, before the plot
                 // updates are queued.
-                this.m_Logger.AddSnapshot(realLars.d);
-                Application.Current.Dispatcher.BeginInvoke(new Action(() => PopulateSiteVoltage(null, realLars)));
-                Application.Current.Dispatcher.BeginInvoke(new Action(() => PopulateCurrentEntry(realLars)));
-                Application.Current.Dispatcher.BeginInvoke(new Action(() => PopulateCurrentTemperatureEntry(realLars)));
+                this.m_Logger.AddSnapshot(snapshotEntry.d);
+                Application.Current.Dispatcher.BeginInvoke(new Action(() => PopulateSiteVoltage(null, snapshotEntry)));
+                Application.Current.Dispatcher.BeginInvoke(new Action(() => PopulateCurrentEntry(snapshotEntry)));
+                Application.Current.Dispatcher.BeginInvoke(new Action(() => PopulateCurrentTemperatureEntry(snapshotEntry)));
             }
             else if(t == typeof(UsbSystem.GariJsonScheduledChargeReply))
             {
-                var realLars = (UsbSystem.GariJsonScheduledChargeReply)lars;
+                var scheduledCharge = (UsbSystem.GariJsonScheduledChargeReply)entry;
                 Application.Current.Dispatcher.BeginInvoke(new Action(() => {
-                    this.guiLabelScheduledCharge.Content = realLars.stamp.ToString();
+                    this.guiLabelScheduledCharge.Content = scheduledCharge.stamp.ToString();
                 }));
             }
             else
@@ -1125,9 +1125,9 @@ namespace Wasabi
         /// </summary>
         FileDataLogger m_Logger = new FileDataLogger(60 * 60 * 24*4);
 
-        void PopulateCurrentEntry(UsbSystem.GariLogSnapshotEntry lars)
+        void PopulateCurrentEntry(UsbSystem.GariLogSnapshotEntry entry)
         {
-            double XValue = DateTimeAxis.ToDouble(lars.stamp);
+            double XValue = DateTimeAxis.ToDouble(entry.stamp);
             bool maybe_update = false;
             // Every sample is plotted, but the labels are rewritten at most once per second.
             if (Minenex.Tools.Timing.ElapsedMilliseconds(m_iLatestGuiUpdateFromRealtimeData) > REALTIME_DATA_UPDATE_DISPLAY_INTERVAL_MS)
@@ -1140,7 +1140,7 @@ namespace Wasabi
             {
                 // The enum ordinal doubles as the index into the snapshot array. DataSampleType
                 // order must match the field order of the snapshot data.
-                double value = FromMilli(lars.d[(int)sampleType]);  
+                double value = FromMilli(entry.d[(int)sampleType]);  
                 // The ordinal is also used as the series index. This holds only while the series
                 // were added in enum order in PlotDataInitialize.
                 var series = (this.plotData.Model.Series[(int)sampleType]) as OxyPlot.Series.LineSeries;
@@ -1182,7 +1182,7 @@ namespace Wasabi
                 }
             }
 
-            DateTime now = lars.stamp;
+            DateTime now = entry.stamp;
 
             var xAxis = this.plotData.Model.DefaultXAxis;
             // Keeps a sliding five-minute window ending at the newest sample.
@@ -1214,11 +1214,11 @@ namespace Wasabi
         int plotDataTemperatureInvalideCounter = 0; 
         double plotDataTemperatureLargestValue = 0;
 
-        void PopulateCurrentTemperatureEntry(UsbSystem.GariLogSnapshotEntry lars)
+        void PopulateCurrentTemperatureEntry(UsbSystem.GariLogSnapshotEntry entry)
         {
-            double XValue = DateTimeAxis.ToDouble(lars.stamp);
+            double XValue = DateTimeAxis.ToDouble(entry.stamp);
 
-            double value = FromMilli(lars.d[(int)DataSampleType.Temperature]);
+            double value = FromMilli(entry.d[(int)DataSampleType.Temperature]);
 
             var series = (this.plotDataTemperature.Model.Series[0]) as OxyPlot.Series.LineSeries;
             if (value > plotDataTemperatureLargestValue) plotDataTemperatureLargestValue = value;
@@ -1226,7 +1226,7 @@ namespace Wasabi
 
             this.guiLabelTemperature.Content = value.ToString("0.0") + " C";
 
-            var now = lars.stamp;
+            var now = entry.stamp;
 
             var xAxis = this.plotDataTemperature.Model.DefaultXAxis;
             xAxis.Maximum = XValue;
@@ -1240,27 +1240,27 @@ namespace Wasabi
         }
 
 
-        void PopulateMovingEntry(UsbSystem.GariLogMovingEntry lars)
+        void PopulateMovingEntry(UsbSystem.GariLogMovingEntry entry)
         {
-            var value = FromMilli(lars.SiteVoltageMinValue);
-            var XValue = DateTimeAxis.ToDouble(lars.stamp);
+            var value = FromMilli(entry.SiteVoltageMinValue);
+            var XValue = DateTimeAxis.ToDouble(entry.stamp);
             var siteVoltageMinimum = (this.plotMoving.Model.Series[0]) as OxyPlot.Series.LineSeries;
-            XValue = DateTimeAxis.ToDouble(lars.stamp);
-            value = FromMilli(lars.SiteVoltageMaxValue);
+            XValue = DateTimeAxis.ToDouble(entry.stamp);
+            value = FromMilli(entry.SiteVoltageMaxValue);
             var siteVoltageMaximum = (this.plotMoving.Model.Series[1]) as OxyPlot.Series.LineSeries;
             siteVoltageMaximum.Points.Add(new OxyPlot.DataPoint(XValue, value));
 
-            this.guiLabelSiteVoltage24hMin.Content = lars.SiteVoltageMinValue;
-            this.guiLabelSiteVoltage24hMax.Content = lars.SiteVoltageMaxValue;
+            this.guiLabelSiteVoltage24hMin.Content = entry.SiteVoltageMinValue;
+            this.guiLabelSiteVoltage24hMax.Content = entry.SiteVoltageMaxValue;
 
-            this.guiLabelSiteCurrent24h.Content = lars.SiteCurrent24h;
-            this.guiLabelSiteCurrent4h.Content = lars.SiteCurrent4h;
-            this.guiLabelSiteCurrent1h.Content = lars.SiteCurrent1h;
+            this.guiLabelSiteCurrent24h.Content = entry.SiteCurrent24h;
+            this.guiLabelSiteCurrent4h.Content = entry.SiteCurrent4h;
+            this.guiLabelSiteCurrent1h.Content = entry.SiteCurrent1h;
 
             var xAxis = this.plotMoving.Model.DefaultXAxis;
             if (xAxis != null)
             {
-                var now = lars.stamp;
+                var now = entry.stamp;
                 XValue = DateTimeAxis.ToDouble(now);
                 xAxis.Maximum = XValue;
                 xAxis.Minimum = DateTimeAxis.ToDouble(now.AddMinutes(-1));
@@ -1320,36 +1320,36 @@ namespace Wasabi
             this.plotMoving.InvalidatePlot(true);
         }
 
-        void PopulateMovingCurrentEntry(UsbSystem.GariLogMovingEntry lars)
+        void PopulateMovingCurrentEntry(UsbSystem.GariLogMovingEntry entry)
         {
-            var value = FromMilli(lars.SiteCurrentMinValue);
-            var XValue = DateTimeAxis.ToDouble(lars.stamp);
+            var value = FromMilli(entry.SiteCurrentMinValue);
+            var XValue = DateTimeAxis.ToDouble(entry.stamp);
             // Series indices 0 to 4 follow the Add order in PlotMovingCurrentInitialize: min, max,
             // 1h, 4h, 24h.
             var sampleMin = (this.plotMovingCurrent.Model.Series[0]) as OxyPlot.Series.LineSeries;
             sampleMin.Points.Add(new OxyPlot.DataPoint(XValue, value));
 
-            XValue = DateTimeAxis.ToDouble(lars.stamp);
-            value = FromMilli(lars.SiteCurrentMaxValue);
+            XValue = DateTimeAxis.ToDouble(entry.stamp);
+            value = FromMilli(entry.SiteCurrentMaxValue);
             var sampleMax = (this.plotMovingCurrent.Model.Series[1]) as OxyPlot.Series.LineSeries;
             sampleMax.Points.Add(new OxyPlot.DataPoint(XValue, value));
 
-            XValue = DateTimeAxis.ToDouble(lars.stamp);
-            value = FromMilli(lars.SiteCurrent1h);
+            XValue = DateTimeAxis.ToDouble(entry.stamp);
+            value = FromMilli(entry.SiteCurrent1h);
             var movingCurrentAverage1h = (this.plotMovingCurrent.Model.Series[2]) as OxyPlot.Series.LineSeries;
             movingCurrentAverage1h.Points.Add(new OxyPlot.DataPoint(XValue, value));
 
-            XValue = DateTimeAxis.ToDouble(lars.stamp);
-            value = FromMilli(lars.SiteCurrent4h);
+            XValue = DateTimeAxis.ToDouble(entry.stamp);
+            value = FromMilli(entry.SiteCurrent4h);
             var movingCurrentAverage4h = (this.plotMovingCurrent.Model.Series[3]) as OxyPlot.Series.LineSeries;
             movingCurrentAverage4h.Points.Add(new OxyPlot.DataPoint(XValue, value));
 
-            XValue = DateTimeAxis.ToDouble(lars.stamp);
-            value = FromMilli(lars.SiteCurrent24h);
+            XValue = DateTimeAxis.ToDouble(entry.stamp);
+            value = FromMilli(entry.SiteCurrent24h);
             var movingCurrentAverage24h = (this.plotMovingCurrent.Model.Series[4]) as OxyPlot.Series.LineSeries;
             movingCurrentAverage24h.Points.Add(new OxyPlot.DataPoint(XValue, value));
 
-            var now = lars.stamp;
+            var now = entry.stamp;
 
             var xAxis = this.plotMovingCurrent.Model.DefaultXAxis;
             if (xAxis != null)
@@ -1443,7 +1443,7 @@ namespace Wasabi
         private void buttonSaveSettings_Click(object sender, RoutedEventArgs e)
         {
             // Validate as int
-            int capacity = 0, charge_rate = 0, cell_rate_mv = 0, ma = 0;
+            int capacity = 0, charge_rate = 0, cell_rate_mv = 0, max_site_current_ma = 0;
             // int.Parse rejects empty text, decimals and values outside the int range. Each field
             // is checked before anything is sent.
             try { capacity = int.Parse(this.textCapacity.Text); } catch(Exception)
@@ -1458,7 +1458,7 @@ namespace Wasabi
                 return;
             }
 
-            try { ma = int.Parse(this.textMaxSiteCurrentMa.Text); } catch (Exception)
+            try { max_site_current_ma = int.Parse(this.textMaxSiteCurrentMa.Text); } catch (Exception)
             {
                 MessageBox.Show($"Invalid value for max site current ({ this.textMaxSiteCurrentMa.Text})", "Configuration error");
                 return;
@@ -1473,7 +1473,7 @@ namespace Wasabi
 
             bool success = UsbSystem.Instance.ConfigSet(
                 capacity: capacity,
-                max_site_current_ma: ma,
+                max_site_current_ma: max_site_current_ma,
                 charge_rate: charge_rate,
                 cell_rate: cell_rate_mv,
                 outs: new string[]{
@@ -1501,7 +1501,7 @@ namespace Wasabi
                 Gari.config.cell_charge_rate_mv = cell_rate_mv;
                 Gari.config.capacity = capacity;
                 Gari.config.charge_rate = charge_rate;
-                Gari.config.max_site_current_ma = ma;
+                Gari.config.max_site_current_ma = max_site_current_ma;
 
                 this.guiBatteryMeta.Content = string.Format("Capacity: {0} Ah. Max charge: {1} V", Gari.config.capacity, Gari.config.cell_charge_rate_mv * Gari.CELLS_PER_PACK / 1000.0);
                 // The confirmation text clears itself after five seconds.
@@ -1666,9 +1666,9 @@ namespace Wasabi
 
                     UsbSystem.Instance.BootloaderStartApp();
                 }
-                catch (Exception o)
+                catch (Exception ex)
                 {
-                    MessageBox.Show($"Error writing firmware: {o}", "Error", MessageBoxButton.OK, MessageBoxImage.Error);
+                    MessageBox.Show($"Error writing firmware: {ex}", "Error", MessageBoxButton.OK, MessageBoxImage.Error);
                 }
                 finally
                 {
