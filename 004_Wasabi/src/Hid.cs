@@ -353,7 +353,7 @@ namespace Wasabi
                 {
                     // The resend carries the current other counter, so it also serves as the
                     // pending ack.
-                    m_bShouldAck = false; // An ack for m_i_need_to_ack_counter_value will be sent together with the resend
+                    m_bShouldAck = false; // An ack for m_iOtherCounter will be sent together with the resend
                     return Serialize(m_pLastSentChannel, m_pLastSent, out pData);
                 }
             }
