@@ -1,6 +1,6 @@
 // Stand-in for OxyPlot.Wpf's PlotView, which no registry serves. It draws nothing: it only holds
 // the Model and updates it (axes, series data) the way the real view does before drawing, so code
-// reading the model's default axes works. Only the members that 004_Wasabi uses are here.
+// reading the model's default axes works. Only the members that Wasabi uses are here.
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Markup;
