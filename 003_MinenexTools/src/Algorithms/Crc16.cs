@@ -7,7 +7,7 @@ namespace Minenex.Tools.Algorithms
         public static class CCITT
         {
             /// <summary>
-            /// CRC-16 with polynomial 0x1021 (4129), initial value 0xFFFF, no reflection and no
+            /// CRC-16 with polynomial 0x1021, initial value 0xFFFF, no reflection and no
             /// final XOR.
             /// </summary>
             public static ushort Checksum(params byte[] pBuffer)
@@ -18,9 +18,7 @@ namespace Minenex.Tools.Algorithms
                     iCrc ^= (ushort)(pBuffer[i] << 8);
                     for (int j = 0; j < 8; j++)
                     {
-                        // 32768 is the top bit 0x8000, which decides whether the polynomial is
-                        // XORed in.
-                        if ((iCrc & 32768) > 0) iCrc = (ushort)((iCrc << 1) ^ 4129);
+                        if ((iCrc & 0x8000) > 0) iCrc = (ushort)((iCrc << 1) ^ 0x1021);
                         else iCrc <<= 1;
                     }
                 }

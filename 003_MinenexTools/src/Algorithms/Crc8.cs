@@ -8,11 +8,11 @@ namespace Minenex.Tools.Algorithms
     {
         private enum Polynomial : int
         {
-            CRC8 = 213,
-            CRC8_CCITT = 7,
-            CRC8_DALLAS_MAXIM = 49,
-            CRC8_SAE_J1850 = 29,
-            CRC_8_WCDMA = 155,
+            CRC8 = 0xD5,
+            CRC8_CCITT = 0x07,
+            CRC8_DALLAS_MAXIM = 0x31,
+            CRC8_SAE_J1850 = 0x1D,
+            CRC_8_WCDMA = 0x9B,
         }
 
         private static class Helper
