@@ -33,8 +33,8 @@ namespace Minenex.Tools.DataStructures
 
             // StateDurationMs reports 0 while Timing.IsStarted is false for this value, that is,
             // before the first entry.
-            m_iEnterTime = -9223372036854775807L;
-            m_iExitTime = -9223372036854775807L;
+            m_iEnterTime = Timing.NotStartedValue;
+            m_iExitTime = Timing.NotStartedValue;
         }
 
         public STATES Identifier
