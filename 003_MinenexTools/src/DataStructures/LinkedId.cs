@@ -169,8 +169,7 @@ namespace Minenex.Tools.DataStructures
 
         public override bool Equals(object x)
         {
-            bool equal = ToString() == x.ToString();
-            return equal;
+            return ToString() == x.ToString();
         }
 
         public override string ToString()

@@ -202,7 +202,7 @@ namespace Minenex.Tools.DataStructures
 
       System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator()
       {
-         return (System.Collections.IEnumerator)GetEnumerator();
+         return GetEnumerator();
       }
 
       public IEnumerator<KeyValuePair<TKey, TValue>> GetEnumerator()

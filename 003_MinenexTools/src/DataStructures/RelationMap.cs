@@ -168,15 +168,13 @@ namespace Minenex.Tools.DataStructures
         public static ItemRelation<R1> NewItemRelation1(Enum eRelation, R1 pItem1)
         {
             var iHash1 = GetRelationHash(eRelation, pItem1);
-            var pItem = new ItemRelation<R1>(iHash1, eRelation, pItem1);
-            return pItem;
+            return new ItemRelation<R1>(iHash1, eRelation, pItem1);
         }
 
         public static ItemRelation<R2> NewItemRelation2(Enum eRelation, R2 pItem2)
         {
             var iHash2 = GetRelationHash(eRelation, pItem2);
-            var pItem = new ItemRelation<R2>(iHash2, eRelation, pItem2);
-            return pItem;
+            return new ItemRelation<R2>(iHash2, eRelation, pItem2);
         }
 
         #endregion

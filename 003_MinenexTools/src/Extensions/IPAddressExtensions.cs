@@ -8,16 +8,14 @@ namespace Minenex.Tools.Extensions
     {
         public static Int32 ToInt32(this IPAddress pIpAddress)
         {
-            Int32 iResult = BitConverter.ToInt32(pIpAddress.GetAddressBytes(), 0);
-            return iResult;
+            return BitConverter.ToInt32(pIpAddress.GetAddressBytes(), 0);
         }
         /// <summary>
         /// BitConverter.ToInt64 needs eight bytes, so a 4-byte IPv4 address is padded with zeros.
         /// </summary>
         public static Int64 ToInt64(this IPAddress pIpAddress)
         {
-            Int64 iResult = BitConverter.ToInt64(pIpAddress.GetAddressBytes().Concat(new byte[4]).ToArray(), 0);
-            return iResult;
+            return BitConverter.ToInt64(pIpAddress.GetAddressBytes().Concat(new byte[4]).ToArray(), 0);
         }
     }
 }
