@@ -39,12 +39,12 @@ namespace Minenex.Tools.Extensions {
             // back is what catches a result above 255.
             if(typeof(T) == typeof(byte)) return (T)(object)checked((byte)((byte)((object)iLeft) + (byte)((object)iRight)));
             if(typeof(T) == typeof(decimal)) return (T)(object)((decimal)((object)iLeft) + (decimal)((object)iRight));
-            if(typeof(T) == typeof(double)) return (T)(object)(double)((double)((object)iLeft) + (double)((object)iRight));
+            if(typeof(T) == typeof(double)) return (T)(object)((double)((object)iLeft) + (double)((object)iRight));
             if(typeof(T) == typeof(Int16)) return (T)(object)checked((Int16)((Int16)((object)iLeft) + (Int16)((object)iRight)));
             if(typeof(T) == typeof(Int32)) return (T)(object)checked((Int32)((object)iLeft) + (Int32)((object)iRight));
             if(typeof(T) == typeof(Int64)) return (T)(object)checked((Int64)((object)iLeft) + (Int64)((object)iRight));
             if(typeof(T) == typeof(SByte)) return (T)(object)checked((SByte)((SByte)((object)iLeft) + (SByte)((object)iRight)));
-            if(typeof(T) == typeof(Single)) return (T)(object)(Single)((Single)((object)iLeft) + (Single)((object)iRight));
+            if(typeof(T) == typeof(Single)) return (T)(object)((Single)((object)iLeft) + (Single)((object)iRight));
             if(typeof(T) == typeof(UInt16)) return (T)(object)checked((UInt16)((UInt16)((object)iLeft) + (UInt16)((object)iRight)));
             if(typeof(T) == typeof(UInt32)) return (T)(object)checked((UInt32)((object)iLeft) + (UInt32)((object)iRight));
             if(typeof(T) == typeof(UInt64)) return (T)(object)checked((UInt64)((object)iLeft) + (UInt64)((object)iRight));
@@ -56,12 +56,12 @@ namespace Minenex.Tools.Extensions {
             // rather than giving 254.
             if(typeof(T) == typeof(byte)) return (T)(object)checked((byte)((byte)((object)iLeft) - (byte)((object)iRight)));
             if(typeof(T) == typeof(decimal)) return (T)(object)((decimal)((object)iLeft) - (decimal)((object)iRight));
-            if(typeof(T) == typeof(double)) return (T)(object)(double)((double)((object)iLeft) - (double)((object)iRight));
+            if(typeof(T) == typeof(double)) return (T)(object)((double)((object)iLeft) - (double)((object)iRight));
             if(typeof(T) == typeof(Int16)) return (T)(object)checked((Int16)((Int16)((object)iLeft) - (Int16)((object)iRight)));
             if(typeof(T) == typeof(Int32)) return (T)(object)checked((Int32)((object)iLeft) - (Int32)((object)iRight));
             if(typeof(T) == typeof(Int64)) return (T)(object)checked((Int64)((object)iLeft) - (Int64)((object)iRight));
             if(typeof(T) == typeof(SByte)) return (T)(object)checked((SByte)((SByte)((object)iLeft) - (SByte)((object)iRight)));
-            if(typeof(T) == typeof(Single)) return (T)(object)(Single)((Single)((object)iLeft) - (Single)((object)iRight));
+            if(typeof(T) == typeof(Single)) return (T)(object)((Single)((object)iLeft) - (Single)((object)iRight));
             if(typeof(T) == typeof(UInt16)) return (T)(object)checked((UInt16)((UInt16)((object)iLeft) - (UInt16)((object)iRight)));
             if(typeof(T) == typeof(UInt32)) return (T)(object)checked((UInt32)((object)iLeft) - (UInt32)((object)iRight));
             if(typeof(T) == typeof(UInt64)) return (T)(object)checked((UInt64)((object)iLeft) - (UInt64)((object)iRight));
@@ -71,12 +71,12 @@ namespace Minenex.Tools.Extensions {
         public static T Multiply<T>(this T iLeft, T iRight) where T : struct {
             if(typeof(T) == typeof(byte)) return (T)(object)checked((byte)((byte)((object)iLeft) * (byte)((object)iRight)));
             if(typeof(T) == typeof(decimal)) return (T)(object)((decimal)((object)iLeft) * (decimal)((object)iRight));
-            if(typeof(T) == typeof(double)) return (T)(object)(double)((double)((object)iLeft) * (double)((object)iRight));
+            if(typeof(T) == typeof(double)) return (T)(object)((double)((object)iLeft) * (double)((object)iRight));
             if(typeof(T) == typeof(Int16)) return (T)(object)checked((Int16)((Int16)((object)iLeft) * (Int16)((object)iRight)));
             if(typeof(T) == typeof(Int32)) return (T)(object)checked((Int32)((object)iLeft) * (Int32)((object)iRight));
             if(typeof(T) == typeof(Int64)) return (T)(object)checked((Int64)((object)iLeft) * (Int64)((object)iRight));
             if(typeof(T) == typeof(SByte)) return (T)(object)checked((SByte)((SByte)((object)iLeft) * (SByte)((object)iRight)));
-            if(typeof(T) == typeof(Single)) return (T)(object)(Single)((Single)((object)iLeft) * (Single)((object)iRight));
+            if(typeof(T) == typeof(Single)) return (T)(object)((Single)((object)iLeft) * (Single)((object)iRight));
             if(typeof(T) == typeof(UInt16)) return (T)(object)checked((UInt16)((UInt16)((object)iLeft) * (UInt16)((object)iRight)));
             if(typeof(T) == typeof(UInt32)) return (T)(object)checked((UInt32)((object)iLeft) * (UInt32)((object)iRight));
             if(typeof(T) == typeof(UInt64)) return (T)(object)checked((UInt64)((object)iLeft) * (UInt64)((object)iRight));
@@ -91,12 +91,12 @@ namespace Minenex.Tools.Extensions {
         public static T Divide<T>(this T iLeft, T iRight) where T : struct {
             if(typeof(T) == typeof(byte)) return (T)(object)checked((byte)((byte)((object)iLeft) / (byte)((object)iRight)));
             if(typeof(T) == typeof(decimal)) return (T)(object)((decimal)((object)iLeft) / (decimal)((object)iRight));
-            if(typeof(T) == typeof(double)) return (T)(object)(double)((double)((object)iLeft) / (double)((object)iRight));
+            if(typeof(T) == typeof(double)) return (T)(object)((double)((object)iLeft) / (double)((object)iRight));
             if(typeof(T) == typeof(Int16)) return (T)(object)checked((Int16)((Int16)((object)iLeft) / (Int16)((object)iRight)));
             if(typeof(T) == typeof(Int32)) return (T)(object)((Int32)((object)iLeft) / (Int32)((object)iRight));
             if(typeof(T) == typeof(Int64)) return (T)(object)((Int64)((object)iLeft) / (Int64)((object)iRight));
             if(typeof(T) == typeof(SByte)) return (T)(object)checked((SByte)((SByte)((object)iLeft) / (SByte)((object)iRight)));
-            if(typeof(T) == typeof(Single)) return (T)(object)(Single)((Single)((object)iLeft) / (Single)((object)iRight));
+            if(typeof(T) == typeof(Single)) return (T)(object)((Single)((object)iLeft) / (Single)((object)iRight));
             if(typeof(T) == typeof(UInt16)) return (T)(object)checked((UInt16)((UInt16)((object)iLeft) / (UInt16)((object)iRight)));
             if(typeof(T) == typeof(UInt32)) return (T)(object)((UInt32)((object)iLeft) / (UInt32)((object)iRight));
             if(typeof(T) == typeof(UInt64)) return (T)(object)((UInt64)((object)iLeft) / (UInt64)((object)iRight));
