@@ -4,7 +4,7 @@ using System.Linq;
 using Minenex.Tools;
 using Xunit;
 
-namespace Proofs.Tests.ToolsA
+namespace Proofs.Tests.Tools
 {
 	public class CryptoTests
 	{

@@ -5,7 +5,7 @@ using System.Threading;
 using Minenex.Tools;
 using Xunit;
 
-namespace Proofs.Tests.ToolsA
+namespace Proofs.Tests.Tools
 {
 	public class ProcessTests
 	{

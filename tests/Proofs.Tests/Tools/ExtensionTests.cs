@@ -10,7 +10,7 @@ using Minenex.Tools;
 using Minenex.Tools.Extensions;
 using Xunit;
 
-namespace Proofs.Tests.ToolsB
+namespace Proofs.Tests.Tools
 {
 	public class ExtensionTests
 	{

@@ -4,7 +4,7 @@ using System.IO;
 using Minenex.Tools;
 using Xunit;
 
-namespace Proofs.Tests.ToolsA
+namespace Proofs.Tests.Tools
 {
 	public class ConfigFileSystemTests
 	{

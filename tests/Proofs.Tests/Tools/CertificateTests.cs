@@ -8,7 +8,7 @@ using Minenex.Tools;
 using Minenex.Tools.Extensions;
 using Xunit;
 
-namespace Proofs.Tests.ToolsA
+namespace Proofs.Tests.Tools
 {
 	public class CertificateTests
 	{

@@ -7,7 +7,7 @@ using Minenex.Tools.DataStructures;
 using Minenex.Tools.Threading;
 using Xunit;
 
-namespace Proofs.Tests.Build
+namespace Proofs.Tests.Tools
 {
 	public enum TLight { Red, Green, Yellow }
 	public enum TSignal { Go, Stop }
@@ -61,7 +61,7 @@ namespace Proofs.Tests.Build
 		}
 	}
 
-	public class DataStructureGapTests
+	public class DataStructureTests
 	{
 		[Fact]
 		public void FsmBodyMovesToTheStateItReturnsAndRunsTheNextBodyWhenAsked()
@@ -161,7 +161,7 @@ namespace Proofs.Tests.Build
 			Exception pDouble = null;
 			Thread pThread = new Thread(() =>
 			{
-				iTid = ThreadRegister.Register("gap test");
+				iTid = ThreadRegister.Register("register test");
 				iAgain = ThreadRegister.GetThreadId();
 				try { ThreadRegister.Register("twice"); } catch (Exception pEx) { pDouble = pEx; }
 				ThreadRegister.Unregister();

@@ -4,7 +4,7 @@ using System.Net.Sockets;
 using Minenex.Tools;
 using Xunit;
 
-namespace Proofs.Tests.ToolsA
+namespace Proofs.Tests.Tools
 {
 	public class MailTests
 	{

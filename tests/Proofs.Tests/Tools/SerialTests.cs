@@ -7,7 +7,7 @@ using Minenex.Tools;
 using Minenex.Tools.SerialData;
 using Xunit;
 
-namespace Proofs.Tests.ToolsB
+namespace Proofs.Tests.Tools
 {
 	public class SerialTests
 	{

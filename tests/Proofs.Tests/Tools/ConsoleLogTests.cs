@@ -9,7 +9,7 @@ using System.Threading;
 using Minenex.Tools;
 using Xunit;
 
-namespace Proofs.Tests.ToolsA
+namespace Proofs.Tests.Tools
 {
 	/// <summary>
 	/// Tests that change DebugLog's outputs or the process's console streams; they run one at a time.

@@ -6,7 +6,7 @@ using System.Net.Sockets;
 using System.Text;
 using System.Threading.Tasks;
 
-namespace Proofs.Tests.ToolsA
+namespace Proofs.Tests.Tools
 {
 	/// <summary>
 	/// A small SMTP listener on 127.0.0.1 for the mail test: it serves a given number of

@@ -7,7 +7,7 @@ using Minenex.Tools.DataStructures;
 using Minenex.Tools.Extensions;
 using Xunit;
 
-namespace Proofs.Tests.ToolsB
+namespace Proofs.Tests.Tools
 {
 	public class CollectionTests
 	{

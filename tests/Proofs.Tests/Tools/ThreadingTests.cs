@@ -7,7 +7,7 @@ using Minenex.Tools.DataStructures;
 using Minenex.Tools.Threading;
 using Xunit;
 
-namespace Proofs.Tests.ToolsB
+namespace Proofs.Tests.Tools
 {
 	public class ThreadingTests
 	{
