@@ -674,13 +674,13 @@ namespace Minenex.Tools
 
             // Mark timestamp
             long iLast  = 0;
-            // long.MinValue + 1 marks a first call with no previous timestamp. Only later calls
+            // Timing.NotStartedValue marks a first call with no previous timestamp. Only later calls
             // report the time since the previous hit.
-            if( ! m_pTraceLast.TryGetValue(sTemp, out iLast) ) iLast = long.MinValue + 1;
+            if( ! m_pTraceLast.TryGetValue(sTemp, out iLast) ) iLast = Timing.NotStartedValue;
             m_pTraceLast[sTemp] = Timing.Start();
 
             // Merge
-            if( iLast != long.MinValue + 1 ) sTemp = string.Format("{0} - Calls: {1} - Last: {2}ms ago", sTemp, iCount, Timing.ElapsedMilliseconds(iLast));
+            if( iLast != Timing.NotStartedValue ) sTemp = string.Format("{0} - Calls: {1} - Last: {2}ms ago", sTemp, iCount, Timing.ElapsedMilliseconds(iLast));
             else                             sTemp = string.Format("{0} - Calls:{1}", sTemp, iCount);
 
             // Print

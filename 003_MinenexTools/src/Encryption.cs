@@ -198,8 +198,8 @@ namespace Minenex.Tools
                     throw new EncryptionException("Wrong header", null);
                 }
 
-                var pSalt = new Byte[8];
-                Array.Copy(pData, pHeader.Length, pSalt, 0, 8);
+                var pSalt = new Byte[NUM_SALT_BYTES];
+                Array.Copy(pData, pHeader.Length, pSalt, 0, NUM_SALT_BYTES);
 
                 var pOutputDataIndex = pFile.Length + pSalt.Length;
 

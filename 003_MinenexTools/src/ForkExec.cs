@@ -66,13 +66,13 @@ namespace Minenex.Tools
 			// -1024 means disabled, -1025 failed to start, -1026 exit code unreadable; callers can
 			// tell these apart from real exit codes only by these reserved values.
 			if(Disabled)
-				return -1024;
+				return ForkExecExitCode.Disabled;
 
 			// Fork returns null both when disabled and when Start fails; Disabled was already
 			// handled above, so null here means a start failure.
 			Process pProcess = Fork(sFileName, sArguments);
 			if(pProcess == null)
-				return -1025;
+				return ForkExecExitCode.ForkFailed;
 			Int32 iExitCode = -1;
 			try
 			{
@@ -88,7 +88,7 @@ namespace Minenex.Tools
 			}
 			catch
 			{
-				iExitCode = -1026;
+				iExitCode = ForkExecExitCode.WaitFailed;
 			}
 			finally
 			{
@@ -277,7 +277,7 @@ namespace Minenex.Tools
 			
 			if(Disabled)
 			{
-				pResult.ExitCode = -1024;
+				pResult.ExitCode = ForkExecExitCode.Disabled;
 				pResult.StdErr = "ForkExec disabled";
 				pResult.Output = pResult.StdErr;
 				return pResult;
@@ -357,7 +357,7 @@ namespace Minenex.Tools
 				// Initialize result and return directly
 				pResult.TotalDuration = Timing.ElapsedMilliseconds(lTimingIdentity);
 				pResult.ExitTime = DateTime.UtcNow;
-				pResult.ExitCode = -1025;
+				pResult.ExitCode = ForkExecExitCode.ForkFailed;
 				pResult.StdErr = ex.Message;
 				pResult.Output = pResult.StdErr;
 				// Start failure returns -1025 with the exception message as both StdErr and
@@ -390,7 +390,7 @@ namespace Minenex.Tools
 			{
 				DebugLog.Error(FMT, "Failed to retrieve process exit code: {0}", ex.Message);
 				// -1026 marks a process that ran but whose exit code could not be read.
-				pResult.ExitCode = -1026;
+				pResult.ExitCode = ForkExecExitCode.WaitFailed;
 			}
 
 			// Setup result
