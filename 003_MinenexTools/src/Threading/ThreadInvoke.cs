@@ -91,7 +91,7 @@ public static class ThreadInvoke
     /// <param name="pArguments">Arguments for the method to invoke</param>
     public static void AsyncInvoke(long iThreadId, Delegate pDelegate, params object[] pArguments)
     {
-        if(iThreadId == -1)
+        if(iThreadId == ThreadRegister.InvalidTid)
             throw new Exception("Invalid target thread ID");
 
         long iCurrentThreadId = ThreadRegister.GetThreadId();
@@ -133,7 +133,7 @@ public static class ThreadInvoke
     /// <returns>Return from the delegate</returns>
     public static T Invoke<T>(long iThreadId, int iTimeoutMs, Delegate pDelegate, params object[] pArguments)
     {
-        if(iThreadId == -1)
+        if(iThreadId == ThreadRegister.InvalidTid)
             throw new Exception("Invalid target thread ID");
 
         long iCurrentThreadId = ThreadRegister.GetThreadId();
@@ -306,10 +306,8 @@ public static class ThreadInvoke
             DebugLog.Warning("{0} had {1} methods to invoke, too much?", ThreadRegister.ThreadToString(iThreadId), pQueuedMethods.Length);
 
         System.Runtime.ExceptionServices.ExceptionDispatchInfo pAsyncException = null;
-        foreach (var pMethod in pQueuedMethods)
+        foreach (var pQueuedMethod in pQueuedMethods)
         {
-            var pQueuedMethod = pMethod as QueuedMethod;
-
             lock (pQueuedMethod)
             {
                 // Any state other than Timeout lets the result be stored; setting Invoking here
@@ -378,7 +376,7 @@ public static class ThreadInvoke
 
     private static Queue<QueuedMethod> GetThreadQueue(long iThreadId)
     {
-        if (iThreadId == -1)
+        if (iThreadId == ThreadRegister.InvalidTid)
             throw new InvalidOperationException(String.Format("Thread with ID {0} attempted to access methods queue", iThreadId));
 
         Queue<QueuedMethod> pQueue;
