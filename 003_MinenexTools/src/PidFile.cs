@@ -80,8 +80,7 @@ namespace Minenex.Tools
         /// </summary>
         private static int GetPid( )
         {
-            int iCurrentPID = Process.GetCurrentProcess( ).Id;
-            return iCurrentPID;
+            return Process.GetCurrentProcess( ).Id;
         }
 
         /// <summary>

@@ -71,8 +71,7 @@ namespace Minenex.Tools
         {
             // Returns the raw PlatformID number, so callers compare against the numbers listed
             // above rather than the enum.
-            int iPlatFormVersion = (int)Environment.OSVersion.Platform;
-            return iPlatFormVersion;
+            return (int)Environment.OSVersion.Platform;
         }
         
         /// <summary>

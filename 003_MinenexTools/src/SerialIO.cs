@@ -382,8 +382,7 @@ namespace Minenex.Tools
 
             // For example, 8 ms transmit and a 30 ms wait gives -22, clamped to 0, so the read
             // waits just iReadTimeoutMs.
-            byte[] pBytes = Read(iTimeToSend + iReadTimeoutMs, iTimeToReadFromFirstByteMs);
-            return pBytes;
+            return Read(iTimeToSend + iReadTimeoutMs, iTimeToReadFromFirstByteMs);
         }
 
         /// <summary>
@@ -400,7 +399,7 @@ namespace Minenex.Tools
             // writes keep the default.
             int iTimeout = m_pSerialPort.WriteTimeout;
             m_pSerialPort.WriteTimeout = iTimeoutMs;
-            try { int i = WriteInternal(pData); return i; }
+            try { return WriteInternal(pData); }
             catch (ThreadAbortException) { throw; }
             catch (Exception) { throw; }
             finally { if (m_pSerialPort != null) m_pSerialPort.WriteTimeout = iTimeout; }
