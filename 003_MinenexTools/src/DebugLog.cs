@@ -455,8 +455,8 @@ namespace Minenex.Tools
                         // The cut point almost always lands mid-line. Everything up to the first
                         // line break is dropped, and TrimStart removes the break itself plus any
                         // leading blank lines, so the file starts on a whole entry.
-                        int iTemp   = sData.IndexOfAny(new char[]{ '\r', '\n' });
-                        if( iTemp >= 0 ) sData = sData.Substring(iTemp).TrimStart();
+                        int iLineBreak  = sData.IndexOfAny(new char[]{ '\r', '\n' });
+                        if( iLineBreak >= 0 ) sData = sData.Substring(iLineBreak).TrimStart();
                     }
 
                     // Reset to start

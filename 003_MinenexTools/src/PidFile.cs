@@ -102,10 +102,10 @@ namespace Minenex.Tools
             LinkedList<int> lPids = new LinkedList<int>( );
             foreach ( string s in sPids.Split( ' ' ) )
             {
-                int u;
+                int iPid;
                 // Tokens that are not integers are skipped, so "12 x 34" gives 12 and 34.
-                if ( int.TryParse( s.Trim( ), out u ) == true )
-                    lPids.AddLast( u );
+                if ( int.TryParse( s.Trim( ), out iPid ) == true )
+                    lPids.AddLast( iPid );
             }
             return lPids;
         }

@@ -600,23 +600,23 @@ namespace Minenex.Tools
             if (m_pByteStuffing.ContainsKey(iStop))
             {
                 // could be in middle of byte stuffing, read 2 and loop as long as we don't read 2 stops or 2 start/end bytes of a stuffing
-                LinkedList<byte> pBytesLancaster = new LinkedList<byte>();
-                pBytesLancaster.AddLast(iInByte);
-                pBytesLancaster.AddLast(ReadNextByte());
+                LinkedList<byte> pBytesWindow = new LinkedList<byte>();
+                pBytesWindow.AddLast(iInByte);
+                pBytesWindow.AddLast(ReadNextByte());
 
                 // The loop ends only when the second byte is the stop byte and the pair is not the
                 // stuffing sequence for it; the stop byte itself is never stored.
-                while (pBytesLancaster.ElementAt(1) != iStop ||
-                      (m_pByteStuffing[iStop][0] == pBytesLancaster.First() &&
-                       m_pByteStuffing[iStop][1] == pBytesLancaster.ElementAt(1)))
+                while (pBytesWindow.ElementAt(1) != iStop ||
+                      (m_pByteStuffing[iStop][0] == pBytesWindow.First() &&
+                       m_pByteStuffing[iStop][1] == pBytesWindow.ElementAt(1)))
                 {
-                    pBytesRead.WriteByte(pBytesLancaster.First());
-                    pBytesLancaster.RemoveFirst();
-                    pBytesLancaster.AddLast(ReadNextByte());
+                    pBytesRead.WriteByte(pBytesWindow.First());
+                    pBytesWindow.RemoveFirst();
+                    pBytesWindow.AddLast(ReadNextByte());
                 }
 
                 // The last byte before the stop is still in the window and must be flushed here.
-                pBytesRead.WriteByte(pBytesLancaster.First());
+                pBytesRead.WriteByte(pBytesWindow.First());
             }
             else
             {
@@ -709,10 +709,10 @@ namespace Minenex.Tools
             pEncoded.SetLength(0);
             // Every needle becomes its two escape bytes; bytes that are not needles pass through
             // unchanged.
-            foreach (byte i in pToEncode.ToArray())
+            foreach (byte iByte in pToEncode.ToArray())
             {
-                if (pLookUp.ContainsKey(i)) foreach (byte z in pLookUp[i]) pEncoded.WriteByte(z);
-                else pEncoded.WriteByte(i);
+                if (pLookUp.ContainsKey(iByte)) foreach (byte iReplaceByte in pLookUp[iByte]) pEncoded.WriteByte(iReplaceByte);
+                else pEncoded.WriteByte(iByte);
             }
         }
 
