@@ -455,8 +455,8 @@ namespace Minenex.Tools
                         // The cut point almost always lands mid-line. Everything up to the first
                         // line break is dropped, and TrimStart removes the break itself plus any
                         // leading blank lines, so the file starts on a whole entry.
-                        int iTemp   = sData.IndexOfAny(new char[]{ '\r', '\n' });
-                        if( iTemp >= 0 ) sData = sData.Substring(iTemp).TrimStart();
+                        int iLineBreak  = sData.IndexOfAny(new char[]{ '\r', '\n' });
+                        if( iLineBreak >= 0 ) sData = sData.Substring(iLineBreak).TrimStart();
                     }
 
                     // Reset to start
@@ -674,13 +674,13 @@ namespace Minenex.Tools
 
             // Mark timestamp
             long iLast  = 0;
-            // long.MinValue + 1 marks a first call with no previous timestamp. Only later calls
+            // Timing.NotStartedValue marks a first call with no previous timestamp. Only later calls
             // report the time since the previous hit.
-            if( ! m_pTraceLast.TryGetValue(sTemp, out iLast) ) iLast = long.MinValue + 1;
+            if( ! m_pTraceLast.TryGetValue(sTemp, out iLast) ) iLast = Timing.NotStartedValue;
             m_pTraceLast[sTemp] = Timing.Start();
 
             // Merge
-            if( iLast != long.MinValue + 1 ) sTemp = string.Format("{0} - Calls: {1} - Last: {2}ms ago", sTemp, iCount, Timing.ElapsedMilliseconds(iLast));
+            if( iLast != Timing.NotStartedValue ) sTemp = string.Format("{0} - Calls: {1} - Last: {2}ms ago", sTemp, iCount, Timing.ElapsedMilliseconds(iLast));
             else                             sTemp = string.Format("{0} - Calls:{1}", sTemp, iCount);
 
             // Print
