@@ -44,15 +44,15 @@ namespace Minenex.Miscellaneous.DssProtocol
                 type = TDssMessageType.Poll;
             else
             {
-                byte iIndex = pData[1];
+                byte iCommand = pData[1];
 
                 // Unknown command values are rejected here, before the switch. The default branch
                 // below is therefore reached only by defined values that have no case of their
                 // own.
-                if (!Enum.IsDefined(typeof(TDssMessageType), iIndex))
-                    throw new DssDeserializationException(pData, string.Format("Given command is not defined: 0x{0}", iIndex.ToString("X2")));
+                if (!Enum.IsDefined(typeof(TDssMessageType), iCommand))
+                    throw new DssDeserializationException(pData, string.Format("Given command is not defined: 0x{0}", iCommand.ToString("X2")));
 
-                type = (TDssMessageType)iIndex;
+                type = (TDssMessageType)iCommand;
             }
 
             DssMessage pMessage = null;
@@ -546,9 +546,9 @@ namespace Minenex.Miscellaneous.DssProtocol
             /// <summary>
             /// The given bytes are stored as MasterRnd on the hash request.
             /// </summary>
-            public static GetBinaryBlobHashMessage GetBinaryBlobHash(TDssAddress eAddress, byte[] pMasterKey)
+            public static GetBinaryBlobHashMessage GetBinaryBlobHash(TDssAddress eAddress, byte[] pMasterRnd)
             {
-                return new GetBinaryBlobHashMessage(eAddress) { MasterRnd = pMasterKey };
+                return new GetBinaryBlobHashMessage(eAddress) { MasterRnd = pMasterRnd };
             }
 
             public static ApplyBinaryBlobMessage ApplyBinaryBlobMessage(TDssAddress eAddress, TDssBinaryBlobType eType, int iTarget)

@@ -53,10 +53,10 @@ namespace Minenex.Miscellaneous.DssProtocol.Messages
             RequestType = pReader.ReadByteEnum<TControlPanelAlarmZoneRequestType>();
             IsForce = pReader.ReadBool();
 
-            byte iArray = pReader.ReadByte();
-            AlarmZoneIds = new int[iArray];
+            byte iZoneCount = pReader.ReadByte();
+            AlarmZoneIds = new int[iZoneCount];
 
-            for (var i = 0; i < iArray; i++)
+            for (var i = 0; i < iZoneCount; i++)
             {
                 AlarmZoneIds[i] = pReader.ReadInt32();
             }

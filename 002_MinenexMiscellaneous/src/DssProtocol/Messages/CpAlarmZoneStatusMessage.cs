@@ -18,12 +18,12 @@ namespace Minenex.Miscellaneous.DssProtocol.Messages
 
 
 
-        public void AddAlarmZonesInfo(int iId, CpAlarmZoneInfo eInfo)
+        public void AddAlarmZonesInfo(int iId, CpAlarmZoneInfo pInfo)
         {
             if (AlarmZonesInfo == null)
                 AlarmZonesInfo = new Dictionary<int, CpAlarmZoneInfo>();
 
-            AlarmZonesInfo[iId] = eInfo;
+            AlarmZonesInfo[iId] = pInfo;
         }
 
         

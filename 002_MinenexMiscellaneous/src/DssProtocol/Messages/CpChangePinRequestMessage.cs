@@ -37,8 +37,8 @@ namespace Minenex.Miscellaneous.DssProtocol.Messages
             // Both lengths share one byte, old in the low nibble and new in the high: old 4 and
             // new 6 give 0x64. Lengths over 15 are cut down to their low four bits, while the full
             // arrays are still written.
-            int istackedBool = oldPinSize & 15 | (newPinSize & 15) << 4;
-            pWriter.WriteByte(istackedBool);
+            int iStackedSize = oldPinSize & 15 | (newPinSize & 15) << 4;
+            pWriter.WriteByte(iStackedSize);
             pWriter.WriteBytes(OldPin);
             pWriter.WriteBytes(NewPin);
         }

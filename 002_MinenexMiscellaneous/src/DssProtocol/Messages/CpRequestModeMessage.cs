@@ -29,16 +29,16 @@ namespace Minenex.Miscellaneous.DssProtocol.Messages {
 				var pWalkTest = RequestedMode as WalkModeRequest;
 
 				/* Int32 blocks: Alarm zone IDs */
-				foreach ( int iAlarmId in pWalkTest.AlarmZones )
-					pWriter.WriteInt32( iAlarmId );
+				foreach ( int iAlarmZoneId in pWalkTest.AlarmZones )
+					pWriter.WriteInt32( iAlarmZoneId );
 			}
 		}
 
 		protected override void DeserializeMessageData( BinaryDataReader pReader ) {
-			TCpRequestMode iMode = pReader.ReadByteEnum<TCpRequestMode>();
+			TCpRequestMode eMode = pReader.ReadByteEnum<TCpRequestMode>();
 
 			/* Parse walk mode */
-			if ( iMode == TCpRequestMode.WalkTest ) {
+			if ( eMode == TCpRequestMode.WalkTest ) {
 				// The zone count comes from the remaining length: 12 bytes give 3 zones, and any
 				// leftover 1-3 bytes are ignored.
 				int iAlarmZones = pReader.UnreadBytes() / 4;
@@ -49,7 +49,7 @@ namespace Minenex.Miscellaneous.DssProtocol.Messages {
 
 				RequestedMode = new WalkModeRequest( aAlarmZones );
 			} else {
-				RequestedMode = new ControlPanelRequestedMode( iMode );
+				RequestedMode = new ControlPanelRequestedMode( eMode );
 			}
 		}
 	}

@@ -19,8 +19,8 @@ namespace Minenex.Miscellaneous.DssProtocol.Messages {
 				// runtime type must agree with Mode.Mode.
 				switch ( Mode.Mode ) {
 					case TCpModeSet.CardReader:
-						var session = Mode as ControlPanelCardReaderMode;
-						parameter = string.Format( " Message: {0}", session.Message );
+						var card = Mode as ControlPanelCardReaderMode;
+						parameter = string.Format( " Message: {0}", card.Message );
 						break;
 					case TCpModeSet.ControlPanelEnterCard:
 						var pin = Mode as ControlPanelEnterCardMode;

@@ -89,8 +89,8 @@ namespace Minenex.Miscellaneous.DssProtocol.Messages
                     if (iStatus < 0)
                         throw new DssMessageInvalidValue(this, "Invalid input status reported.");
 
-                    var iTrimmedStauts = (byte) iStatus.Clamp(0, 255);
-                    iPackedBits |= (byte)((iTrimmedStauts & 0x11) << j);
+                    var iTrimmedStatus = (byte) iStatus.Clamp(0, 255);
+                    iPackedBits |= (byte)((iTrimmedStatus & 0x11) << j);
                 }
                 pWriter.WriteByte(iPackedBits);
             }
