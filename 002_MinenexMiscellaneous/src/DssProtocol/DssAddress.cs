@@ -51,7 +51,7 @@ namespace Minenex.Miscellaneous.DssProtocol {
       if ((~iHigh & 0x0F) != iLow)
         throw new System.InvalidOperationException(string.Format("Unable to decode DSS address (nibbles does not match): 0x{0}", iAddress.ToString("X2")));
 
-      return (byte)(iHigh);
+      return iHigh;
     } // End of DecodeByte method
 
 

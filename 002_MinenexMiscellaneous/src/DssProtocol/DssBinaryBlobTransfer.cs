@@ -60,7 +60,7 @@ namespace Minenex.Miscellaneous.DssProtocol
 			// Blobs above 65535 bytes throw. pData may be enumerated more than once; a lazy
 			// sequence must give the same result each time.
 			pStart.TotalSize = checked((ushort)pData.Count());
-			pStart.Data = pData.Take(50).ToArray();
+			pStart.Data = pData.Take(MSG.StartBinaryBlobTransferMessage.MaxDataLength).ToArray();
 
 			// Offsets count from the blob start; with 120 bytes the messages carry 0–49, 50–99 and
 			// 100–119, at offsets 0, 50 and 100.
@@ -68,7 +68,7 @@ namespace Minenex.Miscellaneous.DssProtocol
 
 			// The rest is copied into an array once, so the loop below does not re-run the
 			// original sequence.
-			pData = pData.Skip(50)
+			pData = pData.Skip(MSG.StartBinaryBlobTransferMessage.MaxDataLength)
 				.ToArray();
 
 			// The start message is always sent, even for empty data, which yields a single message
@@ -81,12 +81,12 @@ namespace Minenex.Miscellaneous.DssProtocol
 				var pBody = new MSG.ContinueBinaryBlobTransferMessage(eAddress);
 
 				pBody.Offset = iTransferOffset;
-				pBody.Data = pData.Take(50).ToArray();
+				pBody.Data = pData.Take(MSG.ContinueBinaryBlobTransferMessage.MaxDataLength).ToArray();
 
 				iTransferOffset += pBody.Data.Length;
 
 				// The Skip calls stack on top of one another, so each pass walks the chain again.
-				pData = pData.Skip(50);
+				pData = pData.Skip(MSG.ContinueBinaryBlobTransferMessage.MaxDataLength);
 
 				pMessages.Add(pBody);
 			}

@@ -3,9 +3,9 @@ using System.Collections.Generic;
 
 namespace Minenex.Miscellaneous.DssProtocol
 {	public enum TControlPanelAlarmZoneRequestType : byte
-	{	Arm			= (byte) TCpRequestMode.CardReader,
-		Disarm		= (byte) TCpRequestMode.ControlPanel,
-		DelayArm	= (byte) TCpRequestMode.ControlPanelLoggedOut,
+	{	Arm			= 0x01,
+		Disarm		= 0x02,
+		DelayArm	= 0x03,
 	}
 
 	public enum TCpAlarmActions : byte

@@ -66,7 +66,7 @@ namespace Minenex.Miscellaneous.DssProtocol.Messages
 				{
 					// A routed poll is written as just the target address and 0xa5, so the poll
 					// does not add its own addressing inside the routed frame.
-					pSerialized = new byte[] { (byte)ContainedMessage.Address, 0xa5 };
+					pSerialized = new byte[] { (byte)ContainedMessage.Address, (byte)TDssMessageType.Poll };
 				}
 				else
 				{
