@@ -31,7 +31,7 @@ namespace Minenex.Miscellaneous.DssProtocol.Messages {
 			pWriter.WriteByte( 5 );
 
 			foreach ( CpUserClearance pUser in ClearanceList ) {
-				/* Int32: Section ID */
+				/* Int32: User ID */
 				pWriter.WriteInt32( pUser.Id );
 
 				/* Bool: Allow login */

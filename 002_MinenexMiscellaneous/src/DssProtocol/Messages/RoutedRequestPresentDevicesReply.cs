@@ -6,7 +6,7 @@ using Minenex.Tools.Extensions;
 namespace Minenex.Miscellaneous.DssProtocol.Messages
 {
 	/// <summary>
-	/// This is the reply for RoutedRequestPresentDevMessage.
+	/// This is the reply for RoutedRequestPresentDevices.
 	/// </summary>
 	public class RoutedRequestPresentDevicesReply : DssMessage
 	{
