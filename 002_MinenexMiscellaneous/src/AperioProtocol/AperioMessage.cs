@@ -176,8 +176,7 @@ namespace Minenex.Miscellaneous.AperioProtocol
 					// length counts the command byte, so length-1 data bytes follow it.
 					m_pData.CopyTo(4, dataByte, 0, length - 1);
 
-					AperioMessage aperio = new AperioMessage((TAperioAddress)m_pData[0], (TAperioAddress)m_pData[1], (TAperioMessageType)m_pData[3], dataByte);
-					return aperio;
+					return new AperioMessage((TAperioAddress)m_pData[0], (TAperioAddress)m_pData[1], (TAperioMessageType)m_pData[3], dataByte);
 				}
 			}
 			else
@@ -202,9 +201,9 @@ namespace Minenex.Miscellaneous.AperioProtocol
 			return null;
 		}
 
-		private bool IsValidAperioMsg(List<byte> m_pData)
+		private bool IsValidAperioMsg(List<byte> pData)
 		{
-			return m_pData.Count >= 4;
+			return pData.Count >= 4;
 		}
 	}
 }

@@ -25,12 +25,12 @@ namespace Minenex.Miscellaneous.AperioProtocol
 			public static AperioMessage GetTamperMessage(TAperioAddress? eSource, TAperioAddress? eDestination, bool bActive)
 			{
 				// Tamper state byte: 0x02 is active and 0x01 is inactive.
-				return new AperioMessage(eDestination.Value, eSource.Value, (TAperioMessageType)0xAF, new[] { (byte)(bActive ? 0x02 : 0x01) });
+				return new AperioMessage(eDestination.Value, eSource.Value, TAperioMessageType.TamperState, new[] { (byte)(bActive ? 0x02 : 0x01) });
 			}
 
 			public static AperioMessage GetDoorState(TAperioAddress? eSource, TAperioAddress? eDestination, bool bActive)
 			{
-				return new AperioMessage(eDestination.Value, eSource.Value, (TAperioMessageType)0xA8, new[] { bActive ? (byte)0x01 : (byte)0x02 });
+				return new AperioMessage(eDestination.Value, eSource.Value, TAperioMessageType.DoorState, new[] { bActive ? (byte)0x01 : (byte)0x02 });
 			}
 
 			public static AperioMessage GetDoorState(TAperioAddress? eSource, TAperioAddress? eDestination, TAperioDoorState eState)
@@ -40,7 +40,7 @@ namespace Minenex.Miscellaneous.AperioProtocol
 
 			public static AperioMessage GetLockState(TAperioAddress? eSource, TAperioAddress? eDestination, bool bActive)
 			{
-				return new AperioMessage(eDestination.Value, eSource.Value, (TAperioMessageType)0xA3, new[] { bActive ? (byte)0x01 : (byte)0x02 });
+				return new AperioMessage(eDestination.Value, eSource.Value, TAperioMessageType.LockState, new[] { bActive ? (byte)0x01 : (byte)0x02 });
 			}
 
 			public static AperioMessage GetLockState(TAperioAddress? eSource, TAperioAddress? eDestination, TAperioLockState eState)

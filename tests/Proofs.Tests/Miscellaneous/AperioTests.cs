@@ -42,7 +42,7 @@ namespace Proofs.Tests.Miscellaneous
             for (int i = 0; i < pMessages.Length; i++)
             {
                 Assert.Equal((pMessages[i].Destination, pMessages[i].Source, pMessages[i].Command), (pDecoded[i].Destination, pDecoded[i].Source, pDecoded[i].Command));
-                // The decoder once kept a 0x00 after the data.
+                // The data comes back as it was, with no byte added after it.
                 Assert.Equal(pMessages[i].Data, pDecoded[i].Data);
             }
             // Builders' payloads: reversed UID right-aligned in 7 bytes, reversed MIFARE data.
