@@ -123,8 +123,8 @@ namespace Minenex.Miscellaneous
       AddDefaultArgs = true;
       ExitCodeParseError = -1;
       CaseSensitive = true;
-      ArgsDescription pArgs2 = GetArgDescriptions();
-      Args = Parse( pArgs, pArgs2 );
+      ArgsDescription pArgsDescription = GetArgDescriptions();
+      Args = Parse( pArgs, pArgsDescription );
     }
 
     #endregion

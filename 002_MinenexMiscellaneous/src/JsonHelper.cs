@@ -214,11 +214,11 @@ namespace Minenex.Miscellaneous
       }
     }
 
-    private static List<T> DeserializeListPartially<T>( JArray JsonArray )
+    private static List<T> DeserializeListPartially<T>( JArray pJsonArray )
     {
       // Round-trips through a string so every element is an object the switch below can
       // type-check.
-      IEnumerable<object> pJsonList = JsonConvert.DeserializeObject<IEnumerable<object>>( JsonArray.ToString() );
+      IEnumerable<object> pJsonList = JsonConvert.DeserializeObject<IEnumerable<object>>( pJsonArray.ToString() );
       List<T> pList = new List<T>( pJsonList.Count() );
 
       foreach( object pJsonObject in pJsonList )
