@@ -103,8 +103,7 @@ namespace Minenex.Miscellaneous
 				EncryptedPrivateKeyInfo encryptInfo = EncryptedPrivateKeyInfoFactory.CreateEncryptedPrivateKeyInfo(
 					"PBEwithSHA-1and3-keyDESEDE-CBC", Encoding.ASCII.GetChars(Encoding.UTF8.GetBytes(sPassword)),
 					Encoding.ASCII.GetBytes("salt"), 1, pKey);
-				byte[] encryptedBytes = encryptInfo.ToAsn1Object().GetEncoded();
-				return encryptedBytes;
+				return encryptInfo.ToAsn1Object().GetEncoded();
 			}
 			private static string FMT(string sMessage)
 			{	return string.Format("SSHEncryption: {0}", sMessage);

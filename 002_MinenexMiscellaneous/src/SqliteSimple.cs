@@ -59,8 +59,7 @@ namespace Minenex.Miscellaneous
         //Execute Querry
         m_pConnection.CreateCommand();
         pDBCmd.CommandText = sSQL;
-        int iRet = pDBCmd.ExecuteNonQuery();
-        return iRet;
+        return pDBCmd.ExecuteNonQuery();
       }
       catch( Exception )
       {
