@@ -71,8 +71,8 @@ namespace Minenex.Miscellaneous.AperioProtocol
 			AddBcc(encoded);
 			Escape(encoded);
 
-			encoded.Insert(0, 0x02); // Add start byte
-			encoded.Add(0x03);
+			encoded.Insert(0, AperioMessageConstants.STX); // Add start byte
+			encoded.Add(AperioMessageConstants.ETX);
 
 			return encoded.ToArray();
 		}
@@ -86,10 +86,10 @@ namespace Minenex.Miscellaneous.AperioProtocol
 				// Inserting 0x1B moves the original byte to i+1 and adds 0x80 to it, so 0x02
 				// becomes 1B 82. The loop then reaches the 0x82, which does not match, so the
 				// inserted 0x1B is never escaped again.
-				if (currentByte == 0x02 || currentByte == 0x03 || currentByte == 0x1B)
+				if (currentByte == AperioMessageConstants.STX || currentByte == AperioMessageConstants.ETX || currentByte == AperioMessageConstants.ESCAPE)
 				{
-					encoded.Insert(i, 0x1B);
-					encoded[i + 1] += 128;
+					encoded.Insert(i, AperioMessageConstants.ESCAPE);
+					encoded[i + 1] += AperioMessageConstants.MASK;
 				}
 			}
 		}
@@ -131,7 +131,7 @@ namespace Minenex.Miscellaneous.AperioProtocol
 				Reset();
 			}
 
-			if (data == 0x02 && !m_bLastEscaped)
+			if (data == AperioMessageConstants.STX && !m_bLastEscaped)
 			{
 				if (m_pData.Count != 0)
 				{
@@ -142,7 +142,7 @@ namespace Minenex.Miscellaneous.AperioProtocol
 
 				m_bMessageStarted = true;
 			}
-			else if (data == 0x03 && !m_bLastEscaped)
+			else if (data == AperioMessageConstants.ETX && !m_bLastEscaped)
 			{
 				m_bMessageStarted = false;
 
@@ -181,7 +181,7 @@ namespace Minenex.Miscellaneous.AperioProtocol
 			}
 			else
 			{
-				if (data == 0x1B)
+				if (data == AperioMessageConstants.ESCAPE)
 				{
 					m_bLastEscaped = true;
 					return null;
@@ -189,7 +189,7 @@ namespace Minenex.Miscellaneous.AperioProtocol
 				else if (m_bLastEscaped)
 				{
 					// Reverses Escape's +0x80, so 1B 82 becomes 0x02.
-					m_pData.Add((byte)(data - 128)); // Remove the added 0x80 to resolve the escaped byte
+					m_pData.Add((byte)(data - AperioMessageConstants.MASK)); // Remove the added 0x80 to resolve the escaped byte
 					m_bLastEscaped = false;
 				}
 				else

@@ -5,7 +5,7 @@ namespace Minenex.Miscellaneous.AperioProtocol
 		//Bus protocol basics
 		public const byte STX = 0x02;
 		/// <summary>
-		/// STX and ETX frame a message. ESCAPE and MASK presumably mark bytes in the body that
+		/// STX and ETX frame a message. ESCAPE and MASK mark bytes in the body that
 		/// would clash with the framing bytes.
 		/// </summary>
 		public const byte ETX = 0x03;
