@@ -1,7 +1,7 @@
 // Stand-in for the maker's USB HID library (namespace UsbHid), which no registry serves.
 // It reaches no physical device: the only devices are the UsbHidSimulator objects made in the
 // process, whose device side is whatever handles their OnSend/OnRecv events. Only the members
-// that Talvorix (001) and Wasabi (004) call are here. Reports are 64 bytes with no report-id byte.
+// that Talvorix and Wasabi call are here. Reports are 64 bytes with no report-id byte.
 using System;
 using System.Collections.Generic;
 
