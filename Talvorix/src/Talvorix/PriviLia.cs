@@ -223,11 +223,11 @@ namespace Talvorix
         {
             // Version is read as three bytes from bits 23..0, so 0x010203 gives "v1.2.3". Bits
             // above 23 are ignored.
-            var v1 = (Byte)((device.Version & 0xFF0000) >> 16);
-            var v2 = (Byte)((device.Version & 0xFF00) >> 8);
-            var v3 = (Byte)((device.Version & 0xFF) >> 0);
+            var major = (Byte)((device.Version & 0xFF0000) >> 16);
+            var minor = (Byte)((device.Version & 0xFF00) >> 8);
+            var build = (Byte)((device.Version & 0xFF) >> 0);
 
-            return String.Format("v{0}.{1}.{2}", v1, v2, v3);
+            return String.Format("v{0}.{1}.{2}", major, minor, build);
         }
 
         public static String ToHumanReadable(UsbHidBaseDevice device)
