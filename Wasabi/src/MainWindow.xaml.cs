@@ -908,14 +908,12 @@ namespace Wasabi
                     this.Gari.tamper = (GariState.Tamper)(data == 1 ? 1 : 0);
                     break;
                 case "battery-low":
-                    // The casts rely on the Battery enum order, where 0 is OK and 2 is Low.
-                    // Reordering the enum changes the meaning.
-                    this.Gari.battery = (GariState.Battery)(data == 1 ? 2 : 0);
+                    this.Gari.battery = data == 1 ? GariState.Battery.Low : GariState.Battery.OK;
                     break;
                 case "battery-connected":
-                    // A 0 marks the battery as Disconnected (enum value 3); any other value resets
+                    // A 0 marks the battery as Disconnected; any other value resets
                     // it to OK. This overwrites a Low or Forced state.
-                    this.Gari.battery = (GariState.Battery)(data == 0 ? 3 : 0);
+                    this.Gari.battery = data == 0 ? GariState.Battery.Disconnected : GariState.Battery.OK;
                     break;
                 case "charge-start":
                     Gari.charge = GariState.Charge.Started;
@@ -1297,9 +1295,7 @@ namespace Wasabi
 
             if (snapshot != null)
             {
-                // Index 0 of the snapshot data is the site voltage, matching
-                // DataSampleType.SiteVoltage.
-                var value = FromMilli(snapshot.d[0]);
+                var value = FromMilli(snapshot.d[(int)DataSampleType.SiteVoltage]);
                 var XValue = DateTimeAxis.ToDouble(snapshot.stamp);
                 var series = (this.plotMoving.Model.Series[0]) as OxyPlot.Series.LineSeries;
                 series.Points.Add(new OxyPlot.DataPoint(XValue, value));
