@@ -773,11 +773,11 @@ namespace Wasabi
                         long hour = Gari.battery_time / 60;
                         // Minutes are split into hours and minutes, for example 135 gives "2h
                         // 15m". From 200 hours (12000 minutes) on, the label shows "Plenty".
-                        string text = $"{Gari.battery_time / 60}h {Gari.battery_time % 60:00}m";
+                        string remaining = $"{Gari.battery_time / 60}h {Gari.battery_time % 60:00}m";
                         if(hour >= 200)
-                            text = "Plenty";
+                            remaining = "Plenty";
 
-                        this.guiLabelBatteryRemainingTime.Content = $"({text} at current load)";
+                        this.guiLabelBatteryRemainingTime.Content = $"({remaining} at current load)";
                     }
                     // A negative health, such as the default -1, means unknown and hides the
                     // label.
