@@ -135,13 +135,13 @@ namespace Minenex.Tools.DataStructures
             // Rebuilds the whole queue, O(n), keeping the order of the remaining items.
             while (m_pQueue.Count > 0)
             {
-                T pItem2 = m_pQueue.Dequeue();
-                if (m_pUnique.Comparer.Equals(pItem2, pItem)) //it's the same object as the one we're removing, just ignore it and not put it back in the queue
+                T pQueuedItem = m_pQueue.Dequeue();
+                if (m_pUnique.Comparer.Equals(pQueuedItem, pItem)) //it's the same object as the one we're removing, just ignore it and not put it back in the queue
                 {
                     bFound = true;
                     continue;
                 }
-                pNewQueue.Enqueue(pItem2);
+                pNewQueue.Enqueue(pQueuedItem);
             }
             m_pQueue = pNewQueue;
             if (bFound) m_pUnique.Remove(pItem);

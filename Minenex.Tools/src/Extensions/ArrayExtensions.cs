@@ -93,10 +93,10 @@ namespace Minenex.Tools.Extensions
             if (pArray == null) throw new ArgumentNullException("pArray");
             if (pArray.Length > iTotalSize) throw new ArgumentException("New total size must be equal to or greater than source array size", "iTotalSize");
 
-            int iPrependPads = iTotalSize - pArray.Length;
+            int iAppendPads = iTotalSize - pArray.Length;
             // As in PadFirst, an array already at the requested size comes back as the same
             // instance.
-            if (iPrependPads == 0)
+            if (iAppendPads == 0)
                 return pArray;
 
             T[] pNewArray = new T[iTotalSize];
