@@ -156,8 +156,8 @@ namespace Minenex.Tools.Extensions {
                 pTolerancedLower = iValue.CompareTo((T)(object)0) < 0 && (Int32)((object)iValue) - Int32.MinValue <= (Int32)((object)iTolerance) ? (T)(object)Int32.MinValue : Subtract(iValue, iTolerance);
 
             } else if(typeof(T) == typeof(Int64)) {
-                pTolerancedUpper = iValue.CompareTo((T)(object)0l) > 0 && Int64.MaxValue - (Int64)((object)iValue) <= (Int64)((object)iTolerance) ? (T)(object)Int64.MaxValue : Add(iValue, iTolerance);
-                pTolerancedLower = iValue.CompareTo((T)(object)0l) < 0 && (Int64)((object)iValue) - Int64.MinValue <= (Int64)((object)iTolerance) ? (T)(object)Int64.MinValue : Subtract(iValue, iTolerance);
+                pTolerancedUpper = iValue.CompareTo((T)(object)0L) > 0 && Int64.MaxValue - (Int64)((object)iValue) <= (Int64)((object)iTolerance) ? (T)(object)Int64.MaxValue : Add(iValue, iTolerance);
+                pTolerancedLower = iValue.CompareTo((T)(object)0L) < 0 && (Int64)((object)iValue) - Int64.MinValue <= (Int64)((object)iTolerance) ? (T)(object)Int64.MinValue : Subtract(iValue, iTolerance);
 
             } else if(typeof(T) == typeof(SByte)) {
                 pTolerancedUpper = iValue.CompareTo((T)(object)(SByte)0) > 0 && SByte.MaxValue - (SByte)((object)iValue) <= (SByte)((object)iTolerance) ? (T)(object)SByte.MaxValue : Add(iValue, iTolerance);
