@@ -17,7 +17,7 @@ namespace Minenex.Tools
         public String StdErr;
         public String Output;
 
-        public Boolean Success { get { return ExitCode == 0; } }
+        public Boolean Success { get { return ExitCode == ForkExecExitCode.Success; } }
 
         public override string ToString()
         {
