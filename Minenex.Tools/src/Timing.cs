@@ -142,8 +142,7 @@ namespace Minenex.Tools
 
                 // Negative when iStartTime lies in the future, for example a value from
                 // Start(5000) read immediately gives about -5000.
-                long iElapsedMs = (Elapsed - iStartTime);
-                return iElapsedMs;
+                return (Elapsed - iStartTime);
             }
 
             /// <summary>
@@ -163,9 +162,8 @@ namespace Minenex.Tools
                 else if(iStartTime == MaxValue) return 0;
 
                 long iElapsedMs = (Elapsed - iStartTime);
-                long iElapsedSec = (iElapsedMs/1000);
 
-                return iElapsedSec;
+                return (iElapsedMs/1000);
             }
 
             /// <summary>
@@ -184,9 +182,8 @@ namespace Minenex.Tools
                 else if(iStartTime == MaxValue) return 0;
 
                 long iElapsedMs = (Elapsed - iStartTime);
-                long iElapsedMin = iElapsedMs/60000;
 
-                return iElapsedMin;
+                return iElapsedMs/60000;
             }
 
             /// <summary>
