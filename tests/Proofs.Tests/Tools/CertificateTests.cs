@@ -35,7 +35,7 @@ namespace Proofs.Tests.Tools
 			Assert.False(CertificateTools.IsSignedBy(pLeaf, pOther));
 
 			// The program loads its signing chain from a PFX file and trusted certificates from base64, DER or PEM
-			String sDir = Directory.CreateTempSubdirectory("toolsa-cert").FullName;
+			String sDir = Directory.CreateTempSubdirectory("tools-cert").FullName;
 			try
 			{
 				String sPfx = Path.Combine(sDir, "chain.pfx"), sDer = Path.Combine(sDir, "ca.cer");

@@ -11,7 +11,7 @@ namespace Proofs.Tests.Tools
 		[Fact]
 		public void ConfigFile_ParseAndVerify_XmlTools_GetNodeContents()
 		{
-			String sFile = Path.Combine(Path.GetTempPath(), "toolsa-" + Guid.NewGuid().ToString("N") + ".conf");
+			String sFile = Path.Combine(Path.GetTempPath(), "tools-" + Guid.NewGuid().ToString("N") + ".conf");
 			try
 			{
 				File.WriteAllLines(sFile, new[] { "; comment: no entry", "", "host : example.org", "url: http://x:81/", "no separator", "host: last.example.org" });
@@ -49,13 +49,13 @@ namespace Proofs.Tests.Tools
 			Assert.Equal("/var/run", FileSystem.RunDirectory());
 			Assert.Equal("/var/lock", FileSystem.LockDirectory());
 
-			String sFile = FileSystem.GenerateTempFile(true, "toolsa-", ".x");
-			String sDir = FileSystem.GetDirectory(FileSystemDirectory.Temp, "toolsa-" + Guid.NewGuid().ToString("N"));
+			String sFile = FileSystem.GenerateTempFile(true, "tools-", ".x");
+			String sDir = FileSystem.GetDirectory(FileSystemDirectory.Temp, "tools-" + Guid.NewGuid().ToString("N"));
 			try
 			{
 				Assert.True(File.Exists(sFile));
 				Assert.Equal(FileSystem.TempDirectory(), Path.GetDirectoryName(sFile));
-				Assert.Matches("^toolsa-[A-Za-z0-9]{8}\\.x$", Path.GetFileName(sFile));
+				Assert.Matches("^tools-[A-Za-z0-9]{8}\\.x$", Path.GetFileName(sFile));
 
 				// TouchFile makes the parents with bMakeParents and moves the write time forward
 				String sNested = Path.Combine(sDir, "one", "two.txt");

@@ -37,7 +37,7 @@ namespace Proofs.Tests.Tools
 		public void DebugLog_LevelsGoToConsoleFileCallbackAndNetwork_AndTheFileRotates()
 		{
 			// A log file already past the rotation size (1.25 MiB): the first write cuts it back to whole lines
-			String sFile = Path.Combine(Path.GetTempPath(), "toolsa-" + Guid.NewGuid().ToString("N") + ".log");
+			String sFile = Path.Combine(Path.GetTempPath(), "tools-" + Guid.NewGuid().ToString("N") + ".log");
 			File.WriteAllText(sFile, String.Concat(Enumerable.Range(0, 80000).Select(i => String.Format("old line {0:D8}\n", i))));
 
 			List<String> pEvents = new List<String>();

@@ -48,7 +48,7 @@ namespace Proofs.Tests.Tools
 			Byte[] pData = Enumerable.Range(0, 1000).Select(i => (Byte)i).ToArray();
 			Assert.Equal(pData, Encryption.DecryptData("pw", Encryption.EncryptData("pw", pData, null), null));
 
-			String sDir = Directory.CreateTempSubdirectory("toolsa-enc").FullName;
+			String sDir = Directory.CreateTempSubdirectory("tools-enc").FullName;
 			try
 			{
 				String sPlain = Path.Combine(sDir, "plain.bin"), sSecret = Path.Combine(sDir, "secret.bin"), sBack = Path.Combine(sDir, "back.bin");

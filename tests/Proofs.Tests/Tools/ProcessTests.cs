@@ -79,7 +79,7 @@ namespace Proofs.Tests.Tools
 		public void PidFile_WriteAddsThisProcessOnce_CleanupRemovesItOrTheFile()
 		{
 			String sPid = Process.GetCurrentProcess().Id.ToString();
-			String sFile = Path.Combine(Path.GetTempPath(), "toolsa-" + Guid.NewGuid().ToString("N") + ".pid");
+			String sFile = Path.Combine(Path.GetTempPath(), "tools-" + Guid.NewGuid().ToString("N") + ".pid");
 			try
 			{
 				Assert.True(PidFile.Write(sFile));
