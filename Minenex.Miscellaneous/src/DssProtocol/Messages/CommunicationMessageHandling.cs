@@ -194,7 +194,7 @@ namespace Minenex.Miscellaneous.DssProtocol.Messages
 
 			if (this.SerialNumber != null)
 			{
-				if (SerialNumber.Length > 255)
+				if (SerialNumber.Length > byte.MaxValue)
 					throw new DssMessageInvalidValue(this, string.Format("Serial number must not be longer than {0} bytes", byte.MaxValue));
 
 				// The serial number is prefixed with a one-byte length, which is why it is capped
