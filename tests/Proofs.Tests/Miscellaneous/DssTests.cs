@@ -103,8 +103,8 @@ namespace Proofs.Tests.Miscellaneous
             pList.Items.Add(new ControlPanelSectionItem(44, TCpSectionStatus.Isolated));
             Assert.Equal(44, ((ControlPanelSectionItem)RoundTrip(CpMaster.ListPage(A, pList)).ContainedList.Items[0]).SectionId);
             RoundTrip(CpMaster.ListPageInvalidated(A, TCpListResourceTypes.Sections, 2, false));
-            var pWalk = RoundTrip(CpSlave.RequestMode(A, TCpRequestMode.ControlPanel)).RequestedMode;
-            Assert.Equal(TCpRequestMode.ControlPanel, pWalk.Mode);
+            var pRequested = RoundTrip(CpSlave.RequestMode(A, TCpRequestMode.ControlPanel)).RequestedMode;
+            Assert.Equal(TCpRequestMode.ControlPanel, pRequested.Mode);
             Assert.Equal(2, RoundTrip(CpSlave.RequestText(A, TCpResources.AlarmZone, new[] { 1, 2 })).Requests.Count);
             Assert.Equal(3, RoundTrip(CpSlave.GetAlarmPage(A, 8, 3)).PageIndex);
             Assert.Equal(TCpAlarmRequestStatus.Closed, RoundTrip(CpSlave.AlarmRequest(A, 5, TCpAlarmRequestStatus.Closed)).RequestedStatus);
