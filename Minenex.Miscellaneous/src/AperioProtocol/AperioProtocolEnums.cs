@@ -76,7 +76,7 @@ namespace Minenex.Miscellaneous.AperioProtocol
 		RadioDisturbanceDetected			= 22,
 		RadioDisturbanceCleared				= 23,
 		/// <summary>
-		/// These two values are far below the 17–23 range and are defined independently of it.
+		/// These two values lie outside the 17–23 range and are defined independently of it.
 		/// </summary>
 		DIUHasRestartedAfterReset			= 0x01,
 		DIUWatchdogReset					= 0x41
