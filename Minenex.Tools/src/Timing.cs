@@ -142,7 +142,7 @@ namespace Minenex.Tools
 
                 // Negative when iStartTime lies in the future, for example a value from
                 // Start(5000) read immediately gives about -5000.
-                return (Elapsed - iStartTime);
+                return Elapsed - iStartTime;
             }
 
             /// <summary>
@@ -163,7 +163,7 @@ namespace Minenex.Tools
 
                 long iElapsedMs = (Elapsed - iStartTime);
 
-                return (iElapsedMs/1000);
+                return iElapsedMs/1000;
             }
 
             /// <summary>
