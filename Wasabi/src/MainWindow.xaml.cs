@@ -380,14 +380,13 @@ namespace Wasabi
                 Gari.battery_level = status.BatteryLevel;
                 Gari.battery_time = status.BatteryTime;
 
-                // Any nonzero device state maps to Fail. The casts rely on OK being 0 and Fail 1
-                // in each of these enums.
-                Gari.vin_state = (GariState.Vin)(status.VinState == 0 ? 0 : 1);
-                Gari.v230_state = (GariState.V230)(status.V230State == 0 ? 0 : 1);
-                Gari.fuse = (GariState.Fuse)(status.FuseState == 0 ? 0 : 1);
-                Gari.abatmeasure = (GariState.ABatMeasure)(status.AbatState == 0 ? 0 : 1);
-                Gari.asitemeasure = (GariState.ASiteMeasure)(status.AsiteState == 0 ? 0 : 1);
-                Gari.tamper = (GariState.Tamper)(status.Tamper ? 1 : 0);
+                // Any nonzero device state maps to Fail.
+                Gari.vin_state = status.VinState == 0 ? GariState.Vin.OK : GariState.Vin.Fail;
+                Gari.v230_state = status.V230State == 0 ? GariState.V230.OK : GariState.V230.Fail;
+                Gari.fuse = status.FuseState == 0 ? GariState.Fuse.OK : GariState.Fuse.Fail;
+                Gari.abatmeasure = status.AbatState == 0 ? GariState.ABatMeasure.OK : GariState.ABatMeasure.Fail;
+                Gari.asitemeasure = status.AsiteState == 0 ? GariState.ASiteMeasure.OK : GariState.ASiteMeasure.Fail;
+                Gari.tamper = status.Tamper ? GariState.Tamper.Tamper : GariState.Tamper.OK;
                 Gari.battery_health = status.BatteryHealth;
                 Gari.charge_eta_80 = status.MinutesLeftTo80PercentCharge;
                 Gari.battery_age = status.BatteryInstalledDays;
@@ -858,7 +857,7 @@ namespace Wasabi
             {
                 case "ssf-power-output-fault":
                     // Any nonzero data counts as a fault here, so 0 means OK.
-                    this.Gari.vout_state = (GariState.Vout)(data == 0 ? 0 : 1);
+                    this.Gari.vout_state = data == 0 ? GariState.Vout.OK : GariState.Vout.Fail;
 
                     if (Gari.vout_state == GariState.Vout.OK)
                     {
@@ -878,7 +877,7 @@ namespace Wasabi
 
                     break;
                 case "ssf-eps-fault":
-                    this.Gari.v230_state = (GariState.V230)(data == 0 ? 0 : 1);
+                    this.Gari.v230_state = data == 0 ? GariState.V230.OK : GariState.V230.Fail;
 
                     if (Gari.v230_state == GariState.V230.OK)
                         extra_info = "230V Input OK (SSF)";
@@ -889,7 +888,7 @@ namespace Wasabi
                 case "vin-status":
                     // This event uses the opposite sense from the SSF events: 1 means OK and
                     // anything else is Fail.
-                    this.Gari.vin_state = (GariState.Vin)(data == 1 ? 0 : 1);
+                    this.Gari.vin_state = data == 1 ? GariState.Vin.OK : GariState.Vin.Fail;
 
                     if (Gari.vin_state == GariState.Vin.OK)
                         extra_info = "27V Input OK";
@@ -905,7 +904,7 @@ namespace Wasabi
                     break;
                 case "tamper":
                     // Only exactly 1 raises Tamper; every other value clears it.
-                    this.Gari.tamper = (GariState.Tamper)(data == 1 ? 1 : 0);
+                    this.Gari.tamper = data == 1 ? GariState.Tamper.Tamper : GariState.Tamper.OK;
                     break;
                 case "battery-low":
                     this.Gari.battery = data == 1 ? GariState.Battery.Low : GariState.Battery.OK;
@@ -965,7 +964,7 @@ namespace Wasabi
                     break;
                 case "fuse-status":
                     // Like vin-status, 1 means OK and every other value means Fail.
-                    this.Gari.fuse = (GariState.Fuse)(data == 1 ? 0 : 1);
+                    this.Gari.fuse = data == 1 ? GariState.Fuse.OK : GariState.Fuse.Fail;
                     break;
                 case "battery-test-active":
                     this.Gari.battery_test_active = data == 1;
