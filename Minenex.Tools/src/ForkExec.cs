@@ -63,8 +63,8 @@ namespace Minenex.Tools
 			if(!File.Exists(sFileName))
 				throw new FileNotFoundException(String.Format("Executable not found: {0}", sFileName));
 
-			// -1024 means disabled, -1025 failed to start, -1026 exit code unreadable; callers can
-			// tell these apart from real exit codes only by these reserved values.
+			// Disabled, ForkFailed and WaitFailed (exit code unreadable) are reserved values that
+			// callers can tell apart from real exit codes.
 			if(Disabled)
 				return ForkExecExitCode.Disabled;
 
@@ -389,7 +389,7 @@ namespace Minenex.Tools
 			catch(InvalidOperationException ex)
 			{
 				DebugLog.Error(FMT, "Failed to retrieve process exit code: {0}", ex.Message);
-				// -1026 marks a process that ran but whose exit code could not be read.
+				// WaitFailed marks a process that ran but whose exit code could not be read.
 				pResult.ExitCode = ForkExecExitCode.WaitFailed;
 			}
 
